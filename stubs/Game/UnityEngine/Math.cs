@@ -191,6 +191,8 @@ namespace UnityEngine
         // Upper bound excluded, as in Unity's integer overload.
         public static int Range(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : s_rng.Next(minInclusive, maxExclusive);
+        public static float Range(float min, float max) => min + (float)s_rng.NextDouble() * (max - min);
+        public static float value => (float)s_rng.NextDouble();
     }
 
     public struct Ray

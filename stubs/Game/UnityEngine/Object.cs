@@ -33,12 +33,20 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => o != null;
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, position, rotation);
+        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
         public static Object Instantiate(Object original) => Clone(original, null, null, null);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, position, rotation);
+        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, null, null);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, position, rotation);
+
+        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
+        {
+            Transform source = original is Component c ? c.transform : (original as GameObject)?.transform;
+            return instantiateInWorldSpace && source != null ? Clone(original, parent, source.position, source.rotation) : Clone(original, parent, null, null);
+        }
 
         private static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
         {
@@ -70,7 +78,8 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object =>
-            GameObject.s_scene.ToArray().Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<T>()).ToArray();
+            GameObject.s_scene.ToArray().SelectMany(g => g.GetComponentsInChildren<T>()).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>();
     }
 
     public class ScriptableObject : Object
@@ -80,6 +89,7 @@ namespace UnityEngine
 
     public class Component : Object
     {
+        internal bool awoken;
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
         public override string name { get => gameObject?.name ?? base.name; set { if (gameObject != null) gameObject.name = value; } }
@@ -98,7 +108,7 @@ namespace UnityEngine
         internal virtual void DestroyComponent()
         {
             if (destroyed) return;
-            if (gameObject.awoken) Lifecycle.Call(this, "OnDestroy");
+            if (awoken) Lifecycle.Call(this, "OnDestroy");
             destroyed = true;
             gameObject.components.Remove(this);
         }
@@ -124,13 +134,18 @@ namespace UnityEngine
 
         public void StopCoroutine(Coroutine routine) => coroutines.Remove(routine?.routine);
         public void StopAllCoroutines() => coroutines.Clear();
-        public void Invoke(string methodName, float time) => StartCoroutine(Delayed(methodName, time));
+        public void Invoke(string methodName, float time) => StartCoroutine(Delayed(methodName, time, -1f));
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => StartCoroutine(Delayed(methodName, time, repeatRate));
         public void CancelInvoke() => StopAllCoroutines();
 
-        private IEnumerator Delayed(string methodName, float time)
+        private IEnumerator Delayed(string methodName, float time, float repeatRate)
         {
             yield return new WaitForSeconds(time);
-            Lifecycle.Call(this, methodName);
+            do
+            {
+                Lifecycle.Call(this, methodName);
+                if (repeatRate >= 0f) yield return new WaitForSeconds(repeatRate);
+            } while (repeatRate >= 0f);
         }
     }
 
@@ -163,7 +178,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> s_scene = new();
         internal readonly List<Component> components = new();
         internal bool inScene;
-        internal bool awoken;
         private bool _active = true;
 
         public Transform transform { get; }
@@ -186,7 +200,7 @@ namespace UnityEngine
             this.name = name;
             transform = new Transform { gameObject = this };
             components.Add(transform);
-            if (inScene) { this.inScene = true; s_scene.Add(this); awoken = true; }
+            if (inScene) { this.inScene = true; s_scene.Add(this); }
         }
 
         public static GameObject CreateAsset(string name) => new GameObject(name, false);
@@ -200,7 +214,7 @@ namespace UnityEngine
             var component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
             components.Add(component);
-            if (inScene && activeInHierarchy) Lifecycle.Call(component, "Awake");
+            if (inScene && activeInHierarchy) Wake(component);
             return component;
         }
 
@@ -262,13 +276,16 @@ namespace UnityEngine
         private void WakeHierarchy()
         {
             if (!activeInHierarchy) return;
-            if (!awoken)
-            {
-                awoken = true;
-                foreach (Component component in components.ToArray())
-                    if (!component.destroyed) Lifecycle.Call(component, "Awake");
-            }
+            foreach (Component component in components.ToArray())
+                if (!component.destroyed) Wake(component);
             foreach (Transform child in transform.children.ToArray()) child.gameObject.WakeHierarchy();
+        }
+
+        private static void Wake(Component component)
+        {
+            if (component.awoken) return;
+            component.awoken = true;
+            Lifecycle.Call(component, "Awake");
         }
 
         internal void DestroyAll()
@@ -414,7 +431,7 @@ namespace UnityEngine
             copy.transform.localScale = source.transform.localScale;
             foreach (Component component in source.components)
             {
-                if (component is Transform) continue;
+                if (ReferenceEquals(component, source.transform)) continue;
                 var clone = (Component)Activator.CreateInstance(component.GetType(), true);
                 clone.gameObject = copy;
                 copy.components.Add(clone);

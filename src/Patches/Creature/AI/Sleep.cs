@@ -94,7 +94,7 @@ public static class Sleep
         return true;
     }
 
-    public static bool WakeUp(Character character, bool isManualWakeup = false)
+    public static bool WakeUp(Character character, bool isManualWakeup = false, bool sendRpc = true)
     {
         if (character == null || character.m_nview == null || !character.m_nview.IsValid())
             return false;

@@ -17,7 +17,7 @@ namespace WildHorses.Patches.Creature.Systems {
         [HarmonyPatch(typeof(Tameable), nameof(Tameable.Awake))]
         private static class Tameable_Awake_Patchx {
             private static void Postfix(Tameable __instance) {
-                string prefabName = Utils.GetPrefabName(__instance.gameObject);
+                string prefabName = global::Utils.GetPrefabName(__instance.gameObject);
                 var invConfig = WildHorses.YAML.Inventory.GetConfig(prefabName);
                 if (invConfig == null) return;
 
@@ -93,7 +93,7 @@ namespace WildHorses.Patches.Creature.Systems {
             /// Runs as a prefix so the items are dropped while the child container still exists.
             /// </summary>
             private static void Prefix(Character __instance) {
-                string prefabName = Utils.GetPrefabName(__instance.gameObject);
+                string prefabName = global::Utils.GetPrefabName(__instance.gameObject);
                 var invConfig = WildHorses.YAML.Inventory.GetConfig(prefabName);
                 if (invConfig == null) return;
 
@@ -116,7 +116,7 @@ namespace WildHorses.Patches.Creature.Systems {
         [HarmonyPatch(typeof(Tameable), nameof(Tameable.GetHoverText))]
         private static class Tameable_GetHoverText_Patch {
             private static void Postfix(Tameable __instance, ref string __result) {
-                string prefabName = Utils.GetPrefabName(__instance.gameObject);
+                string prefabName = global::Utils.GetPrefabName(__instance.gameObject);
                 var invConfig = WildHorses.YAML.Inventory.GetConfig(prefabName);
                 if (invConfig == null) return;
 

@@ -495,10 +495,10 @@ namespace WildHorses.Patches.Creature.Systems
                 return;
             
             // Store current items
-            Inventory oldInventory = container.m_inventory;
+            global::Inventory oldInventory = container.m_inventory;
             
             // Create new inventory with new size
-            container.m_inventory = new Inventory(container.m_name, null, newWidth, newHeight);
+            container.m_inventory = new global::Inventory(container.m_name, null, newWidth, newHeight);
             
             // Move existing items (if they fit)
             for (int y = 0; y < oldInventory.GetHeight(); y++)

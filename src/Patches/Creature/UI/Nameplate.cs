@@ -221,7 +221,7 @@ namespace WildHorses.Patches.Creature.UI
         /// behind the camera (z &lt;= 0) or off screen, the position EnemyHud set this frame is
         /// left alone.
         /// </summary>
-        private static void UpdatePosition(Character character, EnemyHud.HudData hudData, Camera mainCamera)
+        private static void UpdatePosition(Character character, EnemyHud.HudData hudData, UnityEngine.Camera mainCamera)
         {
             Vector3 characterCenter = character.GetCenterPoint();
             float raiseDistance = 1.5f;
