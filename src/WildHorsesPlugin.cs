@@ -45,6 +45,9 @@ public class WildHorsesPlugin : BaseUnityPlugin
         ItemYaml = new YAML.Item("Items", ConfigSync);
 
         GetAssetBundle(BundleName);
+        // The shader fix reads the bundle, so it starts once the bundle is loaded.
+        Utils.VanillaShaders.InitLogFilter();
+        Utils.VanillaShaders.RegisterAssetBundle(BundleName);
 
         Registration.Effect.RegisterAll(BundleName);
         Registration.Creature.RegisterAll(BundleName);
@@ -54,6 +57,11 @@ public class WildHorsesPlugin : BaseUnityPlugin
         Registration.Piece.RegisterAll(BundleName);
         Registration.Saddle.RegisterAll(BundleName);
         Registration.Inventory.RegisterAll();
+        Registration.Commands.RegisterCommands();
+
+        // Without these no creature can sleep, and the mounted camera never takes over.
+        Patches.Creature.AI.Sleep.Init();
+        Patches.Creature.Camera.RegisterMountPrefix("wh_");
 
         _harmony.PatchAll(typeof(WildHorsesPlugin).Assembly);
         WildHorsesLogger.LogInfo($"{ModName} {ModVersion} loaded, {_harmony.GetPatchedMethods().Count()} methods patched");
