@@ -242,11 +242,11 @@ public class ZNetScene : MonoBehaviour
 
     public void RemoveObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
-        var keep = new HashSet<ZDO>(currentNearObjects.Concat(currentDistantObjects).Select(z => z));
+        var keep = new HashSet<ZDOID>(currentNearObjects.Concat(currentDistantObjects).Select(z => z.m_uid));
         foreach (var pair in m_instances.ToList())
         {
             if (pair.Value.gameObject == null) throw new NullReferenceException("ZNetScene instance without object");
-            if (!keep.Contains(pair.Key)) { m_instances.Remove(pair.Key); Object.Destroy(pair.Value.gameObject); }
+            if (!keep.Contains(pair.Key.m_uid)) { m_instances.Remove(pair.Key); Object.Destroy(pair.Value.gameObject); }
         }
     }
 
