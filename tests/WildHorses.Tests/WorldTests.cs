@@ -28,18 +28,17 @@ public class WorldTests
         Host.Type("wh.add horse");
 
         Assert.Equal("Spawned 5 horse creatures", Answer);
-        List<Character> spawned = Creatures();
-        Assert.Equal(Horses.OrderBy(n => n), spawned.Select(c => c.gameObject.GetPrefabName()).OrderBy(n => n));
-        foreach (Character horse in spawned)
+        Assert.Equal(Horses.OrderBy(n => n), Creatures().Select(c => c.gameObject.GetPrefabName()).OrderBy(n => n));
+
+        Host.Type("wh.add all");
+        Assert.Equal("Spawned 5 creatures", Answer);
+        Assert.Equal(10, Creatures().Count);
+        foreach (Character horse in Creatures())
         {
             Vector3 offset = horse.transform.position - Scene.Player.transform.position;
             Assert.Equal(0.5f, offset.y, 3);
             Assert.Equal(5f, new Vector3(offset.x, 0f, offset.z).magnitude, 3);
         }
-
-        Host.Type("wh.add all");
-        Assert.Equal("Spawned 5 creatures", Answer);
-        Assert.Equal(10, Creatures().Count);
         Scene.Clear();
     }
 
