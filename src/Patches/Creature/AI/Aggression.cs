@@ -341,7 +341,7 @@ namespace WildHorses.Patches.Creature.AI
                     ItemDrop.ItemData currentWeapon = player.GetCurrentWeapon();
                     // Returning false skips Character.Damage entirely, so the hit is dropped. Any
                     // other weapon, or none, gives no damage from a non-PvP player.
-                    if (currentWeapon != null && currentWeapon.m_shared.m_name == "$item_butcherknife")
+                    if (currentWeapon != null && currentWeapon.m_shared.m_name == "$item_knife_butcher")
                         return true; // Allow damage when using the butcher knife
                     else
                         return false;

@@ -1,0 +1,127 @@
+using System.Linq;
+using UnityEngine;
+using WildHorses.Registration;
+using Xunit;
+
+namespace WildHorses.Tests;
+
+/// <summary>Wild and tamed behaviour: peace, chase, calming, tamed AI, breeding, growth, mounting, footing.</summary>
+[Collection("World")]
+public class BehaviourTests
+{
+    private static Player Player => Scene.Player;
+
+    private static void Hit(Character target, Character attacker, float damage = 1f)
+    {
+        var hit = new HitData();
+        hit.m_damage.m_slash = damage;
+        hit.SetAttacker(attacker);
+        target.Damage(hit);
+    }
+
+    private static MonsterAI AI(Character character) => (MonsterAI)character.GetBaseAI();
+
+    private static string LastNpcText => Chat.instance.m_npcTexts.LastOrDefault();
+
+    [Fact]
+    public void AWildHorseIsNoOnesEnemyUntilAggravated()
+    {
+        Scene.Clear();
+        Character horse = Scene.Spawn("wh_horse_white_wild", new Vector3(0f, 0f, 8f));
+        Engine.Step(5);
+        Assert.Null(AI(horse).m_targetCreature);
+        Assert.False(BaseAI.IsEnemy(horse, Player));
+
+        Hit(horse, Player);
+        Engine.Step();
+        Assert.True(AI(horse).IsAggravated());
+        Assert.Same(Player, AI(horse).m_targetCreature);
+    }
+
+    [Fact]
+    public void AggravatedHorsesFollowTheFactionRule()
+    {
+        Scene.Clear();
+        Character a = Scene.Spawn("wh_horse_white_wild", new Vector3(20f, 0f, 0f));
+        Character b = Scene.Spawn("wh_horse_black_wild", new Vector3(25f, 0f, 0f));
+        b.m_faction = Character.Faction.Undead;
+        Hit(a, Player);
+        Assert.False(BaseAI.IsEnemy(a, b)); // b is not aggravated
+        Hit(b, Player);
+        Assert.True(BaseAI.IsEnemy(a, b));
+        b.m_faction = Character.Faction.AnimalsVeg;
+        Assert.False(BaseAI.IsEnemy(a, b));
+        Assert.False(BaseAI.IsEnemy(b, a));
+    }
+
+    [Fact]
+    public void APlayerWithoutPvpHurtsATamedHorseOnlyWithTheButcherKnife()
+    {
+        Scene.Clear();
+        Character horse = Scene.SpawnTamed();
+        Character other = Scene.Spawn("wh_horse_black_wild", new Vector3(10f, 0f, 0f));
+        float health = horse.GetHealth();
+        Hit(horse, Player, 10f);
+        Assert.Equal(health, horse.GetHealth());
+        Hit(horse, other, 10f);
+        Assert.Equal(health - 10f, horse.GetHealth());
+
+        ItemDrop.ItemData knife = ObjectDB.instance.GetItemPrefab("KnifeButcher").GetComponent<ItemDrop>().m_itemData.Clone();
+        Player.GetInventory().AddItem(knife);
+        try
+        {
+            Player.EquipItem(knife);
+            Hit(horse, Player, 10f);
+            Assert.Equal(health - 20f, horse.GetHealth());
+            Player.m_rightItem = null;
+            Player.m_pvp = true;
+            Hit(horse, Player, 10f);
+            Assert.Equal(health - 30f, horse.GetHealth());
+        }
+        finally
+        {
+            Player.m_pvp = false;
+            Player.m_rightItem = null;
+            Player.GetInventory().RemoveItem(knife);
+        }
+    }
+
+    [Fact]
+    public void AnAggravatedHorseGivesUpBeyondItsMaxChaseDistance()
+    {
+        Scene.Clear();
+        Character horse = Scene.Spawn("wh_horse_white_wild", new Vector3(0f, 0f, 5f));
+        AI(horse).m_maxChaseDistance = 30f;
+        Hit(horse, Player);
+        Engine.Step();
+        Player.transform.position = new Vector3(0f, 0f, -45f);
+        Engine.Step(50);
+        Assert.Same(Player, AI(horse).m_targetCreature);
+
+        Engine.Step(150);
+        Assert.False(AI(horse).IsAggravated());
+        Assert.Null(AI(horse).m_targetCreature);
+        Assert.False(AI(horse).IsAlerted());
+        Assert.Contains(LastNpcText, new[] { "You're too far... I give up.", "I'm going back home now.", "This isn't worth it anymore...", "Fine, you win. I'm tired." });
+    }
+
+    [Fact]
+    public void AnAggravatedHorseEatsFoodNearbyAndCalmsDown()
+    {
+        Scene.Clear();
+        Character horse = Scene.Spawn("wh_horse_white_wild", new Vector3(0f, 0f, 5f));
+        Hit(horse, Player);
+        GameObject far = Object.Instantiate(ZNetScene.instance.GetPrefab("Raspberry"), new Vector3(10f, 0f, 5f), Quaternion.identity);
+        GameObject wood = Object.Instantiate(ZNetScene.instance.GetPrefab("Wood"), new Vector3(1f, 0f, 5f), Quaternion.identity);
+        Engine.Step();
+        Assert.True(AI(horse).IsAggravated());
+        Assert.True(far != null && wood != null);
+
+        GameObject food = Object.Instantiate(ZNetScene.instance.GetPrefab("Raspberry"), horse.transform.position + Vector3.right, Quaternion.identity);
+        Engine.Step();
+        Assert.True(food == null);
+        Assert.False(AI(horse).IsAggravated());
+        Assert.Null(AI(horse).m_targetCreature);
+        Assert.Contains(LastNpcText, new[] { "You're forgiven, don't hit me again...", "Okay, I'll calm down now...", "That was tasty! I'm not angry anymore.", "Fine, you win this time..." });
+    }
+}
