@@ -124,4 +124,66 @@ public class BehaviourTests
         Assert.Null(AI(horse).m_targetCreature);
         Assert.Contains(LastNpcText, new[] { "You're forgiven, don't hit me again...", "Okay, I'll calm down now...", "That was tasty! I'm not angry anymore.", "Fine, you win this time..." });
     }
+
+    /// <summary>A wild horse of an enemy faction, aggravated by the player, far behind him.</summary>
+    private static Character AggravatedEnemy()
+    {
+        Character enemy = Scene.Spawn("wh_horse_black_wild", new Vector3(0f, 0f, -25f));
+        enemy.m_faction = Character.Faction.Undead;
+        Hit(enemy, Player);
+        return enemy;
+    }
+
+    [Fact]
+    public void ATamedFollowingHorseIsNotAlertedAndTakesNoTargetUnlessHurt()
+    {
+        Scene.Clear();
+        Character horse = Scene.SpawnTamed();
+        MonsterAI ai = AI(horse);
+        Scene.Press(KeyCode.E);
+        Assert.Same(Player.gameObject, ai.GetFollowTarget());
+        Character enemy = AggravatedEnemy();
+
+        ai.SetAggravated(true, BaseAI.AggravatedReason.Building);
+        Assert.False(ai.Flee(Engine.FrameTime, enemy.transform.position));
+        ai.SetAlerted(true);
+        Assert.False(ai.IsAlerted());
+        Engine.Step();
+        Assert.Null(ai.m_targetCreature);
+
+        Hit(horse, enemy);
+        ai.SetAggravated(true, BaseAI.AggravatedReason.Building);
+        Engine.Step();
+        Assert.Same(enemy, ai.m_targetCreature);
+        Assert.True(ai.IsAlerted());
+        Assert.True(ai.Flee(Engine.FrameTime, enemy.transform.position));
+    }
+
+    [Fact]
+    public void ATamedHorseFindsEnemiesWhenFreeOrWhenItsFollowedPlayerOrRiderWasJustHurt()
+    {
+        Scene.Clear();
+        Character horse = Scene.SpawnTamed();
+        MonsterAI ai = AI(horse);
+        var tameable = horse.GetComponent<Tameable>();
+        Character enemy = AggravatedEnemy();
+        ai.SetAggravated(true, BaseAI.AggravatedReason.Building);
+        Assert.Same(enemy, ai.FindEnemy());
+
+        tameable.Interact(Player, false, false); // follow
+        Assert.Null(ai.FindEnemy());
+        Hit(Player, enemy);
+        Assert.Same(enemy, ai.FindEnemy());
+        tameable.Interact(Player, false, false); // stay
+        Assert.Null(ai.FindEnemy());
+
+        horse.GetComponent<ZNetView>().InvokeRPC("AddSaddle");
+        tameable.m_saddle.Interact(Player, false, false);
+        Assert.True(Player.IsRiding());
+        Assert.Same(enemy, ai.FindEnemy());
+        Engine.Step(160);
+        ai.SetAggravated(true, BaseAI.AggravatedReason.Building);
+        Assert.Null(ai.FindEnemy());
+        Player.Heal(1f);
+    }
 }

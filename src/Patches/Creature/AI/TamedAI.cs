@@ -93,7 +93,7 @@ namespace WildHorses.Patches.Creature.AI {
     private static Player GetRider(Tameable tameable) {
       if (tameable == null || tameable.m_saddle == null) return null;
 
-      var nview = tameable.m_saddle.GetComponent<ZNetView>();
+      var nview = tameable.m_saddle.GetComponentInParent<ZNetView>();
       if (nview == null || !nview.IsValid()) return null;
 
       var zdo = nview.GetZDO();
