@@ -186,4 +186,77 @@ public class BehaviourTests
         Assert.Null(ai.FindEnemy());
         Player.Heal(1f);
     }
+
+    [Fact]
+    public void ReadyHorsesOfOtherColoursArePartners()
+    {
+        Scene.Clear();
+        Character white = Scene.SpawnTamed("wh_horse_white_wild");
+        Character black = Scene.SpawnTamed("wh_horse_black_wild", 3f);
+        foreach (Character horse in new[] { white, black })
+            horse.GetComponent<ZNetView>().GetZDO().Set("TameLastFeeding", Time.time);
+        Assert.True(white.GetComponent<Procreation>().HasPartner());
+
+        black.GetComponent<ZNetView>().GetZDO().Set("TameLastFeeding", Time.time - 1000f); // hungry: not ready
+        Assert.False(white.GetComponent<Procreation>().HasPartner());
+    }
+
+    [Fact]
+    public void PreventJuvenilesFromGrowingUpKeepsAFoalAFoal()
+    {
+        Scene.Clear();
+        bool prevent = Config.PreventGrowth.Value;
+        try
+        {
+            Config.PreventGrowth.Value = true;
+            Character foal = Scene.Spawn("wh_horse_foal_white_wild", new Vector3(10f, 0f, 0f));
+            Engine.Step(520);
+            Assert.True(foal != null);
+
+            Config.PreventGrowth.Value = false;
+            Engine.Step(500);
+            Assert.True(foal == null);
+            Assert.Contains(Character.GetAllCharacters(), c => c.name == "wh_horse_white_wild(Clone)");
+        }
+        finally { Config.PreventGrowth.Value = prevent; }
+    }
+
+    [Fact]
+    public void APlayerOnTopOfAHorseCannotMountIt()
+    {
+        Scene.Clear();
+        Character horse = Scene.SpawnTamed();
+        horse.GetComponent<ZNetView>().InvokeRPC("AddSaddle");
+        int sounds = Object.FindObjectsOfType<AudioSource>().Count(a => a.name == "sfx_wh_horse_alerted(Clone)");
+        Player.transform.position = new Vector3(0f, 2f, 0f);
+        Scene.Press(KeyCode.E);
+        Assert.False(Player.IsRiding());
+        Assert.Equal("You can't mount from on top! Get down first!", Scene.LastMessage);
+        Assert.True(horse.GetComponentInChildren<Animator>().GetBool("attack_stomp"));
+        Assert.Equal(sounds + 1, Object.FindObjectsOfType<AudioSource>().Count(a => a.name == "sfx_wh_horse_alerted(Clone)"));
+
+        Player.transform.position = Vector3.zero;
+        Scene.Press(KeyCode.E);
+        Assert.True(Player.IsRiding());
+    }
+
+    [Fact]
+    public void ATamedHorseDoesNotSlideOnSlopesAndCanWallRun()
+    {
+        Scene.Clear();
+        Character tamed = Scene.SpawnTamed();
+        Character wild = Scene.Spawn("wh_horse_black_wild", new Vector3(10f, 0f, 0f));
+        foreach (Character horse in new[] { tamed, wild })
+        {
+            horse.m_groundNormal = new Vector3(0.8f, 0.6f, 0f);
+            horse.SetMoveDir(Vector3.forward);
+        }
+        Engine.Step();
+        Assert.False(tamed.m_sliding);
+        Assert.Equal(Vector3.forward * tamed.m_speed, tamed.m_currentVel);
+        Assert.True(tamed.CanWallRun());
+        Assert.True(wild.m_sliding);
+        Assert.NotEqual(Vector3.forward * wild.m_speed, wild.m_currentVel);
+        Assert.False(wild.CanWallRun());
+    }
 }

@@ -86,7 +86,7 @@ public class Character : MonoBehaviour
     public void ApplySlide(float dt, ref Vector3 currentVel, Vector3 bodyVel, bool running)
     {
         if (m_groundNormal.y >= 0.7f) { m_sliding = false; m_slippage = 0f; return; }
-        m_wallRunning = false;
+        m_wallRunning = CanWallRun();
         m_sliding = true;
         m_slippage = Mathf.Min(1f, m_slippage + dt);
         currentVel = bodyVel * (1f - m_slippage) + new Vector3(m_groundNormal.x, -1f, m_groundNormal.z) * (m_slippage * m_runSpeed);

@@ -22,37 +22,37 @@ public static class MountingRestrictions {
     private static readonly Dictionary<string, AngryReaction> s_angryReactions = new() {
         ["wh_horse_white_wild"] = new AngryReaction {
             AnimationTrigger = "attack_stomp",
-            SoundEffect = "sfx_mm_horse_alerted",
+            SoundEffect = "sfx_wh_horse_alerted",
             VisualEffect = ""
         },
         ["wh_horse_black_wild"] = new AngryReaction {
             AnimationTrigger = "attack_stomp",
-            SoundEffect = "sfx_mm_horse_alerted",
+            SoundEffect = "sfx_wh_horse_alerted",
             VisualEffect = ""
         },
         ["wh_horse_gray_wild"] = new AngryReaction {
             AnimationTrigger = "attack_stomp",
-            SoundEffect = "sfx_mm_horse_alerted",
+            SoundEffect = "sfx_wh_horse_alerted",
             VisualEffect = ""
         },
         ["wh_horse_brown_wild"] = new AngryReaction {
             AnimationTrigger = "attack_stomp",
-            SoundEffect = "sfx_mm_horse_alerted",
+            SoundEffect = "sfx_wh_horse_alerted",
             VisualEffect = ""
         },
         ["wh_horse_palomino_wild"] = new AngryReaction {
             AnimationTrigger = "attack_stomp",
-            SoundEffect = "sfx_mm_horse_alerted",
+            SoundEffect = "sfx_wh_horse_alerted",
             VisualEffect = ""
         },
         ["wh_horse_cosmic_wild"] = new AngryReaction {
             AnimationTrigger = "attack_stomp",
-            SoundEffect = "sfx_mm_horse_alerted",
+            SoundEffect = "sfx_wh_horse_alerted",
             VisualEffect = ""
         },
         ["wh_horse_ruby_wild"] = new AngryReaction {
             AnimationTrigger = "attack_stomp",
-            SoundEffect = "sfx_mm_horse_alerted",
+            SoundEffect = "sfx_wh_horse_alerted",
             VisualEffect = ""
         },
 
