@@ -431,7 +431,7 @@ public class Tameable : MonoBehaviour
     {
         if (!m_nview.IsValid()) return "";
         string text = GetHoverName();
-        if (m_character.IsTamed()) text += " ( " + GetStatusString() + " )\n[E] Pet";
+        if (m_character.IsTamed()) text += " ( Tame, " + GetStatusString() + " )\n[E] Pet";
         else text += " ( Wild )";
         return text;
     }
