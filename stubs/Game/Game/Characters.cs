@@ -325,7 +325,8 @@ public class Player : Humanoid
     {
         if (go == null) return;
         Sadle sadle = go.GetComponentInChildren<Sadle>();
-        if (sadle != null && go.GetComponent<Tameable>()?.HaveSaddle() == true && !alt) { sadle.Interact(this, hold, alt); return; }
+        // A saddled creature is used through its saddle: ride, or with alt take the saddle off.
+        if (sadle != null && go.GetComponent<Tameable>()?.HaveSaddle() == true) { sadle.Interact(this, hold, alt); return; }
         go.GetComponent<Tameable>()?.Interact(this, hold, alt);
     }
 
