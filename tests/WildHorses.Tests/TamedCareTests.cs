@@ -35,13 +35,16 @@ public class TamedCareTests
     private static Container Bag(Character horse) => horse.GetComponentInChildren<Container>();
     private static ItemDrop[] Dropped(string prefab) => Object.FindObjectsOfType<ItemDrop>().Where(i => i.name == prefab + "(Clone)").ToArray();
 
-    private static Character Armoured(float armour)
+    private static Character Armoured()
     {
         Character horse = Scene.SpawnTamed();
         Use("wh_horse_saddle", horse);
         Use("wh_horse_saddle_armor", horse);
         return horse;
     }
+
+    private static bool Shown(Character horse, string child) => global::Utils.FindChild(horse.transform, child).gameObject.activeSelf;
+    private static (int, int) Size(Character horse) => (Bag(horse).GetInventory().GetWidth(), Bag(horse).GetInventory().GetHeight());
 
     [Fact]
     public void InTheRestWindowAHorseWalksToItsPieceSleepsThereAndHealsUntilTheWindowEnds()
@@ -144,5 +147,142 @@ public class TamedCareTests
                 Assert.Equal(keep ? 0 : 1, Dropped("Wood").Length);
             }
         Assert.Equal(7, Dropped("Wood").Single().m_itemData.m_stack);
+    }
+
+    [Fact]
+    public void SaddleItemsSaddleUpgradeAndComeBackWhenTheSaddleIsTakenOff()
+    {
+        Start();
+        using var armour = Creatures(("armor_buffer_amount", "40"));
+        Character wild = Scene.Spawn("wh_horse_white_wild", new Vector3(0f, 0f, 20f));
+        Assert.False(Use("wh_horse_saddle", wild));
+        Assert.Equal("You must tame this creature first!", Scene.LastMessage);
+        Character foal = Scene.Spawn("wh_horse_foal_white_wild", new Vector3(0f, 0f, 30f));
+        foal.GetComponent<Tameable>().Tame();
+        Use("wh_horse_saddle", foal);
+        Assert.Equal("This $wh_horse_saddle cannot be used on $wh_horse_foal_white", Scene.LastMessage);
+
+        Character horse = Scene.SpawnTamed();
+        Use("wh_horse_saddle_armor", horse);
+        Assert.Equal("Cannot apply $wh_horse_saddle_armor - $wh_horse_white needs a Horse Saddle first!", Scene.LastMessage);
+        Assert.True(Use("wh_horse_saddle", horse));
+        Assert.Equal("$wh_horse_saddle applied to $wh_horse_white", Scene.LastMessage);
+        Assert.True(horse.GetComponent<Tameable>().HaveSaddle());
+        Assert.True(Use("wh_horse_saddle_armor", horse));
+        Assert.Equal("Horse Saddle upgraded with $wh_horse_saddle_armor", Scene.LastMessage);
+        Assert.True(Shown(horse, "saddlearmor"));
+        Assert.Equal(40f, horse.GetComponent<Armor>().GetMaxArmor());
+        Assert.Equal((4, 3), Size(horse));
+        Assert.Equal(3, Scene.Player.GetInventory().GetAllItems().Count); // the three refused, not the two used
+
+        Scene.Press(KeyCode.E, KeyCode.LeftShift);
+        Assert.False(horse.GetComponent<Tameable>().HaveSaddle());
+        Assert.False(Shown(horse, "saddlearmor"));
+        Assert.Equal((3, 1), Size(horse));
+        Assert.Single(Dropped("wh_horse_saddle"));
+        Assert.Single(Dropped("wh_horse_saddle_armor"));
+    }
+
+    [Fact]
+    public void TheArmourBufferAbsorbsAWholeHitAndRegeneratesAfterItsDelayAtFullHealth()
+    {
+        Start();
+        using var armour = Creatures(("armor_buffer_amount", "40"), ("armor_regen_rate", "5"), ("armor_regen_delay", "5"));
+        Character horse = Armoured();
+        Armor buffer = horse.GetComponent<Armor>();
+        float full = horse.GetMaxHealth();
+        Hit(horse, 100f);
+        Assert.Equal(full, horse.GetHealth());
+        Assert.Equal(0f, buffer.GetCurrentArmor());
+        Hit(horse, 30f);
+        Assert.Equal(full - 30f, horse.GetHealth());
+
+        Engine.Step(300);
+        Assert.Equal(0f, buffer.GetCurrentArmor());
+        horse.Heal(30f);
+        Engine.Step(50);
+        Assert.InRange(buffer.GetCurrentArmor(), 4f, 6f);
+    }
+
+    [Fact]
+    public void StatusFollowsTheMoodAndTheHoverTextShowsTamedAndTheHints()
+    {
+        Start();
+        Character horse = Scene.SpawnTamed();
+        Tameable tameable = horse.GetComponent<Tameable>();
+        MonsterAI ai = horse.GetComponent<MonsterAI>();
+        string hover = tameable.GetHoverText();
+        Assert.StartsWith("$wh_horse_white ( Tamed · Content )", hover);
+        Assert.Contains("<b>F</b></color>] Feed", hover);
+        Assert.Contains("<b>P</b></color>] Sleep", hover);
+        Assert.Contains("<b>LeftAlt + $KEY_Use</b></color>] Open Inventory", hover);
+
+        Scene.Press(KeyCode.E);
+        Assert.Equal("Happy", tameable.GetStatusString());
+        Hit(horse, 130f);
+        Assert.Equal("Hurt", tameable.GetStatusString());
+        horse.Heal(130f);
+        Engine.Step(500);
+        Assert.Equal("Content", tameable.GetStatusString());
+        ai.m_targetCreature = Scene.Player;
+        Assert.Equal("Suspicious", tameable.GetStatusString());
+        ai.m_alerted = true;
+        Assert.Equal("Angry", tameable.GetStatusString());
+
+        Scene.Press(KeyCode.P);
+        Assert.Contains("<b>P</b></color>] Wake Up", tameable.GetHoverText());
+    }
+
+    private static EnemyHud.HudData Plate(Character character) =>
+        Traverse.Create(EnemyHud.instance).Field("m_huds").GetValue<Dictionary<Character, EnemyHud.HudData>>()[character];
+
+    private static GuiBar ShownBar(EnemyHud.HudData plate) => plate.m_gui.GetComponentsInChildren<GuiBar>().Single(b => b.gameObject.activeSelf);
+
+    [Fact]
+    public void NameplatesColourTheNameAndShowTheBarOfTheStateOrTheArmour()
+    {
+        Start();
+        using var armour = Creatures(("armor_buffer_amount", "40"));
+        Character tamed = Scene.SpawnTamed(), armoured = Armoured();
+        armoured.transform.position = new Vector3(0f, 0f, 5f);
+        Character wild = Scene.Spawn("wh_horse_white_wild", new Vector3(0f, 0f, 10f));
+        Character angry = Scene.Spawn("wh_horse_black_wild", new Vector3(0f, 0f, 15f));
+        HitData hit = new() { m_damage = { m_blunt = 5f } };
+        hit.SetAttacker(Scene.Player);
+        angry.Damage(hit);
+        Engine.Step();
+
+        Assert.Equal((0.2f, 1f, 0.2f), Rgb(Plate(tamed).m_name.color));
+        Assert.Same(Plate(tamed).m_healthFastFriendly, ShownBar(Plate(tamed)));
+        Assert.Equal((1f, 1f, 0.2f), Rgb(Plate(wild).m_name.color));
+        Assert.Same(Plate(wild).m_healthSlow, ShownBar(Plate(wild)));
+        Assert.Equal((1f, 0.2f, 0.2f), Rgb(Plate(angry).m_name.color));
+        Assert.Same(Plate(angry).m_healthFast, ShownBar(Plate(angry)));
+        GuiBar armourBar = ShownBar(Plate(armoured));
+        Assert.Equal(("ArmorBar", 1f), (armourBar.name, armourBar.m_value));
+        Assert.Equal((0.3f, 0.6f, 1f), Rgb(armourBar.m_color));
+
+        Hit(armoured, 10f);
+        Engine.Step();
+        Assert.Same(Plate(armoured).m_healthFastFriendly, ShownBar(Plate(armoured)));
+    }
+
+    private static (float, float, float) Rgb(Color c) => (c.r, c.g, c.b);
+
+    [Fact]
+    public void RidingShowsTheMountsArmourThenItsHealthInTheHudMountBar()
+    {
+        Start();
+        using var armour = Creatures(("armor_buffer_amount", "40"));
+        Character horse = Armoured();
+        Scene.Press(KeyCode.E);
+        Assert.True(Scene.Player.IsRiding());
+        string[] Shown() => Hud.instance.m_mountPanel.GetComponentsInChildren<GuiBar>().Where(b => b.gameObject.activeSelf).Select(b => b.name + " " + b.m_value).ToArray();
+        Assert.Equal(new[] { "Stamina 1", "MountArmorBar 1" }, Shown());
+
+        Hit(horse, 10f);
+        Hit(horse, 50f);
+        Engine.Step();
+        Assert.Equal(new[] { "HealthFast 0.8", "HealthSlow 0.8", "Stamina 1" }, Shown());
     }
 }

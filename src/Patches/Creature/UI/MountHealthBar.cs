@@ -21,13 +21,12 @@ namespace WildHorses.Patches.Creature.UI
             if (player == null || !player.IsRiding())
                 return;
 
-            // Only riding through a Sadle counts; the mount is the Character on the same object as
-            // the saddle.
+            // Only riding through a Sadle counts; the mount is the Character the saddle sits on.
             var sadle = player.GetDoodadController() as Sadle;
             if (sadle == null)
                 return;
 
-            var mount = sadle.GetComponent<Character>();
+            var mount = sadle.GetComponentInParent<Character>();
             if (mount == null)
                 return;
 
