@@ -104,10 +104,7 @@ public class TamedCareTests
     {
         Start();
         Character horse = Scene.SpawnTamed();
-        GameObject carrot = ObjectDB.instance.GetItemPrefab("Carrot");
-        ItemDrop.ItemData food = carrot.GetComponent<ItemDrop>().m_itemData.Clone();
-        food.m_dropPrefab = carrot;
-        Bag(horse).GetInventory().AddItem(food);
+        Bag(horse).GetInventory().AddItem(Item("Carrot"));
         Hit(horse, 100f);
         float hurt = horse.GetHealth();
         Engine.Step(250);
@@ -116,32 +113,20 @@ public class TamedCareTests
     }
 
     [Fact]
-    public void AltInteractOpensTheSaddlebagSizedByInventoryYml()
+    public void AltInteractOpensTheSaddlebagWhoseItemsDropOnDeathUnlessARespawnFlagKeepsThem()
     {
         Start();
-        Character horse = Scene.SpawnTamed();
-        try
-        {
-            Scene.Press(KeyCode.E, KeyCode.LeftAlt);
-            Assert.Same(Bag(horse), InventoryGui.instance.m_currentContainer);
-            Assert.Equal((3, 1), (Bag(horse).GetInventory().GetWidth(), Bag(horse).GetInventory().GetHeight()));
-        }
-        finally { InventoryGui.instance.Hide(); }
-    }
-
-    [Fact]
-    public void SaddlebagItemsDropOnDeathUnlessARespawnFlagKeepsThem()
-    {
-        Start();
+        Character opened = Scene.SpawnTamed();
+        Scene.Press(KeyCode.E, KeyCode.LeftAlt);
+        Container shown = InventoryGui.instance.m_currentContainer;
+        InventoryGui.instance.Hide();
+        Assert.Same(Bag(opened), shown);
+        Assert.Equal((3, 1), Size(opened));
         foreach (bool keep in new[] { true, false })
             using (Creatures(("respawn_save_inventory", keep ? "true" : "false")))
             {
                 Character horse = Scene.SpawnTamed();
-                GameObject wood = ObjectDB.instance.GetItemPrefab("Wood");
-                ItemDrop.ItemData item = wood.GetComponent<ItemDrop>().m_itemData.Clone();
-                item.m_dropPrefab = wood;
-                item.m_stack = 7;
-                Bag(horse).GetInventory().AddItem(item);
+                Bag(horse).GetInventory().AddItem(Item("Wood", 7));
                 Hit(horse, 1000f);
                 Engine.Step();
                 Assert.Equal(keep ? 0 : 1, Dropped("Wood").Length);

@@ -36,13 +36,20 @@ public class TamedTests
         public void Dispose() => undo();
     }
 
-    /// <summary>An item of that prefab put into the player's inventory (first free slot: the hotbar first).</summary>
-    internal static ItemDrop.ItemData Give(string prefab, int stack = 1)
+    /// <summary>An item of that prefab, as an inventory holds it.</summary>
+    internal static ItemDrop.ItemData Item(string prefab, int stack = 1)
     {
         GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
         ItemDrop.ItemData item = go.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_dropPrefab = go;
         item.m_stack = stack;
+        return item;
+    }
+
+    /// <summary>An item put into the player's inventory (first free slot: the hotbar first).</summary>
+    internal static ItemDrop.ItemData Give(string prefab, int stack = 1)
+    {
+        ItemDrop.ItemData item = Item(prefab, stack);
         Scene.Player.GetInventory().AddItem(item);
         return item;
     }
@@ -87,7 +94,11 @@ public class TamedTests
 
         using (Set(Config.Ownership, true))
         {
-            using (User(OtherUser)) Assert.Equal(new[] { "You don't own this creature!" }, Say(KeyCode.E));
+            using (User(OtherUser))
+            {
+                Assert.Equal(new[] { "You don't own this creature!" }, Say(KeyCode.E));
+                Assert.Equal(new[] { "You don't own any tamed creatures" }, Say(KeyCode.N));
+            }
             Assert.Null(Follows(horse));
             Assert.True(Use("wh_horse_saddle", horse));
             using (User(OtherUser)) Assert.Equal(new[] { "This creature belongs to someone else!" }, Say(KeyCode.E));
@@ -116,6 +127,11 @@ public class TamedTests
             Assert.Equal("Removed ownership of $wh_horse_white", Console("wh.removeownership"));
             Assert.Equal("", horse.m_nview.GetZDO().GetString("tamed_owner_steamid"));
             Assert.Equal("$wh_horse_white is owned by: No Owner", Console("wh.checkownership"));
+            horse.transform.position = new Vector3(0f, 0f, 6f);
+            Engine.Step();
+            Assert.Equal("$wh_horse_white is owned by: No Owner", Console("wh.checkownership"));
+            Scene.Player.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+            Assert.Equal("No tameable creature found. Make sure you're looking at a tamed creature.", Console("wh.checkownership"));
             Assert.Equal("Found 1 WildHorses creatures owned by Player:", Console("wh.listownedcreatures"));
         }
         finally { ZNetScene.instance.Destroy(other.gameObject); }
@@ -128,8 +144,6 @@ public class TamedTests
         Character near = Scene.SpawnTamed(), second = Scene.SpawnTamed(distance: 6f), far = Scene.SpawnTamed(distance: 100f);
         Scene.Press(KeyCode.E);
         Assert.Equal(Scene.Player.gameObject, Follows(near));
-
-        Engine.Step(50);
         Assert.Contains("Your creatures will no longer follow you (2/3)", Say(KeyCode.N));
         Assert.Null(Follows(near));
         Engine.Step(50);
