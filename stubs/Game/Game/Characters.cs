@@ -325,7 +325,8 @@ public class Player : Humanoid
     {
         if (go == null) return;
         Sadle sadle = go.GetComponentInChildren<Sadle>();
-        if (sadle != null && go.GetComponent<Tameable>()?.HaveSaddle() == true && !alt) { sadle.Interact(this, hold, alt); return; }
+        // A saddled creature is used through its saddle: ride, or with alt take the saddle off.
+        if (sadle != null && go.GetComponent<Tameable>()?.HaveSaddle() == true) { sadle.Interact(this, hold, alt); return; }
         go.GetComponent<Tameable>()?.Interact(this, hold, alt);
     }
 
@@ -431,7 +432,7 @@ public class Tameable : MonoBehaviour
     {
         if (!m_nview.IsValid()) return "";
         string text = GetHoverName();
-        if (m_character.IsTamed()) text += " ( " + GetStatusString() + " )\n[E] Pet";
+        if (m_character.IsTamed()) text += " ( Tame, " + GetStatusString() + " )\n[E] Pet";
         else text += " ( Wild )";
         return text;
     }
