@@ -537,7 +537,7 @@ public static class Attack
                 }
 
                  sb.AppendLine($"  # ===== STAMINA =====");
-                sb.AppendLine($"{PadToColumn("  attack_stamina: " + F(stats.AttackStamina), 100)}# Default: {F(stats.AttackStamina)} | Stamina cost when mounted - Used when 'Use Per-Attack Values' is enabled. 0 = use global config");
+                sb.AppendLine($"{PadToColumn("  stamina: " + F(stats.Stamina), 100)}# Default: {F(stats.Stamina)} | Stamina cost when mounted - Used when 'Use Per-Attack Values' is enabled. 0 = use global config");
                 sb.AppendLine($"{PadToColumn("  cooldown: " + F(stats.Cooldown), 100)}# Default: {F(stats.Cooldown)} | Cooldown between attacks - Used when 'Use Per-Attack Values' is enabled. 0 = use global config");
                 sb.AppendLine();
             }

@@ -11,6 +11,7 @@ public static class Scene
     /// <summary>Removes every creature of the add-on and every dropped item, and puts the player back at the origin.</summary>
     public static void Clear()
     {
+        if (Player.IsAttached()) Player.AttachStop(); // before its mount goes, so the dismount sees it
         foreach (Character character in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("wh_")))
             ZNetScene.instance.Destroy(character.gameObject);
         foreach (ItemDrop item in Object.FindObjectsOfType<ItemDrop>())

@@ -258,6 +258,7 @@ public class Player : Humanoid
     public Character m_hoveringCreature;
     public Transform m_attachPoint;
     public bool m_attached;
+    public bool m_blocking, m_crouchToggled;
     public Transform m_eye;
     public Skills m_skills = new();
 
@@ -287,6 +288,7 @@ public class Player : Humanoid
     public void Update()
     {
         if (this != m_localPlayer) return;
+        if (m_doodadController != null && !IsAttached()) StopDoodadControl();
         UpdateHover();
         if (ZInput.GetKeyDown(KeyCode.E)) Interact(m_hovering, false, ZInput.GetKey(KeyCode.LeftShift));
     }
@@ -340,6 +342,8 @@ public class Player : Humanoid
         }
         SetMoveDir(movedir);
         SetRun(run);
+        m_blocking = blockHold;
+        m_crouchToggled = crouch;
         if (jump) Jump();
         if (attack) StartAttack(null, false);
         else if (secondaryAttack) StartAttack(null, true);
@@ -366,6 +370,11 @@ public class Player : Humanoid
         m_attached = false;
         if (m_attachPoint != null) transform.position = m_attachPoint.position + Vector3.right;
         m_attachPoint = null;
+    }
+
+    /// <summary>The controller is let go in the player's frame once the player is no longer attached.</summary>
+    public void StopDoodadControl()
+    {
         IDoodadController controller = m_doodadController;
         m_doodadController = null;
         controller?.OnUseStop(this);
