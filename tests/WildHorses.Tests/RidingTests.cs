@@ -303,10 +303,7 @@ public class RidingTests
     {
         Player player = Scene.Player;
         int jumps = player.m_jumps, attacks = player.m_attacks;
-        var keys = new[] { KeyCode.W, KeyCode.LeftShift, KeyCode.Space, KeyCode.Mouse0, KeyCode.Mouse2, KeyCode.LeftControl };
-        foreach (KeyCode key in keys) Input.Press(key);
-        Engine.Step();
-        foreach (KeyCode key in keys) Input.Release(key);
+        Hold(1, KeyCode.W, KeyCode.LeftShift, KeyCode.Space, KeyCode.Mouse0, KeyCode.Mouse2, KeyCode.LeftControl);
         return (player.m_moveDir, player.m_run, player.m_jumps > jumps, player.m_attacks > attacks, player.m_blocking, player.m_crouchToggled);
     }
 
