@@ -16,7 +16,6 @@ public static class Scene
             ZNetScene.instance.Destroy(character.gameObject);
         foreach (ItemDrop item in Object.FindObjectsOfType<ItemDrop>())
             ZNetScene.instance.Destroy(item.gameObject);
-        if (Player.IsAttached()) Player.AttachStop();
         Player.transform.position = Vector3.zero;
         Engine.Step();
     }
