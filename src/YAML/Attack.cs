@@ -41,10 +41,10 @@ public class AttackStats
     public float? AttackHeight { get; set; }
     public float? AttackRayWidth { get; set; }
 
-    public float? AIAttackRange { get; set; }
-    public float? AIAttackRangeMin { get; set; }
-    public float? AIAttackInterval { get; set; }
-    public float? AIAttackMaxAngle { get; set; }
+    [YamlMember(Alias = "ai_attack_range")] public float? AIAttackRange { get; set; }
+    [YamlMember(Alias = "ai_attack_range_min")] public float? AIAttackRangeMin { get; set; }
+    [YamlMember(Alias = "ai_attack_interval")] public float? AIAttackInterval { get; set; }
+    [YamlMember(Alias = "ai_attack_max_angle")] public float? AIAttackMaxAngle { get; set; }
 
     public float? SpeedFactor { get; set; }
     /// <summary>
@@ -537,7 +537,7 @@ public static class Attack
                 }
 
                  sb.AppendLine($"  # ===== STAMINA =====");
-                sb.AppendLine($"{PadToColumn("  attack_stamina: " + F(stats.AttackStamina), 100)}# Default: {F(stats.AttackStamina)} | Stamina cost when mounted - Used when 'Use Per-Attack Values' is enabled. 0 = use global config");
+                sb.AppendLine($"{PadToColumn("  stamina: " + F(stats.Stamina), 100)}# Default: {F(stats.Stamina)} | Stamina cost when mounted - Used when 'Use Per-Attack Values' is enabled. 0 = use global config");
                 sb.AppendLine($"{PadToColumn("  cooldown: " + F(stats.Cooldown), 100)}# Default: {F(stats.Cooldown)} | Cooldown between attacks - Used when 'Use Per-Attack Values' is enabled. 0 = use global config");
                 sb.AppendLine();
             }

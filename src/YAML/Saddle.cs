@@ -387,6 +387,7 @@ public static class Saddle
         
         if (_saddleConfig.CreatureTypes != null)
         {
+            sb.AppendLine("creature_types:");
             WriteCreatureType(sb, "horse", "HORSES");
         }
         
@@ -398,7 +399,7 @@ public static class Saddle
         if (!_saddleConfig.CreatureTypes!.TryGetValue(typeName, out var typeConfig)) return;
         
         sb.AppendLine($"# ===== {displayName} =====");
-        sb.AppendLine($"{typeName}:");
+        sb.AppendLine($"  {typeName}:");
         
         var typeOffset = new SaddleOffset
         {
@@ -410,19 +411,20 @@ public static class Saddle
             RotationY = typeConfig.RotationY,
             RotationZ = typeConfig.RotationZ
         };
-        WriteSaddleOffset(sb, typeOffset, "  ");
+        WriteSaddleOffset(sb, typeOffset, "    ");
         sb.AppendLine();
         
-        sb.AppendLine("  # ----- Individual Creatures -----");
+        sb.AppendLine("    # ----- Individual Creatures -----");
+        sb.AppendLine("    creatures:");
         if (typeConfig.Creatures != null)
         {
             // Sorted so the file's order is stable across rewrites.
             foreach (var creature in typeConfig.Creatures.OrderBy(c => c.Key))
             {
-                sb.AppendLine($"  {creature.Key}:");
+                sb.AppendLine($"      {creature.Key}:");
                 // A null Override is written as an empty value and reads back as null, which means
                 // no override.
-                sb.AppendLine(PadToColumn($"    override: {F(creature.Value.Override)}", 100) + "# Default: false | Options: true, false | Use creature-specific saddle settings");
+                sb.AppendLine(PadToColumn($"        override: {F(creature.Value.Override)}", 100) + "# Default: false | Options: true, false | Use creature-specific saddle settings");
                 
                 var creatureOffset = new SaddleOffset
                 {
@@ -434,7 +436,7 @@ public static class Saddle
                     RotationY = creature.Value.RotationY,
                     RotationZ = creature.Value.RotationZ
                 };
-                WriteSaddleOffset(sb, creatureOffset, "    ");
+                WriteSaddleOffset(sb, creatureOffset, "        ");
                 sb.AppendLine();
             }
         }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using YamlDotNet.Serialization;
 
 namespace WildHorses.YAML
 {
@@ -94,10 +95,10 @@ namespace WildHorses.YAML
         public float? RestHealthRegen { get; set; }
         public float? RestStaminaRegen { get; set; }
         public float? RestArmorRegen { get; set; }
-        public string RestStartSFX { get; set; }
-        public string RestStartVFX { get; set; }
-        public string RestEndSFX { get; set; }
-        public string RestEndVFX { get; set; }
+        [YamlMember(Alias = "rest_start_sfx")] public string RestStartSFX { get; set; }
+        [YamlMember(Alias = "rest_start_vfx")] public string RestStartVFX { get; set; }
+        [YamlMember(Alias = "rest_end_sfx")] public string RestEndSFX { get; set; }
+        [YamlMember(Alias = "rest_end_vfx")] public string RestEndVFX { get; set; }
 
         // Spawning
         public bool? CanSpawn { get; set; }
@@ -123,8 +124,8 @@ namespace WildHorses.YAML
         public bool? RespawnSaveInventory { get; set; }
         public bool? RespawnDropTombstone { get; set; }
         public string RespawnTombstonePrefab { get; set; }
-        public string RespawnSFX { get; set; }
-        public string RespawnVFX { get; set; }
+        [YamlMember(Alias = "respawn_sfx")] public string RespawnSFX { get; set; }
+        [YamlMember(Alias = "respawn_vfx")] public string RespawnVFX { get; set; }
 
         // Drops
         public Dictionary<string, DropConfig> Drops { get; set; }

@@ -17,7 +17,19 @@ public class ZNet : MonoBehaviour
     public readonly List<ZNetPeer> m_peers = new();
     public readonly List<string> m_adminList = new();
 
-    public void Awake() => instance = this;
+    public void Awake()
+    {
+        instance = this;
+        ZRoutedRpc.instance = new ZRoutedRpc();
+        if (m_isServer) ZInProcessSocket.Listen();
+    }
+
+    /// <summary>A client joins the server once the world is up.</summary>
+    public void Start()
+    {
+        if (!m_isServer) ZInProcessSocket.Connect();
+    }
+
     public bool IsServer() => m_isServer;
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
