@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -13,6 +14,7 @@ namespace WildHorses.Tests;
 public class ContentTests
 {
     private static readonly string[] Colours = { "white", "black", "gray", "brown", "palomino", "cosmic", "ruby" };
+    private static readonly string[] Effects = { "rest_start_sfx", "rest_start_vfx", "rest_end_sfx", "rest_end_vfx", "respawn_sfx", "respawn_vfx" };
     internal static string Dir => Path.Combine(Paths.ConfigPath, "WelriDor", "WildHorses");
 
     [Fact]
@@ -30,14 +32,15 @@ public class ContentTests
         GameObject prefab = ZNetScene.instance.GetPrefab("wh_horse_white_wild");
         Assert.Equal((600f, 1800f), (prefab.GetComponent<Tameable>().m_fedDuration, prefab.GetComponent<Tameable>().m_tamingTime));
         Assert.Equal(15, prefab.GetComponent<MonsterAI>().m_consumeItems.Count);
-        var tar = Assert.Single(prefab.GetComponent<CharacterDrop>().m_drops);
+        var drops = prefab.GetComponent<CharacterDrop>().m_drops;
+        var tar = Assert.Single(drops);
         Assert.Equal(("Tar", 1, 2, 0f), (tar.m_prefab.name, tar.m_amountMin, tar.m_amountMax, tar.m_chance));
 
         Character live = Scene.Spawn("wh_horse_white_wild", Vector3.forward * 3);
         EditYaml("Creatures.yml", y => y.Set("wh_horse_white_wild", "health", "777")
             .Set("wh_horse_white_wild", "speed", "7").Set("wh_horse_white_wild", "fed_duration", "300")
             .Set("wh_horse_white_wild", "drops", "{Tar: {amount: {min: 2, max: 3}, drop_chance: 0.5}}")
-            .Set("wh_horse_white_wild", "rest_start_sfx", "sfx_wh_horse_idle").Set("wh_horse_white_wild", "respawn_vfx", "fx_wh_horse_birth"), () =>
+            .SetAll("wh_horse_white_wild", Effects.Select(k => (k, "fx_" + k))), () =>
         {
             FirstSpawn();
             Assert.Equal((777f, 7f, 300f), (prefab.GetComponent<Humanoid>().m_health, prefab.GetComponent<Character>().m_speed, prefab.GetComponent<Tameable>().m_fedDuration));
@@ -45,9 +48,11 @@ public class ContentTests
             tar = Assert.Single(prefab.GetComponent<CharacterDrop>().m_drops);
             Assert.Equal(("Tar", 2, 3, 0.5f), (tar.m_prefab.name, tar.m_amountMin, tar.m_amountMax, tar.m_chance));
             var config = YAML.Creature.GetConfig("wh_horse_white_wild");
-            Assert.Equal(("sfx_wh_horse_idle", "fx_wh_horse_birth"), (config.RestStartSFX, config.RespawnVFX));
+            Assert.Equal(Effects.Select(k => "fx_" + k), new[] { config.RestStartSFX, config.RestStartVFX, config.RestEndSFX, config.RestEndVFX, config.RespawnSFX, config.RespawnVFX });
         });
         Assert.Equal(250f, prefab.GetComponent<Humanoid>().m_health);
+        // An empty drops section leaves the prefab's drops as they are.
+        prefab.GetComponent<CharacterDrop>().m_drops = drops;
         Scene.Clear();
     }
 
@@ -61,11 +66,13 @@ public class ContentTests
 
         var shared = ObjectDB.instance.GetItemPrefab("wh_horse_white_wild_kick").GetComponent<ItemDrop>().m_itemData.m_shared;
         EditYaml("Attacks.yml", y => y.Set("wh_horse_white_wild_kick", "blunt", "44").Set("wh_horse_white_wild_kick", "attack_stamina", "9")
-            .Set("wh_horse_white_wild_kick", "ai_attack_range", "3.5").Set("wh_horse_white_wild_kick", "stamina", "12")
+            .SetAll("wh_horse_white_wild_kick", new[] { ("ai_attack_range", "3.5"), ("ai_attack_range_min", "0.5"), ("ai_attack_interval", "4"), ("ai_attack_max_angle", "45") })
+            .Set("wh_horse_white_wild_kick", "stamina", "12")
             .Set("wh_horse_white_wild_kick", "cooldown", "1.5"), () =>
         {
             FirstSpawn();
-            Assert.Equal((44f, 9f, 3.5f), (shared.m_damages.m_blunt, shared.m_attack.m_attackStamina, shared.m_aiAttackRange));
+            Assert.Equal((44f, 9f), (shared.m_damages.m_blunt, shared.m_attack.m_attackStamina));
+            Assert.Equal((3.5f, 0.5f, 4f, 45f), (shared.m_aiAttackRange, shared.m_aiAttackRangeMin, shared.m_aiAttackInterval, shared.m_aiAttackMaxAngle));
             Assert.Equal((12f, 1.5f), (YAML.Attack.GetAttackStaminaCost("wh_horse_white_wild_kick"), YAML.Attack.GetAttackCooldown("wh_horse_white_wild_kick")));
         });
         Assert.Equal((30f, 15f), (shared.m_damages.m_blunt, shared.m_attack.m_attackStamina));
@@ -198,4 +205,7 @@ internal static class YamlEdit
         Assert.True(start >= 0 && match.Success, $"{entry}: {key} not in the file");
         return yaml.Remove(match.Index, match.Length).Insert(match.Index, $"{match.Groups[1].Value} {value} ");
     }
+
+    public static string SetAll(this string yaml, string entry, IEnumerable<(string Key, string Value)> values) =>
+        values.Aggregate(yaml, (y, v) => y.Set(entry, v.Key, v.Value));
 }

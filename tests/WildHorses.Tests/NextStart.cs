@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Loader;
@@ -21,7 +22,21 @@ public sealed class NextStart : AssemblyLoadContext
     public static Assembly Run(string root)
     {
         var context = new NextStart();
-        context.LoadFromAssemblyName(new AssemblyName("Example")).GetType("Example.Host")!.GetMethod("Start")!.Invoke(null, new object[] { root });
+        ForgetResolvedMembers();
+        try { context.LoadFromAssemblyName(new AssemblyName("Example")).GetType("Example.Host")!.GetMethod("Start")!.Invoke(null, new object[] { root }); }
+        finally { ForgetResolvedMembers(); }
         return context.LoadFromAssemblyName(new AssemblyName("WildHorses"));
+    }
+
+    /// <summary>
+    /// A new run starts with Harmony's caches empty. Harmony (its MonoMod part) caches the members a
+    /// patched method refers to by name, and names are the same in both runs: without this the new
+    /// run's patched methods would call the first run's generic members (EntryPointNotFoundException).
+    /// </summary>
+    private static void ForgetResolvedMembers()
+    {
+        Type helper = typeof(HarmonyLib.Harmony).Assembly.GetType("MonoMod.Utils.ReflectionHelper")!;
+        foreach (string cache in new[] { "AssemblyCache", "AssembliesCache", "ResolveReflectionCache" })
+            ((IDictionary)helper.GetField(cache, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(null)!).Clear();
     }
 }
