@@ -41,10 +41,10 @@ public class AttackStats
     public float? AttackHeight { get; set; }
     public float? AttackRayWidth { get; set; }
 
-    public float? AIAttackRange { get; set; }
-    public float? AIAttackRangeMin { get; set; }
-    public float? AIAttackInterval { get; set; }
-    public float? AIAttackMaxAngle { get; set; }
+    [YamlMember(Alias = "ai_attack_range")] public float? AIAttackRange { get; set; }
+    [YamlMember(Alias = "ai_attack_range_min")] public float? AIAttackRangeMin { get; set; }
+    [YamlMember(Alias = "ai_attack_interval")] public float? AIAttackInterval { get; set; }
+    [YamlMember(Alias = "ai_attack_max_angle")] public float? AIAttackMaxAngle { get; set; }
 
     public float? SpeedFactor { get; set; }
     /// <summary>
