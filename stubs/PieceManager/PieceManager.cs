@@ -15,13 +15,11 @@ namespace PieceManager
     {
         public string itemName;
         public int amount;
-        public bool recover;
     }
 
     public struct SpecialProperties
     {
         public bool AdminOnly;
-        public bool NoConfig;
     }
 
     public class PieceTool

@@ -32,7 +32,6 @@ namespace ServerSync
         }
 
         public IEnumerable<OwnConfigEntryBase> AllConfigs => _allConfigs;
-        public IEnumerable<CustomSyncedValueBase> AllCustomValues => _customValues.Values;
 
         private static bool IsServer => ZNet.instance != null && ZNet.instance.IsServer();
 

@@ -112,7 +112,6 @@ public class Character : MonoBehaviour
 
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
     public float GetMaxHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("max_health", m_health) : m_health;
-    public void SetMaxHealth(float health) => m_nview.GetZDO().Set("max_health", health);
     public float GetHealthPercentage() => GetHealth() / GetMaxHealth();
     public void SetHealth(float health) => m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Clamp(health, 0f, GetMaxHealth()));
 

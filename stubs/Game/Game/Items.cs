@@ -54,8 +54,6 @@ public class ItemDrop : MonoBehaviour
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
 
         public int m_stack = 1;
-        public float m_durability = 100f;
-        public int m_quality = 1;
         public bool m_equipped;
         public Vector2i m_gridPos;
         public SharedData m_shared = new();
@@ -87,7 +85,7 @@ public class ItemDrop : MonoBehaviour
             public List<HitData.DamageModPair> m_damageModifiers = new();
             public int m_toolTier;
             public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime, m_foodRegen;
-            public float m_eitrRegenModifier, m_homeItemsStaminaModifier, m_heatResistanceModifier;
+            public float m_eitrRegenModifier, m_homeItemsStaminaModifier;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public float m_attackForce = 30f, m_backstabBonus = 4f;
@@ -145,9 +143,7 @@ public class HitData
     }
 
     public DamageTypes m_damage;
-    public Vector3 m_point;
     public ZDOID m_attacker;
-    public float m_pushForce;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public Character GetAttacker() => Character.GetAllCharacters().FirstOrDefault(c => !m_attacker.IsNone() && c.GetZDOID() == m_attacker);
@@ -279,7 +275,6 @@ public class Recipe : ScriptableObject
     public bool m_enabled = true;
     public float m_qualityResultAmountMultiplier = 1f;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = Array.Empty<Piece.Requirement>();

@@ -29,17 +29,9 @@ public class ZPackage
 
     public void Write(string value) => m_writer.Write(value);
     public void Write(int value) => m_writer.Write(value);
-    public void Write(bool value) => m_writer.Write(value);
-    public void Write(long value) => m_writer.Write(value);
-    public void Write(float value) => m_writer.Write(value);
-    public void Write(byte[] value) { m_writer.Write(value.Length); m_writer.Write(value); }
 
     public string ReadString() => m_reader.ReadString();
     public int ReadInt() => m_reader.ReadInt32();
-    public bool ReadBool() => m_reader.ReadBoolean();
-    public long ReadLong() => m_reader.ReadInt64();
-    public float ReadSingle() => m_reader.ReadSingle();
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
 
     public byte[] GetArray() => m_stream.ToArray();
 }

@@ -12,7 +12,6 @@ public class Terminal : MonoBehaviour
     public readonly List<string> m_chatBuffer = new();
 
     public delegate void ConsoleEvent(ConsoleEventArgs args);
-    public delegate object ConsoleEventFailable(ConsoleEventArgs args);
 
     public class ConsoleCommand
     {

@@ -136,7 +136,6 @@ public class ZDO
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZDOMan.instance.m_sessionID;
-    public bool HasOwner() => m_owner != 0;
     public void IncreaseDataRevision() => DataRevision++;
 }
 
@@ -148,7 +147,6 @@ public static class ZDOVars
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_haveSaddle = "HaveSaddle".GetStableHashCode();
-    public static readonly int s_follow = "follow".GetStableHashCode();
 }
 
 /// <summary>A networked object: its ZDO, and RPCs that are delivered to the handlers registered in this process.</summary>
@@ -156,7 +154,6 @@ public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0;
     public static ZDO m_initZDO;
-    public bool m_persistent = true;
     private ZDO m_zdo;
     private readonly Dictionary<string, Delegate> m_functions = new();
 
@@ -179,7 +176,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
-    public void Unregister(string name) => m_functions.Remove(name);
 
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
 

@@ -42,7 +42,6 @@ namespace UnityEngine
 
         /// <summary>Every asset of the bundle: root prefabs, controllers, materials, shaders, clips.</summary>
         private readonly List<Object> _assets = new();
-        private bool _unloaded;
 
         private AssetBundle() { }
 
@@ -87,7 +86,7 @@ namespace UnityEngine
 
         private Object LoadAsset(string name, Type type)
         {
-            if (_unloaded || string.IsNullOrEmpty(name)) return null;
+            if (string.IsNullOrEmpty(name)) return null;
             string key = AssetKey(name);
             foreach (Object asset in _assets)
             {
@@ -100,25 +99,16 @@ namespace UnityEngine
         }
 
         public T[] LoadAllAssets<T>() where T : Object =>
-            _unloaded ? Array.Empty<T>() : _assets.Where(a => !a.destroyed).OfType<T>().ToArray();
+            _assets.Where(a => !a.destroyed).OfType<T>().ToArray();
 
         public bool Contains(string name)
         {
-            if (_unloaded || string.IsNullOrEmpty(name)) return false;
+            if (string.IsNullOrEmpty(name)) return false;
             string key = AssetKey(name);
             return _assets.Any(a => !a.destroyed && string.Equals(a.name, key, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>Frees the bundle; with true its loaded assets are destroyed too, as in Unity.</summary>
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (_unloaded) return;
-            _unloaded = true;
-            s_loaded.Remove(this);
-            if (unloadAllLoadedObjects)
-                foreach (Object asset in _assets) DestroyImmediate(asset);
-        }
-
         /// <summary>Unity also finds an asset by its path in the bundle ("assets/x.prefab"): the short name is what counts here.</summary>
         private static string AssetKey(string name)
         {

@@ -54,23 +54,20 @@ namespace UnityEngine
 
     public static class Input
     {
-        private static readonly HashSet<KeyCode> s_held = new(), s_down = new(), s_up = new();
+        private static readonly HashSet<KeyCode> s_held = new(), s_down = new();
         public static Vector2 mouseScrollDelta { get; set; }
 
         /// <summary>The keyboard stand-in: a key pressed now is down for this frame and held until released.</summary>
         public static void Press(KeyCode key) { if (s_held.Add(key)) s_down.Add(key); }
-        public static void Release(KeyCode key) { if (s_held.Remove(key)) s_up.Add(key); }
+        public static void Release(KeyCode key) => s_held.Remove(key);
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
         internal static void EndFrame()
         {
             s_down.Clear();
-            s_up.Clear();
             mouseScrollDelta = Vector2.zero;
         }
     }

@@ -74,7 +74,6 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object =>
@@ -132,11 +131,8 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine routine) => coroutines.Remove(routine?.routine);
-        public void StopAllCoroutines() => coroutines.Clear();
         public void Invoke(string methodName, float time) => StartCoroutine(Delayed(methodName, time, -1f));
         public void InvokeRepeating(string methodName, float time, float repeatRate) => StartCoroutine(Delayed(methodName, time, repeatRate));
-        public void CancelInvoke() => StopAllCoroutines();
 
         private IEnumerator Delayed(string methodName, float time, float repeatRate)
         {
@@ -319,7 +315,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => children.Count;
 
         public Vector3 position
         {
@@ -367,12 +362,10 @@ namespace UnityEngine
         }
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
         public void LookAt(Transform target) => LookAt(target.position);
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Transform Find(string path)
