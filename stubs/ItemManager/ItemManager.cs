@@ -79,55 +79,27 @@ namespace ItemManager
             if (!skipRegistering) registeredItems.Add(this);
         }
 
-        private RecipeData GetRecipe(string recipeName)
+        /// <summary>Changes one recipe of the item (made on first use) and builds it anew.</summary>
+        private void UpdateRecipe(string recipeName, Action<RecipeData> change)
         {
             if (!recipes.TryGetValue(recipeName, out RecipeData data)) recipes[recipeName] = data = new RecipeData();
-            return data;
-        }
-
-        public void UpdateItemTableConfig(string recipeName, CraftingTable table, string customTableValue)
-        {
-            RecipeData data = GetRecipe(recipeName);
-            data.Table = table;
-            data.CustomTable = customTableValue;
+            change(data);
             ApplyRecipe(recipeName, data);
         }
 
-        public void UpdateStationLevel(string recipeName, int level)
-        {
-            RecipeData data = GetRecipe(recipeName);
-            data.StationLevel = level;
-            ApplyRecipe(recipeName, data);
-        }
+        public void UpdateItemTableConfig(string recipeName, CraftingTable table, string customTableValue) =>
+            UpdateRecipe(recipeName, data => { data.Table = table; data.CustomTable = customTableValue; });
 
-        public void UpdateCraftConfig(string recipeName, SerializedRequirements craftReqs, SerializedRequirements upgradeReqs)
-        {
-            RecipeData data = GetRecipe(recipeName);
-            data.Requirements = craftReqs.Reqs;
-            data.UpgradeRequirements = upgradeReqs.Reqs;
-            ApplyRecipe(recipeName, data);
-        }
+        public void UpdateStationLevel(string recipeName, int level) => UpdateRecipe(recipeName, data => data.StationLevel = level);
 
-        public void UpdateCraftAmount(string recipeName, int amount)
-        {
-            RecipeData data = GetRecipe(recipeName);
-            data.Amount = amount;
-            ApplyRecipe(recipeName, data);
-        }
+        public void UpdateCraftConfig(string recipeName, SerializedRequirements craftReqs, SerializedRequirements upgradeReqs) =>
+            UpdateRecipe(recipeName, data => { data.Requirements = craftReqs.Reqs; data.UpgradeRequirements = upgradeReqs.Reqs; });
 
-        public void UpdateRequireOneIngredient(string recipeName, bool value)
-        {
-            RecipeData data = GetRecipe(recipeName);
-            data.RequireOneIngredient = value;
-            ApplyRecipe(recipeName, data);
-        }
+        public void UpdateCraftAmount(string recipeName, int amount) => UpdateRecipe(recipeName, data => data.Amount = amount);
 
-        public void UpdateQualityMultiplier(string recipeName, float value)
-        {
-            RecipeData data = GetRecipe(recipeName);
-            data.QualityMultiplier = value;
-            ApplyRecipe(recipeName, data);
-        }
+        public void UpdateRequireOneIngredient(string recipeName, bool value) => UpdateRecipe(recipeName, data => data.RequireOneIngredient = value);
+
+        public void UpdateQualityMultiplier(string recipeName, float value) => UpdateRecipe(recipeName, data => data.QualityMultiplier = value);
 
         /// <summary>Builds the recipe into ObjectDB: the station by its prefab, the resources by their item names.</summary>
         private void ApplyRecipe(string recipeName, RecipeData data)
