@@ -67,6 +67,9 @@ public class WildHorsesPlugin : BaseUnityPlugin
         WildHorsesLogger.LogInfo($"{ModName} {ModVersion} loaded, {_harmony.GetPatchedMethods().Count()} methods patched");
     }
 
+    /// <summary>Each frame, on the game's thread, the YAML files saved since the last one are applied.</summary>
+    private void Update() => YAML.Utils.Reload.ApplySaved();
+
     /// <summary>The plug-in's embedded asset bundle of that name, loaded once.</summary>
     public static AssetBundle GetAssetBundle(string name) => ItemManager.PrefabManager.RegisterAssetBundle(name);
 

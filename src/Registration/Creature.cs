@@ -573,6 +573,10 @@ public static class Creature
         var baseAI = creature.Prefab.GetComponent<BaseAI>();
         var monsterAI = creature.Prefab.GetComponent<MonsterAI>();
 
+        // Apply name
+        if (!string.IsNullOrEmpty(config.Name) && character != null)
+            character.m_name = config.Name;
+
         // Apply health
         if (config.Health.HasValue && human != null)
             human.m_health = config.Health.Value;
@@ -827,6 +831,7 @@ public static class Creature
             var sadle = character.GetComponentInChildren<Sadle>(true);
             var tameable = character.GetComponent<Tameable>();
 
+            if (!string.IsNullOrEmpty(config.Name)) character.m_name = config.Name;
             if (config.Health.HasValue && human != null)
                 human.m_health = config.Health.Value;
 

@@ -89,7 +89,7 @@ public static class Attack
     private static ConfigSync? _configSync;
     /// <summary>
     /// While set, LoadConfig and SaveConfig do not write the synced value. This keeps data received
-    /// through sync, or reloaded, from being published back out.
+    /// through sync, or applied after a reload, from being published back out.
     /// </summary>
     private static bool _isUpdatingFromSync = false;
 
@@ -178,14 +178,18 @@ public static class Attack
             }
 
             int addedCount = 0;
-            // Only keys missing from the file are added, so a value in the file always wins.
-            // Example: the file has A and the defaults are A and B, so only B is added and
-            // addedCount is 1.
+            // Keys missing from the file are added, and values missing from an entry are filled,
+            // so a value in the file always wins. Example: the file has A and the defaults are A
+            // and B, so B is added and addedCount is 1.
             foreach (var hardcoded in hardcodedDefaults)
             {
                 if (!_attackConfigs.ContainsKey(hardcoded.Key))
                 {
                     _attackConfigs[hardcoded.Key] = hardcoded.Value;
+                    addedCount++;
+                }
+                else if (YamlHelper.FillMissing(_attackConfigs[hardcoded.Key], hardcoded.Value))
+                {
                     addedCount++;
                 }
             }
@@ -203,9 +207,23 @@ public static class Attack
     // Only the server or a singleplayer session reloads from disk
     if (ZNet.instance != null && !ZNet.instance.IsServer()) return; 
 
-    _isUpdatingFromSync = true;
+    // The load publishes the file's text on the server; the apply after it publishes nothing.
     LoadConfig();
+    _isUpdatingFromSync = true;
+    ApplyAll();
+    _isUpdatingFromSync = false;
+    if (Reload.PlayerHasSpawned && !Reload.IsInitialLoad)
+    {
+        WildHorsesPlugin.WildHorsesLogger.LogInfo("[Attacks.yml] ✔ Config reloaded successfully");
+    }
+}
 
+/// <summary>
+/// Applies the entries to the item prefabs in ObjectDB, then tells the listeners: after a reload,
+/// and on a client after the server's text arrives.
+/// </summary>
+private static void ApplyAll()
+{
     if (ObjectDB.instance != null)
     {
         foreach (var kvp in _attackConfigs)
@@ -223,12 +241,6 @@ public static class Attack
 
     // Listeners run after every found prefab has had its stats applied.
     OnConfigReloaded?.Invoke();
-    
-    _isUpdatingFromSync = false;
-    if (Reload.PlayerHasSpawned && !Reload.IsInitialLoad)
-    {
-        WildHorsesPlugin.WildHorsesLogger.LogInfo("[Attacks.yml] ✔ Config reloaded successfully");
-    }
 }
 
     /// <summary>
@@ -548,7 +560,7 @@ public static class Attack
 
     /// <summary>
     /// Runs when synced text arrives. The received config replaces the dictionary and is written to
-    /// the local file before the reload.
+    /// the local file before it is applied.
     /// </summary>
     private static void OnYamlDataChanged()
     {
@@ -556,7 +568,7 @@ public static class Attack
 
         try
         {
-            // The flag is set before anything else so that the write and reload below do not push
+            // The flag is set before anything else so that the write and apply below do not push
             // this text back into the synced value.
             _isUpdatingFromSync = true;
             _attackConfigs = _deserializer.Deserialize<Dictionary<string, AttackStats>>(_syncedYamlData.Value)
@@ -565,7 +577,7 @@ public static class Attack
             var formattedYaml = GenerateFormattedYaml();
             File.WriteAllText(ConfigFilePath, formattedYaml);
 
-            ReloadAndApply();
+            ApplyAll();
         }
         catch (Exception ex)
         {

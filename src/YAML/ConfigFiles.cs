@@ -123,10 +123,10 @@ namespace WildHorses.YAML
             if (ZNet.instance != null && !ZNet.instance.IsServer())
                 return;
 
-            // Held across load, apply and event so that LoadConfig does not publish to the synced
-            // value during this reload.
-            _isUpdatingFromSync = true;
+            // The load publishes the file's text on the server; the apply and event after it
+            // publish nothing.
             LoadConfig();
+            _isUpdatingFromSync = true;
             ApplyInventorySizes();
             OnConfigReloaded?.Invoke();
             _isUpdatingFromSync = false;

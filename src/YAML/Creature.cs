@@ -99,9 +99,9 @@ namespace WildHorses.YAML
                     string yaml = File.ReadAllText(ConfigFilePath);
                     try
                     {
-                        // The user's file replaces the registered defaults entirely. A creature
-                        // already in the file keeps every value from the file, and registered
-                        // values only fill in creatures the file lacks.
+                        // The user's file replaces the registered defaults. A creature already in
+                        // the file keeps every value from the file, and registered values only
+                        // fill in creatures and values the file lacks.
                         var parsedConfig = _deserializer.Deserialize<Dictionary<string, CreatureConfig>>(yaml);
                         if (parsedConfig != null && parsedConfig.Count > 0)
                         {
@@ -142,17 +142,21 @@ namespace WildHorses.YAML
                 int newCreatures = 0;
                 foreach (var kvp in newlyRegistered)
                 {
-                    // Only missing prefab names are added; entries are not merged field by field,
-                    // so a field absent from a creature's entry in the file stays unset rather
-                    // than taking the registered value.
+                    // Missing prefab names are added, and a field absent from a creature's entry in
+                    // the file takes the registered value (after RefreshConfigsFromPrefabs, the
+                    // prefab's), so the entry is saved complete.
                     if (!_creatureConfigs.ContainsKey(kvp.Key))
                     {
                         _creatureConfigs[kvp.Key] = kvp.Value;
                         newCreatures++;
                     }
+                    else if (YamlHelper.FillMissing(_creatureConfigs[kvp.Key], kvp.Value))
+                    {
+                        newCreatures++;
+                    }
                 }
                 
-                // Save if we added new creatures or if file doesn't exist
+                // Save if we added or filled creatures or if file doesn't exist
                 if (newCreatures > 0 || !fileExists)
                 {
                     // An unchanged file is left untouched, so hand edits survive unless a new
@@ -165,7 +169,7 @@ namespace WildHorses.YAML
         
         /// <summary>
         /// Server or singleplayer only: a connected client returns at once and picks up changes
-        /// through OnYamlDataChanged instead.
+        /// through OnYamlDataChanged instead. The server publishes what it loads.
         /// </summary>
         public static void ReloadAndApply()
         {
@@ -173,8 +177,9 @@ namespace WildHorses.YAML
             // Allow singleplayer to reload (ZNet.instance may be null during early init)
             if (ZNet.instance != null && !ZNet.instance.IsServer()) return;
             
-            _isUpdatingFromSync = true;
+            // The load publishes the file's text on the server; the apply after it publishes nothing.
             LoadConfig();
+            _isUpdatingFromSync = true;
             OnConfigReloaded?.Invoke();
             _isUpdatingFromSync = false;
             

@@ -55,7 +55,7 @@ namespace WildHorses.YAML
     private Dictionary<string, ItemConfig> _itemConfigs = new();
     private readonly CustomSyncedValue<string> _syncedYamlData;
     /// <summary>
-    /// True while a reload or a received sync is being handled. While it is set, LoadConfig and
+    /// True while a reload applies or a received sync is being handled. While it is set, LoadConfig and
     /// SaveConfig do not publish to the synced value.
     /// </summary>
     private bool _isUpdatingFromSync;
@@ -102,8 +102,8 @@ namespace WildHorses.YAML
       // With nothing registered this does nothing, not even read the file.
       if (_itemConfigs.Count > 0)
       {
-        // Snapshot of the code defaults, taken before the disk read replaces _itemConfigs. Only
-        // keys missing from the file are taken from it.
+        // Snapshot of the code defaults, taken before the disk read replaces _itemConfigs. Keys
+        // and values missing from the file are taken from it.
         var registeredItemsOnly = new Dictionary<string, ItemConfig>(_itemConfigs);
 
         var fileExisted = File.Exists(_configFilePath);
@@ -158,10 +158,15 @@ namespace WildHorses.YAML
             _itemConfigs[kvp.Key] = kvp.Value;
             newItemCount++;
           }
+          else if (YamlHelper.FillMissing(_itemConfigs[kvp.Key], kvp.Value))
+          {
+            // A value missing from the file's entry is the registered one.
+            newItemCount++;
+          }
         }
 
-        // The file is rewritten only when registration added prefabs the file lacked, or when no
-        // file existed. Otherwise the admin's file, including its layout and comments, is left as
+        // The file is rewritten only when registration added prefabs or values the file lacked,
+        // or when no file existed. Otherwise the admin's file, including its layout and comments, is left as
         // it is.
         if (newItemCount > 0 || !fileExisted)
         {
@@ -181,8 +186,9 @@ namespace WildHorses.YAML
       // instance, the reload runs.
       if (ZNet.instance != null && !ZNet.instance.IsServer()) return;
 
-      _isUpdatingFromSync = true;
+      // The load publishes the file's text on the server; the apply after it publishes nothing.
       LoadConfig();
+      _isUpdatingFromSync = true;
       ApplyItemSettings();
       OnConfigReloaded?.Invoke();
       _isUpdatingFromSync = false;

@@ -189,10 +189,10 @@ public static class Saddle
         // is loaded.
         if (ZNet.instance != null && !ZNet.instance.IsServer()) return;
         
-        // Set before LoadConfig so that a missing-file save and any handler saves are not
-        // published as a sync change.
-        _isUpdatingFromSync = true;
+        // The load publishes on the server; handler saves after it are not published as a sync
+        // change.
         LoadConfig();
+        _isUpdatingFromSync = true;
         OnConfigReloaded?.Invoke();
         _isUpdatingFromSync = false;
         
@@ -259,6 +259,12 @@ public static class Saddle
             {
                 string yamlContent = File.ReadAllText(ConfigFilePath);
                 _saddleConfig = _deserializer.Deserialize<SaddleYamlConfig>(yamlContent) ?? new SaddleYamlConfig();
+                // As SaveConfig: only the server publishes, outside a sync apply, and only a change.
+                string synced = _serializer.Serialize(_saddleConfig);
+                if (!_isUpdatingFromSync && _syncedYamlData != null && ZNet.instance?.IsServer() == true && _syncedYamlData.Value != synced)
+                {
+                    _syncedYamlData.Value = synced;
+                }
             }
             else
             {

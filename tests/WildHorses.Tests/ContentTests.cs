@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -37,7 +38,7 @@ public class ContentTests
         Assert.Equal(("Tar", 1, 2, 0f), (tar.m_prefab.name, tar.m_amountMin, tar.m_amountMax, tar.m_chance));
 
         Character live = Scene.Spawn("wh_horse_white_wild", Vector3.forward * 3);
-        EditYaml("Creatures.yml", y => y.Set("wh_horse_white_wild", "health", "777")
+        EditYaml("Creatures.yml", y => y.Set("wh_horse_white_wild", "health", "777").Set("wh_horse_white_wild", "name", "Snowy")
             .Set("wh_horse_white_wild", "speed", "7").Set("wh_horse_white_wild", "fed_duration", "300")
             .Set("wh_horse_white_wild", "drops", "{Tar: {amount: {min: 2, max: 3}, drop_chance: 0.5}}")
             .SetAll("wh_horse_white_wild", Effects.Select(k => (k, "fx_" + k))), () =>
@@ -45,6 +46,7 @@ public class ContentTests
             FirstSpawn();
             Assert.Equal((777f, 7f, 300f), (prefab.GetComponent<Humanoid>().m_health, prefab.GetComponent<Character>().m_speed, prefab.GetComponent<Tameable>().m_fedDuration));
             Assert.Equal((777f, 7f, 300f), (((Humanoid)live).m_health, live.m_speed, live.GetComponent<Tameable>().m_fedDuration));
+            Assert.Equal(("Snowy", "Snowy"), (prefab.GetComponent<Character>().m_name, live.m_name));
             tar = Assert.Single(prefab.GetComponent<CharacterDrop>().m_drops);
             Assert.Equal(("Tar", 2, 3, 0.5f), (tar.m_prefab.name, tar.m_amountMin, tar.m_amountMax, tar.m_chance));
             var config = YAML.Creature.GetConfig("wh_horse_white_wild");
@@ -151,6 +153,10 @@ public class ContentTests
         {
             foreach (var (file, entry) in entries)
                 File.WriteAllText(Path.Combine(Dir, file), Regex.Replace(texts[file], $@"(?ms)^{entry}:.*?\n(?=\S|\z)", ""));
+            // Values deleted from entries the file keeps.
+            EditFile("Creatures.yml", y => y.Set("wh_horse_gray_wild", "health", "").Set("wh_horse_brown_wild", "food_heal_multiplier", ""));
+            EditFile("Attacks.yml", y => y.Set("wh_horse_white_wild_kick", "blunt", "").Set("wh_horse_white_wild_kick", "knockback", ""));
+            EditFile("Items.yml", y => y.Set("wh_horse_saddle", "weight", ""));
             FirstSpawn();
             Assert.Null(YAML.Attack.GetStats("wh_horse_ruby_wild_stomp"));
 
@@ -160,6 +166,14 @@ public class ContentTests
             Assert.Equal("Tar", Assert.Single(YAML.Creature.GetConfig("wh_horse_foal_ruby_wild").Drops).Key);
             Assert.Equal((20f, 10f), (YAML.Attack.GetStats("wh_horse_ruby_wild_stomp").Damage.Blunt, YAML.Attack.GetStats("wh_horse_ruby_wild_stomp").Damage.Pierce));
             Assert.Equal(20f, WildHorsesPlugin.ItemYaml.GetConfig("wh_horse_saddle_armor").Weight);
+
+            // Filled from the prefabs and saved, so the next session's reload keeps them.
+            FirstSpawn();
+            Assert.Equal((ZNetScene.instance.GetPrefab("wh_horse_gray_wild").GetComponent<Humanoid>().m_health, 1f),
+                (YAML.Creature.GetConfig("wh_horse_gray_wild").Health, YAML.Creature.GetConfig("wh_horse_brown_wild").FoodHealMultiplier));
+            var kick = YAML.Attack.GetStats("wh_horse_white_wild_kick");
+            Assert.Equal((30f, ObjectDB.instance.GetItemPrefab("wh_horse_white_wild_kick").GetComponent<ItemDrop>().m_itemData.m_shared.m_attackForce), (kick.Damage.Blunt, kick.Knockback));
+            Assert.Equal(10f, WildHorsesPlugin.ItemYaml.GetConfig("wh_horse_saddle").Weight);
         }
         finally
         {
@@ -167,6 +181,43 @@ public class ContentTests
             FirstSpawn();
         }
     }
+
+    [Fact]
+    public void AFileSavedWhileTheWorldRunsIsReloadedOnceOnTheGamesThreadAndApplied()
+    {
+        Scene.Clear();
+        Engine.Step(260); // past the quiet window of the first spawn's reloads
+        string[] files = { "Creatures", "Attacks", "Items", "Saddle", "Inventory", "Pieces" };
+        int Reloads(string file) => World.Log.Count(l => l.Contains($"[{(file == "Inventory" ? "Inventories" : file)}.yml] ✔ Config reloaded successfully"));
+        var before = files.ToDictionary(f => f, Reloads);
+        var texts = files.Skip(1).ToDictionary(f => f, f => File.ReadAllText(Path.Combine(Dir, f + ".yml")));
+        EditYaml("Creatures.yml", y => y.Set("wh_horse_black_wild", "speed", "11"), () =>
+        {
+            foreach (var text in texts) File.WriteAllText(Path.Combine(Dir, text.Key + ".yml"), text.Value + "\n");
+            Thread.Sleep(300);
+            Assert.Equal(5f, YAML.Creature.GetConfig("wh_horse_black_wild").Speed);
+
+            StepUntil(() => files.All(f => Reloads(f) > before[f]));
+            StepUntil(() => false, 30); // the plug-in's own writes of those reloads start no new round
+            Assert.All(files, f => Assert.Equal(before[f] + 1, Reloads(f)));
+            Assert.Equal(11f, Scene.Spawn("wh_horse_black_wild", Vector3.forward * 3).m_speed);
+            foreach (var text in texts) File.WriteAllText(Path.Combine(Dir, text.Key + ".yml"), text.Value);
+        });
+        Scene.Clear();
+    }
+
+    /// <summary>Lets the world run, a frame each 10 ms, until the condition holds or the frames are spent.</summary>
+    internal static void StepUntil(Func<bool> done, int frames = 300)
+    {
+        for (int i = 0; i < frames && !done(); i++)
+        {
+            Thread.Sleep(10);
+            Engine.Step();
+        }
+    }
+
+    internal static void EditFile(string file, Func<string, string> edit) =>
+        File.WriteAllText(Path.Combine(Dir, file), edit(File.ReadAllText(Path.Combine(Dir, file))));
 
     /// <summary>
     /// The first spawn of a session, as after joining a world (the game starts each session with

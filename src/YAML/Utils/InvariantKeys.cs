@@ -126,4 +126,28 @@ public static class YamlHelper
             .WithTypeConverter(new InvariantDecimalConverter())
             .WithTypeConverter(new InvariantIntConverter());
     }
+
+    /// <summary>
+    /// Gives each value missing (null) from an entry read from a file the registered entry's value,
+    /// inside nested settings too; lists and dictionaries count whole. True when anything was filled.
+    /// </summary>
+    public static bool FillMissing(object fromFile, object registered)
+    {
+        bool filled = false;
+        foreach (var property in fromFile.GetType().GetProperties())
+        {
+            object? value = property.GetValue(fromFile), registeredValue = property.GetValue(registered);
+            if (registeredValue == null) continue;
+            if (value == null)
+            {
+                property.SetValue(fromFile, registeredValue);
+                filled = true;
+            }
+            else if (property.PropertyType.IsClass && value is not string && value is not System.Collections.IEnumerable)
+            {
+                filled |= FillMissing(value, registeredValue);
+            }
+        }
+        return filled;
+    }
 }
