@@ -41,8 +41,7 @@ namespace WildHorses.Registration
             Patches.Creature.Animation.Riding.RegisterCustomRidingAnimation("wh_horse_brown_wild", "wh_riding");
             Patches.Creature.Animation.Riding.RegisterCustomRidingAnimation("wh_horse_palomino_wild", "wh_riding");
             Patches.Creature.Animation.Riding.RegisterCustomRidingAnimation("wh_horse_cosmic_wild", "wh_riding");
-
-
+            Patches.Creature.Animation.Riding.RegisterCustomRidingAnimation("wh_horse_ruby_wild", "wh_riding");
 
             // Register custom attack animation lists
             Combat.RegisterCustomCombatAnimation("wh_horse_white_wild", "Horse", "Horse_Combat");
@@ -51,7 +50,7 @@ namespace WildHorses.Registration
             Combat.RegisterCustomCombatAnimation("wh_horse_brown_wild", "Horse", "Horse_Combat");
             Combat.RegisterCustomCombatAnimation("wh_horse_palomino_wild", "Horse", "Horse_Combat");
             Combat.RegisterCustomCombatAnimation("wh_horse_cosmic_wild", "Horse", "Horse_Combat");
-
+            Combat.RegisterCustomCombatAnimation("wh_horse_ruby_wild", "Horse", "Horse_Combat");
         }
 
     }

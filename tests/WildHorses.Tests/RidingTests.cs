@@ -18,10 +18,10 @@ public class RidingTests
     private static readonly string YamlFolder = Path.Combine(Paths.ConfigPath, "WelriDor", "WildHorses");
 
     /// <summary>A tamed horse in front of the player, saddled with the saddle item and mounted with the interact key.</summary>
-    private static Character Mount()
+    private static Character Mount(string horsePrefab = "wh_horse_white_wild")
     {
         Scene.Clear();
-        Character horse = Scene.SpawnTamed();
+        Character horse = Scene.SpawnTamed(horsePrefab);
         GameObject prefab = ObjectDB.instance.GetItemPrefab("wh_horse_saddle");
         ItemDrop.ItemData saddle = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         saddle.m_dropPrefab = prefab;
@@ -182,6 +182,12 @@ public class RidingTests
             Assert.Equal("Player_animator", otherAnimator.runtimeAnimatorController.name);
         }
         finally { ZNetScene.instance.Destroy(other.gameObject); }
+
+        foreach (string prefab in Registration.Mapping.Creature.ManagedCreatures)
+        {
+            Mount(prefab);
+            AssertRiding(animator);
+        }
     }
 
     private static void AssertRiding(Animator animator)
@@ -193,22 +199,25 @@ public class RidingTests
     }
 
     [Fact]
-    public void AnAlertedHorseSwitchesToItsCombatControllerAndBackKeepingItsParameters()
+    public void AnAlertedHorseOfEachColourSwitchesToItsCombatControllerAndBackKeepingItsParameters()
     {
-        Scene.Clear();
-        Character horse = Scene.Spawn("wh_horse_white_wild", new Vector3(200f, 0f, 0f));
-        Animator animator = horse.GetComponentInChildren<Animator>();
-        Assert.Equal("Horse", animator.runtimeAnimatorController.name);
-        animator.SetFloat("forward_speed", 2.5f);
-        animator.SetBool("onGround", true);
+        foreach (string prefab in Registration.Mapping.Creature.ManagedCreatures)
+        {
+            Scene.Clear();
+            Character horse = Scene.Spawn(prefab, new Vector3(200f, 0f, 0f));
+            Animator animator = horse.GetComponentInChildren<Animator>();
+            Assert.Equal("Horse", animator.runtimeAnimatorController.name);
+            animator.SetFloat("forward_speed", 2.5f);
+            animator.SetBool("onGround", true);
 
-        horse.GetBaseAI().SetAlerted(true);
-        Engine.Step();
-        Assert.Equal(("Horse_Combat", 2.5f, true), (animator.runtimeAnimatorController.name, animator.GetFloat("forward_speed"), animator.GetBool("onGround")));
+            horse.GetBaseAI().SetAlerted(true);
+            Engine.Step();
+            Assert.Equal(("Horse_Combat", 2.5f, true), (animator.runtimeAnimatorController.name, animator.GetFloat("forward_speed"), animator.GetBool("onGround")));
 
-        horse.GetBaseAI().SetAlerted(false);
-        Engine.Step();
-        Assert.Equal(("Horse", 2.5f, true), (animator.runtimeAnimatorController.name, animator.GetFloat("forward_speed"), animator.GetBool("onGround")));
+            horse.GetBaseAI().SetAlerted(false);
+            Engine.Step();
+            Assert.Equal(("Horse", 2.5f, true), (animator.runtimeAnimatorController.name, animator.GetFloat("forward_speed"), animator.GetBool("onGround")));
+        }
     }
 
     /// <summary>Where the mounted camera's offset moves the camera from where the game put it (the player faces +z).</summary>
