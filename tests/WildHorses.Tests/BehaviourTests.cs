@@ -188,7 +188,7 @@ public class BehaviourTests
     }
 
     [Fact]
-    public void ReadyHorsesOfOtherColoursArePartners()
+    public void ReadyHorsesOfOtherColoursInRangeArePartners()
     {
         Scene.Clear();
         Character white = Scene.SpawnTamed("wh_horse_white_wild");
@@ -197,6 +197,9 @@ public class BehaviourTests
             horse.GetComponent<ZNetView>().GetZDO().Set("TameLastFeeding", Time.time);
         Assert.True(white.GetComponent<Procreation>().HasPartner());
 
+        black.transform.position += Vector3.forward * 5f; // 6 m away: past the partner range
+        Assert.False(white.GetComponent<Procreation>().HasPartner());
+        black.transform.position -= Vector3.forward * 5f;
         black.GetComponent<ZNetView>().GetZDO().Set("TameLastFeeding", Time.time - 1000f); // hungry: not ready
         Assert.False(white.GetComponent<Procreation>().HasPartner());
     }

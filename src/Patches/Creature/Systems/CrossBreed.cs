@@ -10,7 +10,8 @@ namespace WildHorses.Patches.Creature.Systems
     {
         /// <summary>
         /// Postfix on SpawnSystem.GetNrOfInstances. For procreation counts it adds the ready horses
-        /// of the other colours in the same group, so mixed colours count as partners.
+        /// of the other colours in the same group within maxRange of center, so mixed colours count
+        /// as partners.
         /// </summary>
         [HarmonyPatch(typeof(SpawnSystem), "GetNrOfInstances", new Type[] { typeof(GameObject), typeof(Vector3), typeof(float), typeof(bool), typeof(bool) })]
         private static class SpawnSystem_GetNrOfInstances_Patch
@@ -56,12 +57,12 @@ namespace WildHorses.Patches.Creature.Systems
                     if (procreation == null || !procreation.ReadyForProcreation())
                         continue;
 
-                    if (baseAI.gameObject == null)
+                    if (baseAI.gameObject == null || Vector3.Distance(baseAI.transform.position, center) >= maxRange)
                         continue;
 
                     string otherPrefabName = global::Utils.GetPrefabName(baseAI.gameObject);
-                    // For example, a white horse with one ready black and one ready brown horse
-                    // adds 2 to the result.
+                    // For example, a white horse with one ready black and one ready brown horse in
+                    // range adds 2 to the result.
                     if (group.Contains(otherPrefabName))
                         __result++;
                 }
