@@ -166,6 +166,17 @@ public class TamedCareTests
         Assert.Equal((3, 1), Size(horse));
         Assert.Single(Dropped("wh_horse_saddle"));
         Assert.Single(Dropped("wh_horse_saddle_armor"));
+
+        Engine.Step(); // the armour is off: no armour bar, and a hit reaches health
+        Assert.Same(Plate(horse).m_healthFastFriendly, ShownBar(Plate(horse)));
+        float full = horse.GetHealth();
+        Hit(horse, 40f);
+        Assert.Equal(full - 40f, horse.GetHealth());
+        horse.Heal(40f);
+        Use("wh_horse_saddle", horse);
+        Use("wh_horse_saddle_armor", horse);
+        Hit(horse, 40f);
+        Assert.Equal(full, horse.GetHealth());
     }
 
     [Fact]

@@ -61,16 +61,15 @@ public class Armor : MonoBehaviour
         regenDelay   = armorRegenDelay;
 
         if (nview.IsOwner()) {
-            nview.GetZDO().Set(ZDO_MAX_ARMOR, maxArmor);
-
-            // Only fill armor on first spawn (key doesn't exist yet).
-            // On reload, restore the previously saved value.
-            if (nview.GetZDO().GetFloat(ZDO_ARMOR, -1f) < 0f) {
+            // Only fill armor when it is put on: first spawn (key doesn't exist yet), or again
+            // after removal set the max to zero. On reload, restore the previously saved value.
+            if (nview.GetZDO().GetFloat(ZDO_MAX_ARMOR, 0f) <= 0f) {
                 currentArmor = maxArmor;
                 nview.GetZDO().Set(ZDO_ARMOR, currentArmor);
             } else {
                 currentArmor = nview.GetZDO().GetFloat(ZDO_ARMOR, 0f);
             }
+            nview.GetZDO().Set(ZDO_MAX_ARMOR, maxArmor);
         }
     }
 

@@ -678,9 +678,9 @@ namespace WildHorses.Patches.Creature.Systems
 
         /// <summary>
         /// For an armoured creature this runs before vanilla removal: it hides the armour child,
-        /// clears the flag, restores the base inventory size and drops the upgrade item, then
-        /// returns true so vanilla still removes the base saddle. Creatures without the flag, or
-        /// with no mapping listing their prefab, go straight to vanilla.
+        /// clears the flag, restores the base inventory size, empties the armour buffer and drops
+        /// the upgrade item, then returns true so vanilla still removes the base saddle. Creatures
+        /// without the flag, or with no mapping listing their prefab, go straight to vanilla.
         /// </summary>
         [HarmonyPatch(typeof(Sadle), nameof(Sadle.RPC_RemoveSaddle))]
         [HarmonyPrefix]
@@ -730,6 +730,7 @@ namespace WildHorses.Patches.Creature.Systems
             tameable.m_nview.GetZDO().Set(ZDO_KEY_HAS_ARMOR, false);
             armoredCreatures.Remove(tameable.m_nview.GetZDO().m_uid);
             ResizeInventoryForArmor(tameable, false);
+            tameable.GetComponent<Armor>()?.SetMaxArmor(0f);
 
             // Drop upgrade item
             Vector3 dropPos = tameable.transform.position + Vector3.up + tameable.transform.forward;
