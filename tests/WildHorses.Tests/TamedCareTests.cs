@@ -122,6 +122,14 @@ public class TamedCareTests
         InventoryGui.instance.Hide();
         Assert.Same(Bag(opened), shown);
         Assert.Equal((3, 1), Size(opened));
+        var setting = WildHorses.Registration.Config.Inventory;
+        setting.Value = false;
+        using (new Undo(() => setting.Value = true))
+        {
+            Scene.Press(KeyCode.E, KeyCode.LeftAlt);
+            Assert.Null(InventoryGui.instance.m_currentContainer);
+            Assert.DoesNotContain("Open Inventory", opened.GetComponent<Tameable>().GetHoverText());
+        }
         foreach (bool keep in new[] { true, false })
             using (Creatures(("respawn_save_inventory", keep ? "true" : "false")))
             {

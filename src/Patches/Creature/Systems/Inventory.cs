@@ -69,15 +69,16 @@ namespace WildHorses.Patches.Creature.Systems {
         [HarmonyPatch(typeof(Tameable), nameof(Tameable.Interact))]
         private static class Tameable_Interact_Patchx {
             /// <summary>
-            /// Returning false skips the original Tameable.Interact. Untamed creatures, and use
-            /// without the key, keep the normal behaviour.
+            /// Returning false skips the original Tameable.Interact. Untamed creatures, use without
+            /// the key, and use with the Inventory setting off keep the normal behaviour.
             /// </summary>
             private static bool Prefix(Tameable __instance) {
                 if (__instance.m_character == null) return true;
                 if (!__instance.m_character.IsTamed()) return true;
 
                 Container? container;
-                if (ZInput.GetKey(WildHorses.Registration.Config.InventoryKey.Value.MainKey, true)
+                if (WildHorses.Registration.Config.Inventory.Value
+                    && ZInput.GetKey(WildHorses.Registration.Config.InventoryKey.Value.MainKey, true)
                     && (container = __instance.GetComponentInChildren<Container>()) != null) {
                     container.Interact(Player.m_localPlayer, false, false);
                     return false;
@@ -120,7 +121,7 @@ namespace WildHorses.Patches.Creature.Systems {
                 var invConfig = WildHorses.YAML.Inventory.GetConfig(prefabName);
                 if (invConfig == null) return;
 
-                if (__instance.m_character != null && __instance.m_character.IsTamed()) {
+                if (__instance.m_character != null && __instance.m_character.IsTamed() && WildHorses.Registration.Config.Inventory.Value) {
                     // The fallback text is used only when the config entry is null.
                     string keyText = WildHorses.Registration.Config.InventoryKey?.Value.MainKey.ToString() ?? "L-Alt";
                     __result += Localization.instance.Localize($"\n[<color=yellow><b>{keyText} + $KEY_Use</b></color>] Open Inventory");
