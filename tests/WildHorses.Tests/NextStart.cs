@@ -17,7 +17,7 @@ public sealed class NextStart : AssemblyLoadContext
     private NextStart() : base("next start") { }
 
     protected override Assembly Load(AssemblyName name) =>
-        name.Name is "Game" or "WildHorses" or "Example" ? LoadFromAssemblyPath(Path.Combine(Dir, name.Name + ".dll")) : null;
+        name.Name is "Game" or "BepInEx" or "WildHorses" or "Example" ? LoadFromAssemblyPath(Path.Combine(Dir, name.Name + ".dll")) : null;
 
     public static Assembly Run(string root)
     {

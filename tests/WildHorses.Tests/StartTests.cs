@@ -50,7 +50,7 @@ public class StartTests
     }
 
     [Fact]
-    public void DebugLogDropsPlatformUserIdMessages()
+    public void UnityLogDropsPlatformUserIdAndShaderDataMessages()
     {
         var output = new StringWriter();
         var previous = System.Console.Out;
@@ -59,9 +59,11 @@ public class StartTests
         {
             Debug.Log("PlatformUserID 1234");
             Debug.Log("another message");
+            Debug.LogError("Failed to find expected binary shader data in Custom/Creature");
         }
         finally { System.Console.SetOut(previous); }
         Assert.DoesNotContain("PlatformUserID", output.ToString());
+        Assert.DoesNotContain("shader data", output.ToString());
         Assert.Contains("another message", output.ToString());
     }
 }

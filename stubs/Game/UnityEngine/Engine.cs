@@ -41,12 +41,22 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
+    /// <summary>The log: each message goes to Application.logMessageReceived, where BepInEx picks it up.</summary>
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine("[Info   :     Unity] " + message);
-        public static void LogWarning(object message) => System.Console.WriteLine("[Warning:     Unity] " + message);
-        public static void LogError(object message) => System.Console.WriteLine("[Error  :     Unity] " + message);
-        public static void LogException(Exception exception) => System.Console.WriteLine("[Error  :     Unity] " + exception);
+        public static void Log(object message) => Application.Receive(message, LogType.Log);
+        public static void LogWarning(object message) => Application.Receive(message, LogType.Warning);
+        public static void LogError(object message) => Application.Receive(message, LogType.Error);
+        public static void LogException(Exception exception) => Application.Receive(exception, LogType.Exception);
+    }
+
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+        internal static void Receive(object message, LogType type) => logMessageReceived?.Invoke(message?.ToString(), "", type);
     }
 
     [AttributeUsage(AttributeTargets.Field)]

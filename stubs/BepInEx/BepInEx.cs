@@ -1,6 +1,6 @@
 // Stand-in for BepInEx (the loader can't be had here): its paths, the plug-in base class and
-// attribute, and a logger that prints. The host (example/ or the tests) sets Paths and loads a
-// plug-in with Chainloader.Load, as BepInEx does.
+// attribute, a logger that prints, and the source that carries Unity's log into it. The host
+// (example/ or the tests) sets Paths and loads a plug-in with Chainloader.Load, as BepInEx does.
 using System;
 using System.IO;
 using System.Reflection;
@@ -57,6 +57,7 @@ namespace BepInEx
         /// <summary>Loads every plug-in class of the assembly as BepInEx does: a GameObject gets it as a component.</summary>
         public static GameObject Load(Assembly assembly)
         {
+            UnityLogSource.Listen();
             var manager = new GameObject("BepInEx_Manager");
             foreach (Type type in assembly.GetTypes())
             {
@@ -91,5 +92,20 @@ namespace BepInEx.Logging
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
+    }
+
+    /// <summary>Carries Unity's log messages (Application.logMessageReceived) into the BepInEx log.</summary>
+    public static class UnityLogSource
+    {
+        private static readonly ManualLogSource Source = new("Unity");
+
+        internal static void Listen()
+        {
+            Application.logMessageReceived -= OnUnityLogMessageReceived;
+            Application.logMessageReceived += OnUnityLogMessageReceived;
+        }
+
+        private static void OnUnityLogMessageReceived(string message, string stackTrace, LogType type) =>
+            Source.Log(type == LogType.Log ? LogLevel.Info : type == LogType.Warning ? LogLevel.Warning : LogLevel.Error, message);
     }
 }
