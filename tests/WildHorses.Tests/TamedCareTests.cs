@@ -122,6 +122,14 @@ public class TamedCareTests
         InventoryGui.instance.Hide();
         Assert.Same(Bag(opened), shown);
         Assert.Equal((3, 1), Size(opened));
+        var setting = WildHorses.Registration.Config.Inventory;
+        setting.Value = false;
+        using (new Undo(() => setting.Value = true))
+        {
+            Scene.Press(KeyCode.E, KeyCode.LeftAlt);
+            Assert.Null(InventoryGui.instance.m_currentContainer);
+            Assert.DoesNotContain("Open Inventory", opened.GetComponent<Tameable>().GetHoverText());
+        }
         foreach (bool keep in new[] { true, false })
             using (Creatures(("respawn_save_inventory", keep ? "true" : "false")))
             {
@@ -166,6 +174,17 @@ public class TamedCareTests
         Assert.Equal((3, 1), Size(horse));
         Assert.Single(Dropped("wh_horse_saddle"));
         Assert.Single(Dropped("wh_horse_saddle_armor"));
+
+        Engine.Step(); // the armour is off: no armour bar, and a hit reaches health
+        Assert.Same(Plate(horse).m_healthFastFriendly, ShownBar(Plate(horse)));
+        float full = horse.GetHealth();
+        Hit(horse, 40f);
+        Assert.Equal(full - 40f, horse.GetHealth());
+        horse.Heal(40f);
+        Use("wh_horse_saddle", horse);
+        Use("wh_horse_saddle_armor", horse);
+        Hit(horse, 40f);
+        Assert.Equal(full, horse.GetHealth());
     }
 
     [Fact]
