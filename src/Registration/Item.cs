@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using WildHorses.YAML;
+using WildHorses.YAML.Utils;
 
 namespace WildHorses.Registration;
 
@@ -93,10 +94,7 @@ public static class Item
                 continue;
             }
 
-            foreach (var property in typeof(ItemConfig).GetProperties())
-            {
-                if (property.GetValue(existing) == null) property.SetValue(existing, property.GetValue(prefabConfig));
-            }
+            YamlHelper.FillMissing(existing, prefabConfig);
         }
 
         WildHorsesPlugin.ItemYaml.FinalizeAndSave();
