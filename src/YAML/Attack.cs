@@ -210,8 +210,14 @@ public static class Attack
     // The load publishes the file's text on the server; the apply after it publishes nothing.
     LoadConfig();
     _isUpdatingFromSync = true;
-    ApplyAll();
-    _isUpdatingFromSync = false;
+    try
+    {
+        ApplyAll();
+    }
+    finally
+    {
+        _isUpdatingFromSync = false;
+    }
     if (Reload.PlayerHasSpawned && !Reload.IsInitialLoad)
     {
         WildHorsesPlugin.WildHorsesLogger.LogInfo("[Attacks.yml] ✔ Config reloaded successfully");
@@ -490,10 +496,8 @@ private static void ApplyAll()
                 sb.AppendLine($"{prefabName}:");
 
                 sb.AppendLine($"  # ===== DAMAGE =====");
-                // The damage block is written only when true, slash, pierce or blunt is set. An
-                // entry with only chop, pickaxe or elemental damage is written without its damage
-                // values.
-                if (stats.Damage != null && (stats.Damage.True != null || stats.Damage.Slash != null || stats.Damage.Pierce != null || stats.Damage.Blunt != null))
+                // The damage block is written whenever the entry has damage values.
+                if (stats.Damage != null)
                 {
                     sb.AppendLine($"{PadToColumn("  damage:", 100)}# Base damage values for this attack");
                     sb.AppendLine($"{PadToColumn("    true: " + F(stats.Damage.True), 100)}# Default: {F(stats.Damage.True)} | Physical damage");

@@ -99,9 +99,10 @@ namespace WildHorses.YAML
                     catch (Exception ex)
                     {
                         WildHorsesPlugin.WildHorsesLogger.LogError($"Error loading inventory config: {ex}");
-                        // On a parse failure every entry from the file is dropped, so the save
-                        // below rewrites the file with code defaults only.
-                        _inventoryConfigs = new Dictionary<string, InventoryConfig>();
+                        // On a parse failure the code defaults are used and nothing is saved, so
+                        // the file is left as it is for the user to fix.
+                        _inventoryConfigs = codeRegisteredConfigs;
+                        return;
                     }
                 }
 
@@ -127,9 +128,15 @@ namespace WildHorses.YAML
             // publish nothing.
             LoadConfig();
             _isUpdatingFromSync = true;
-            ApplyInventorySizes();
-            OnConfigReloaded?.Invoke();
-            _isUpdatingFromSync = false;
+            try
+            {
+                ApplyInventorySizes();
+                OnConfigReloaded?.Invoke();
+            }
+            finally
+            {
+                _isUpdatingFromSync = false;
+            }
             if (Utils.Reload.PlayerHasSpawned && !Utils.Reload.IsInitialLoad)
             {
                 WildHorsesPlugin.WildHorsesLogger.LogInfo("[Inventories.yml] ✔ Config reloaded successfully");

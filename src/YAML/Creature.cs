@@ -180,8 +180,14 @@ namespace WildHorses.YAML
             // The load publishes the file's text on the server; the apply after it publishes nothing.
             LoadConfig();
             _isUpdatingFromSync = true;
-            OnConfigReloaded?.Invoke();
-            _isUpdatingFromSync = false;
+            try
+            {
+                OnConfigReloaded?.Invoke();
+            }
+            finally
+            {
+                _isUpdatingFromSync = false;
+            }
             
             // This reload does not go through OnYamlDataChanged, so the success message is logged here
             if (Reload.PlayerHasSpawned && !Reload.IsInitialLoad)
@@ -515,7 +521,7 @@ namespace WildHorses.YAML
                     
                     // DISPLAY
                     sb.AppendLine("  # ===== DISPLAY =====");
-                    sb.AppendLine($"{PadToColumn($"  name: {F(config.Name)}", 100)}# Default: {F(config.Name)} | Display name for this creature");
+                    sb.AppendLine($"{PadToColumn($"  name: {YamlHelper.Quote(config.Name)}", 100)}# Default: {F(config.Name)} | Display name for this creature");
                     sb.AppendLine();
                     
                     // CREATURE STATS
@@ -568,6 +574,8 @@ namespace WildHorses.YAML
                     sb.AppendLine($"{PadToColumn($"  swim_speed: {F(config.SwimSpeed)}", 100)}# Default: {F(config.SwimSpeed)} | Swimming speed");
                     sb.AppendLine($"{PadToColumn($"  swim_turn_speed: {F(config.SwimTurnSpeed)}", 100)}# Default: {F(config.SwimTurnSpeed)} | Turn speed while swimming");
                     sb.AppendLine($"{PadToColumn($"  swim_acceleration: {F(config.SwimAcceleration)}", 100)}# Default: {F(config.SwimAcceleration)} | Swimming acceleration");
+                    sb.AppendLine($"{PadToColumn($"  can_swim: {config.CanSwim?.ToString().ToLower()}", 100)}# Default: {config.CanSwim?.ToString().ToLower()} | Options: true, false | Can swim");
+                    sb.AppendLine($"{PadToColumn($"  swim_depth: {F(config.SwimDepth)}", 100)}# Default: {F(config.SwimDepth)} | Water depth at which it swims");
                     sb.AppendLine();
                     
                     // AI - DETECTION

@@ -193,8 +193,14 @@ public static class Saddle
         // change.
         LoadConfig();
         _isUpdatingFromSync = true;
-        OnConfigReloaded?.Invoke();
-        _isUpdatingFromSync = false;
+        try
+        {
+            OnConfigReloaded?.Invoke();
+        }
+        finally
+        {
+            _isUpdatingFromSync = false;
+        }
         
         // Stays quiet during the first-spawn reload window set up by Reload.
         if (Reload.PlayerHasSpawned && !Reload.IsInitialLoad)

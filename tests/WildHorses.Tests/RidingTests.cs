@@ -264,6 +264,9 @@ public class RidingTests
         AssertNear(Quaternion.Euler(0f, -30f, 0f) * Vector3.forward, camera.transform.forward);
 
         Scene.Press(KeyCode.Backspace);
+        Assert.Equal("Camera: Centered", Scene.LastMessage);
+        AssertNear(Vector3.zero, CameraOffset());
+        Scene.Press(KeyCode.Backspace);
         Assert.Equal("Camera: Pushed Back", Scene.LastMessage);
         AssertNear(new Vector3(0f, 0f, -0.5f), CameraOffset());
         Scene.Press(KeyCode.Insert);

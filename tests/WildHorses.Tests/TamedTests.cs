@@ -116,6 +116,7 @@ public class TamedTests
         Scene.SpawnTamed(distance: 30f);
         var other = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(50f, 0f, 0f), Quaternion.identity).GetComponent<Player>();
         other.m_playerName = "Other";
+        ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_characterID = other.GetZDOID(), m_userInfo = { m_id = new Splatform.PlatformUserID(default, OtherUser) } });
         try
         {
             Engine.Step();
@@ -123,7 +124,9 @@ public class TamedTests
             Assert.Equal("Found 2 WildHorses creatures owned by Player:", Console("wh.listownedcreatures"));
             Assert.Equal("Player 'Nobody' not found.", Console("wh.transferownership Nobody"));
             Assert.Equal("Transferred ownership of $wh_horse_white to Other", Console("wh.transferownership Other"));
-            Assert.Equal("Other", horse.m_nview.GetZDO().GetString("tamed_owner_name"));
+            Assert.Equal(("Other", OtherUser), (horse.m_nview.GetZDO().GetString("tamed_owner_name"), horse.m_nview.GetZDO().GetString("tamed_owner_steamid")));
+            Assert.Equal("$wh_horse_white is owned by: Other", Console("wh.checkownership"));
+            Assert.Equal("Found 1 WildHorses creatures owned by Other:", Console("wh.listownedcreatures Other"));
             Assert.Equal("Removed ownership of $wh_horse_white", Console("wh.removeownership"));
             Assert.Equal("", horse.m_nview.GetZDO().GetString("tamed_owner_steamid"));
             Assert.Equal("$wh_horse_white is owned by: No Owner", Console("wh.checkownership"));
@@ -133,8 +136,28 @@ public class TamedTests
             Scene.Player.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
             Assert.Equal("No tameable creature found. Make sure you're looking at a tamed creature.", Console("wh.checkownership"));
             Assert.Equal("Found 1 WildHorses creatures owned by Player:", Console("wh.listownedcreatures"));
+
+            // Tamed beside the other player, it is the other player's; loaded again, only the owner's peer takes its ZDO.
+            Character tamedByOther = Scene.Spawn("wh_horse_white_wild", new Vector3(48f, 0f, 0f));
+            tamedByOther.GetComponent<Tameable>().Tame();
+            ZDO zdo = tamedByOther.m_nview.GetZDO();
+            Assert.Equal(("Other", OtherUser), (zdo.GetString("tamed_owner_name"), zdo.GetString("tamed_owner_steamid")));
+            zdo.SetOwner(99);
+            UnityEngine.Object.Destroy(tamedByOther.gameObject);
+            Engine.Step(2);
+            Assert.Equal(99, zdo.GetOwner());
+            using (User(OtherUser))
+            {
+                UnityEngine.Object.Destroy(Character.GetAllCharacters().Single(c => c.GetZDOID() == zdo.m_uid).gameObject);
+                Engine.Step(2);
+            }
+            Assert.Equal(ZDOMan.instance.m_sessionID, zdo.GetOwner());
         }
-        finally { ZNetScene.instance.Destroy(other.gameObject); }
+        finally
+        {
+            ZNet.instance.m_players.Clear();
+            ZNetScene.instance.Destroy(other.gameObject);
+        }
     }
 
     [Fact]

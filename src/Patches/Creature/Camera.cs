@@ -94,8 +94,8 @@ namespace WildHorses.Patches.Creature
                 if (preset.HasValue) s_presets.Add(preset.Value);
             }
 
-            // Any reload restarts cycling from the first preset.
-            s_currentPresetIndex = 0;
+            // Any reload restarts cycling from the first preset: the next press shows it.
+            s_currentPresetIndex = -1;
         }
 
         private static (string, Vector3, Vector3, string, string)? ParsePreset(string value)
@@ -311,9 +311,8 @@ namespace WildHorses.Patches.Creature
             // Preset switching
             if (Register.Config.CameraPresetKey.Value.IsDown() && s_presets.Count > 0)
             {
-                // LoadPresets leaves the index at 0, so the first press shows the second preset.
-                // With three presets the order is 1, 2, 0, 1. The first preset only comes back
-                // after a full cycle.
+                // LoadPresets leaves the index at -1, so the first press shows the first preset.
+                // With three presets the order is 0, 1, 2, 0.
                 s_currentPresetIndex = (s_currentPresetIndex + 1) % s_presets.Count;
                 var preset = s_presets[s_currentPresetIndex];
                 s_cameraOffset = preset.offset;

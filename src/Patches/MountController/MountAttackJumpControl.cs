@@ -39,6 +39,18 @@ namespace WildHorses.Patches.MountController
             return s_weaponCache[humanoid];
         }
 
+        /// <summary>Drops a destroyed humanoid's entries from the caches.</summary>
+        [HarmonyPatch(typeof(Character), "OnDestroy")]
+        public static class ClearCachesPatch
+        {
+            private static void Postfix(Character __instance)
+            {
+                if (__instance is not Humanoid humanoid) return;
+                s_weaponCache.Remove(humanoid);
+                s_inventoryVersionCache.Remove(humanoid);
+            }
+        }
+
         [HarmonyPatch(typeof(Player), "SetControls")]
         public static class MountActionsPatch
         {

@@ -128,6 +128,12 @@ public static class YamlHelper
     }
 
     /// <summary>
+    /// A text as a double-quoted YAML value, so that a colon or a hash in it is read back as
+    /// written; null stays empty, which reads back as null.
+    /// </summary>
+    public static string Quote(string? value) => value == null ? "" : "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+
+    /// <summary>
     /// Gives each value missing (null) from an entry read from a file the registered entry's value,
     /// inside nested settings too; lists and dictionaries count whole. True when anything was filled.
     /// </summary>

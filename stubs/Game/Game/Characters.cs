@@ -263,6 +263,9 @@ public class Player : Humanoid
 
     public static List<Player> GetAllPlayers() => s_players;
 
+    public static Player GetClosestPlayer(Vector3 point, float maxRange) =>
+        s_players.Where(p => Vector3.Distance(p.transform.position, point) < maxRange).OrderBy(p => Vector3.Distance(p.transform.position, point)).FirstOrDefault();
+
     public override void Awake()
     {
         base.Awake();

@@ -48,6 +48,14 @@ public class ItemDrop : MonoBehaviour
 
     public void OnDestroy() => s_instances.Remove(this);
 
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        ItemDrop drop = Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_stack = amount;
+        return drop;
+    }
+
     [Serializable]
     public class ItemData
     {

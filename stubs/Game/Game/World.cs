@@ -16,6 +16,14 @@ public class ZNet : MonoBehaviour
     public string m_hostName = "127.0.0.1";
     public readonly List<ZNetPeer> m_peers = new();
     public readonly List<string> m_adminList = new();
+    /// <summary>The players of the session, as the network lists them; another machine's player is added by the caller.</summary>
+    public readonly List<PlayerInfo> m_players = new();
+
+    public struct PlayerInfo
+    {
+        public ZDOID m_characterID;
+        public CrossNetworkUserInfo m_userInfo;
+    }
 
     public void Awake()
     {
@@ -34,6 +42,12 @@ public class ZNet : MonoBehaviour
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
     public bool LocalPlayerIsAdminOrHost() => IsServer() || IsAdmin(m_hostName);
+    public List<PlayerInfo> GetPlayerList() => m_players;
+}
+
+public struct CrossNetworkUserInfo
+{
+    public Splatform.PlatformUserID m_id;
 }
 
 public interface ISocket

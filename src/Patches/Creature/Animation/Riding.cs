@@ -462,6 +462,8 @@ namespace WildHorses.Patches.Creature.Animation
             
             // Find sadle doodad controller to get creature
             var sadleControllers = UnityEngine.Object.FindObjectsByType<Sadle>(FindObjectsSortMode.None);
+            Sadle mount = null;
+            float nearest = 5.0f;
             foreach (Sadle sadle in sadleControllers)
             {
                 if (sadle == null || sadle.m_character == null)
@@ -469,15 +471,16 @@ namespace WildHorses.Patches.Creature.Animation
                 
                 // Check if this is the sender's mount by checking position
                 float distance = Vector3.Distance(senderPlayer.transform.position, sadle.transform.position);
-                // The mount is located by proximity: the first saddle within 5 m of the sender.
-                // FindObjectsSortMode.None gives no guaranteed order when several qualify.
-                if (distance < 5.0f)
+                // The mount is located by proximity: the nearest saddle within 5 m of the sender.
+                if (distance < nearest)
                 {
-                    // Apply the custom riding animation configured for this creature
-                    Riding.ApplyCustomAnimationController(sadle.m_character.gameObject, senderPlayer);
-                    break;
+                    mount = sadle;
+                    nearest = distance;
                 }
             }
+            // Apply the custom riding animation configured for this creature
+            if (mount != null)
+                Riding.ApplyCustomAnimationController(mount.m_character.gameObject, senderPlayer);
         }
         
         /// <summary>

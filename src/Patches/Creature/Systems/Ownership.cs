@@ -19,12 +19,23 @@ public static class Ownership
         // An empty string means "no ID". AssignOwnership refuses it, and the list command stops on
         // it.
         if ((UnityEngine.Object)player == (UnityEngine.Object)null) return string.Empty;
+        else if ((UnityEngine.Object)player != (UnityEngine.Object)Player.m_localPlayer)
+        {
+            // Another player's ID is the platform user that the network's player list gives for
+            // that character, written as the local user's would be. A player not listed has none.
+            foreach (ZNet.PlayerInfo info in ZNet.instance.GetPlayerList())
+            {
+                if (info.m_characterID == player.GetZDOID())
+                    return Splatform.PlatformManager.DistributionPlatform.Platform.ToString() == "Steam" ? info.m_userInfo.m_id.m_userID : info.m_userInfo.m_id.ToString();
+            }
+            return string.Empty;
+        }
         else
         {
             try
             {
-                // The Steam branch runs only when the platform's name is exactly "Steam". Any
-                // other platform uses its own user ID.
+                // The local player: the Steam branch runs only when the platform's name is
+                // exactly "Steam". Any other platform uses its own user ID.
                 return Splatform.PlatformManager.DistributionPlatform.Platform.ToString() == "Steam" ? Steamworks.SteamUser.GetSteamID().ToString() : ((Splatform.IUser)Splatform.PlatformManager.DistributionPlatform.LocalUser).PlatformUserID.ToString();
             }
             catch
@@ -224,10 +235,11 @@ public static class Ownership
                     string newOwnerId = GetPlayerSteamId(newOwner);
                     if ((UnityEngine.Object)creature.m_nview != (UnityEngine.Object)null)
                     {
-                        // Only the owner ID string travels, not the player. The server resolves it
-                        // back to a player by calling GetPlayerSteamId on each player it knows, so
-                        // an ID that matches nobody there changes nothing.
-                        creature.m_nview.InvokeRPC(GetRpcName("TransferOwnership"), new object[] { newOwnerId });
+                        // Only the owner ID string travels, not the player. It goes to every peer,
+                        // so that the server, which alone applies it, gets it whoever owns the ZDO.
+                        // The server resolves it back to a player by calling GetPlayerSteamId on
+                        // each player it knows, so an ID that matches nobody there changes nothing.
+                        creature.m_nview.InvokeRPC(ZNetView.Everybody, GetRpcName("TransferOwnership"), new object[] { newOwnerId });
                     }
                     // True here only means the request was sent. The server drops it unless the
                     // sender is an admin, so the console may report success when nothing changed.
@@ -271,10 +283,10 @@ public static class Ownership
                 }
                 else
                 {
-                    // send rpc if we don't own it
+                    // send rpc if we don't own it, to every peer as above
                     if ((UnityEngine.Object)creature.m_nview != (UnityEngine.Object)null)
                     {
-                        creature.m_nview.InvokeRPC(GetRpcName("RemoveOwnership"));
+                        creature.m_nview.InvokeRPC(ZNetView.Everybody, GetRpcName("RemoveOwnership"));
                     }
                     return true;
                 }
@@ -375,11 +387,13 @@ public static class Ownership
             ZDO zdo = tameable.m_nview.GetZDO();
             if ((object)zdo == null) return;
 
-            // With no local player on this peer (for example a dedicated server), nothing is
-            // assigned here and the first command assigns the owner instead.
-            if ((UnityEngine.Object)Player.m_localPlayer != (UnityEngine.Object)null)
+            // The tamer is the player nearest the creature when it is tamed, on whichever peer
+            // tames it. With no player on this peer, nothing is assigned here and the first
+            // command assigns the owner instead.
+            Player tamer = Player.GetClosestPlayer(__instance.transform.position, float.MaxValue);
+            if ((UnityEngine.Object)tamer != (UnityEngine.Object)null)
             {
-                AssignOwnership(__instance, Player.m_localPlayer);
+                AssignOwnership(__instance, tamer);
             }
         }
     }
@@ -394,14 +408,14 @@ public static class Ownership
             ZDO zdo = __instance.m_nview.GetZDO();
             if ((object)zdo == null) return;
 
-            // if tamed and an owner is set, take over the network ownership of the object
+            // if tamed and the local player is its owner, take over the network ownership of the object
             if (zdo.GetBool("tamed", false))
             {
                 string ownerSteamId = zdo.GetString("tamed_owner_steamid", "");
-                if (!string.IsNullOrEmpty(ownerSteamId))
+                if (!string.IsNullOrEmpty(ownerSteamId) && (UnityEngine.Object)Player.m_localPlayer != (UnityEngine.Object)null && GetPlayerSteamId(Player.m_localPlayer) == ownerSteamId)
                 {
-                    // Runs on every peer that loads a tamed creature with an owner. That peer
-                    // takes ZDO ownership, whoever the recorded owner is.
+                    // Only the recorded owner's peer takes ZDO ownership; the others leave it as
+                    // it is.
                     zdo.SetOwner(ZDOMan.instance.m_sessionID);
                 }
             }

@@ -396,8 +396,9 @@ namespace WildHorses.Patches.Creature.Systems
         }
 
         /// <summary>
-        /// The armour child is looked up first. If it is missing, the method returns before any
-        /// ZDO, Armor or inventory change, and the item is not consumed. With an invalid view the
+        /// The armour child is looked up first. If it is missing, or the creature already wears
+        /// the armour, the method returns before any ZDO, Armor or inventory change, and the item
+        /// is not consumed. With an invalid view the
         /// item is still removed and the message shown, but no armoured state is stored. The
         /// message receives {0} as the base saddle display name and {1} as the item name.
         /// </summary>
@@ -435,6 +436,11 @@ namespace WildHorses.Patches.Creature.Systems
                 player.Message(MessageHud.MessageType.Center, $"Could not find visual {visualName} on {tameable.GetHoverName()}", 0, null);
                 return;
             }
+            if (tameable.m_nview.IsValid() && tameable.m_nview.GetZDO().GetBool(ZDO_KEY_HAS_ARMOR, false))
+            {
+                player.Message(MessageHud.MessageType.Center, string.Format(matchingMapping.AlreadyHasSaddleMessage, tameable.GetHoverName(), matchingMapping.UpgradeItemDisplayName), 0, null);
+                return;
+            }
 
             // Show the armored visual
             saddleVisual.gameObject.SetActive(true);
@@ -470,8 +476,9 @@ namespace WildHorses.Patches.Creature.Systems
 
         /// <summary>
         /// Sizes come from the per-prefab Inventory config. With no config, or no Container with an
-        /// inventory, nothing changes. Only items whose slot lies inside the new grid are carried
-        /// over. Shrinking 5x3 to 4x2, for example, moves only items at x &lt; 4 and y &lt; 2.
+        /// inventory, nothing changes. Items whose slot lies inside the new grid keep it. Shrinking
+        /// 5x3 to 4x2, for example, keeps the slots of items at x &lt; 4 and y &lt; 2; the others
+        /// take a free slot, or drop beside the creature when none is left.
         /// </summary>
         private static void ResizeInventoryForArmor(Tameable tameable, bool hasArmor)
         {
@@ -516,6 +523,11 @@ namespace WildHorses.Patches.Creature.Systems
                         }
                     }
                 }
+            }
+            foreach (ItemDrop.ItemData item in oldInventory.GetAllItems().ToList())
+            {
+                if (!container.m_inventory.AddItem(item))
+                    ItemDrop.DropItem(item, item.m_stack, tameable.transform.position + Vector3.up, Quaternion.identity);
             }
             
             // Update the container's width and height
