@@ -957,90 +957,90 @@ namespace WildHorses.YAML
             yaml.AppendLine("  # ===== DAMAGE TYPES =====");
             if (item.DamageTrue.HasValue)
             {
-              yaml.AppendLine(PadToColumn($"  damage_true: {F(item.DamageTrue)}", 100) + $"# Default: {F(item.DamageTrue)} | True damage");
+              yaml.AppendLine(PadToColumn($"  damage_true: {item.DamageTrue.Value}", 100) + $"# Default: {item.DamageTrue.Value} | True damage");
               if (item.DamageTruePerLevel.HasValue)
               {
-                yaml.AppendLine(PadToColumn($"  damage_true_per_level: {F(item.DamageTruePerLevel)}", 100) + $"# Default: {F(item.DamageTruePerLevel)} | True damage per level");
+                yaml.AppendLine(PadToColumn($"  damage_true_per_level: {item.DamageTruePerLevel.Value}", 100) + $"# Default: {item.DamageTruePerLevel.Value} | True damage per level");
               }
             }
             if (item.DamageSlash.HasValue)
             {
-              yaml.AppendLine(PadToColumn($"  damage_slash: {F(item.DamageSlash)}", 100) + $"# Default: {F(item.DamageSlash)} | Slash damage");
+              yaml.AppendLine(PadToColumn($"  damage_slash: {item.DamageSlash.Value}", 100) + $"# Default: {item.DamageSlash.Value} | Slash damage");
               if (item.DamageSlashPerLevel.HasValue)
               {
-                yaml.AppendLine(PadToColumn($"  damage_slash_per_level: {F(item.DamageSlashPerLevel)}", 100) + $"# Default: {F(item.DamageSlashPerLevel)} | Slash damage per level");
+                yaml.AppendLine(PadToColumn($"  damage_slash_per_level: {item.DamageSlashPerLevel.Value}", 100) + $"# Default: {item.DamageSlashPerLevel.Value} | Slash damage per level");
               }
             }
             if (item.DamagePierce.HasValue)
             {
-              yaml.AppendLine(PadToColumn($"  damage_pierce: {F(item.DamagePierce)}", 100) + $"# Default: {F(item.DamagePierce)} | Pierce damage");
+              yaml.AppendLine(PadToColumn($"  damage_pierce: {item.DamagePierce.Value}", 100) + $"# Default: {item.DamagePierce.Value} | Pierce damage");
               if (item.DamagePiercePerLevel.HasValue)
               {
-                yaml.AppendLine(PadToColumn($"  damage_pierce_per_level: {F(item.DamagePiercePerLevel)}", 100) + $"# Default: {F(item.DamagePiercePerLevel)} | Pierce damage per level");
+                yaml.AppendLine(PadToColumn($"  damage_pierce_per_level: {item.DamagePiercePerLevel.Value}", 100) + $"# Default: {item.DamagePiercePerLevel.Value} | Pierce damage per level");
               }
             }
             if (item.DamageBlunt.HasValue)
             {
-              yaml.AppendLine(PadToColumn($"  damage_blunt: {F(item.DamageBlunt)}", 100) + $"# Default: {F(item.DamageBlunt)} | Blunt damage");
+              yaml.AppendLine(PadToColumn($"  damage_blunt: {item.DamageBlunt.Value}", 100) + $"# Default: {item.DamageBlunt.Value} | Blunt damage");
               if (item.DamageBluntPerLevel.HasValue)
               {
-                yaml.AppendLine(PadToColumn($"  damage_blunt_per_level: {F(item.DamageBluntPerLevel)}", 100) + $"# Default: {F(item.DamageBluntPerLevel)} | Blunt damage per level");
+                yaml.AppendLine(PadToColumn($"  damage_blunt_per_level: {item.DamageBluntPerLevel.Value}", 100) + $"# Default: {item.DamageBluntPerLevel.Value} | Blunt damage per level");
               }
             }
             if (item.DamageChop.HasValue)
             {
-              yaml.AppendLine(PadToColumn($"  damage_chop: {F(item.DamageChop)}", 100) + $"# Default: {F(item.DamageChop)} | Chop damage");
+              yaml.AppendLine(PadToColumn($"  damage_chop: {item.DamageChop.Value}", 100) + $"# Default: {item.DamageChop.Value} | Chop damage");
               if (item.DamageChopPerLevel.HasValue)
               {
-                yaml.AppendLine(PadToColumn($"  damage_chop_per_level: {F(item.DamageChopPerLevel)}", 100) + $"# Default: {F(item.DamageChopPerLevel)} | Chop damage per level");
+                yaml.AppendLine(PadToColumn($"  damage_chop_per_level: {item.DamageChopPerLevel.Value}", 100) + $"# Default: {item.DamageChopPerLevel.Value} | Chop damage per level");
               }
             }
             if (item.DamagePickaxe.HasValue)
             {
-              yaml.AppendLine(PadToColumn($"  damage_pickaxe: {F(item.DamagePickaxe)}", 100) + $"# Default: {F(item.DamagePickaxe)} | Pickaxe damage");
+              yaml.AppendLine(PadToColumn($"  damage_pickaxe: {item.DamagePickaxe.Value}", 100) + $"# Default: {item.DamagePickaxe.Value} | Pickaxe damage");
               if (item.DamagePickaxePerLevel.HasValue)
               {
-                yaml.AppendLine(PadToColumn($"  damage_pickaxe_per_level: {F(item.DamagePickaxePerLevel)}", 100) + $"# Default: {F(item.DamagePickaxePerLevel)} | Pickaxe damage per level");
+                yaml.AppendLine(PadToColumn($"  damage_pickaxe_per_level: {item.DamagePickaxePerLevel.Value}", 100) + $"# Default: {item.DamagePickaxePerLevel.Value} | Pickaxe damage per level");
               }
             }
             if (item.DamageFire.HasValue)
             {
-              yaml.AppendLine(PadToColumn($"  damage_fire: {F(item.DamageFire)}", 100) + $"# Default: {F(item.DamageFire)} | Fire damage");
+              yaml.AppendLine(PadToColumn($"  damage_fire: {item.DamageFire.Value}", 100) + $"# Default: {item.DamageFire.Value} | Fire damage");
               if (item.DamageFirePerLevel.HasValue)
               {
-                yaml.AppendLine(PadToColumn($"  damage_fire_per_level: {F(item.DamageFirePerLevel)}", 100) + $"# Default: {F(item.DamageFirePerLevel)} | Fire damage per level");
+                yaml.AppendLine(PadToColumn($"  damage_fire_per_level: {item.DamageFirePerLevel.Value}", 100) + $"# Default: {item.DamageFirePerLevel.Value} | Fire damage per level");
               }
             }
             if (item.DamagePoison.HasValue)
             {
-              yaml.AppendLine(PadToColumn($"  damage_poison: {F(item.DamagePoison)}", 100) + $"# Default: {F(item.DamagePoison)} | Poison damage");
+              yaml.AppendLine(PadToColumn($"  damage_poison: {item.DamagePoison.Value}", 100) + $"# Default: {item.DamagePoison.Value} | Poison damage");
               if (item.DamagePoisonPerLevel.HasValue)
               {
-                yaml.AppendLine(PadToColumn($"  damage_poison_per_level: {F(item.DamagePoisonPerLevel)}", 100) + $"# Default: {F(item.DamagePoisonPerLevel)} | Poison damage per level");
+                yaml.AppendLine(PadToColumn($"  damage_poison_per_level: {item.DamagePoisonPerLevel.Value}", 100) + $"# Default: {item.DamagePoisonPerLevel.Value} | Poison damage per level");
               }
             }
             if (item.DamageFrost.HasValue)
             {
-              yaml.AppendLine(PadToColumn($"  damage_frost: {F(item.DamageFrost)}", 100) + $"# Default: {F(item.DamageFrost)} | Frost damage");
+              yaml.AppendLine(PadToColumn($"  damage_frost: {item.DamageFrost.Value}", 100) + $"# Default: {item.DamageFrost.Value} | Frost damage");
               if (item.DamageFrostPerLevel.HasValue)
               {
-                yaml.AppendLine(PadToColumn($"  damage_frost_per_level: {F(item.DamageFrostPerLevel)}", 100) + $"# Default: {F(item.DamageFrostPerLevel)} | Frost damage per level");
+                yaml.AppendLine(PadToColumn($"  damage_frost_per_level: {item.DamageFrostPerLevel.Value}", 100) + $"# Default: {item.DamageFrostPerLevel.Value} | Frost damage per level");
               }
             }
             if (item.DamageLightning.HasValue)
             {
-              yaml.AppendLine(PadToColumn($"  damage_lightning: {F(item.DamageLightning)}", 100) + $"# Default: {F(item.DamageLightning)} | Lightning damage");
+              yaml.AppendLine(PadToColumn($"  damage_lightning: {item.DamageLightning.Value}", 100) + $"# Default: {item.DamageLightning.Value} | Lightning damage");
               if (item.DamageLightningPerLevel.HasValue)
               {
-                yaml.AppendLine(PadToColumn($"  damage_lightning_per_level: {F(item.DamageLightningPerLevel)}", 100) + $"# Default: {F(item.DamageLightningPerLevel)} | Lightning damage per level");
+                yaml.AppendLine(PadToColumn($"  damage_lightning_per_level: {item.DamageLightningPerLevel.Value}", 100) + $"# Default: {item.DamageLightningPerLevel.Value} | Lightning damage per level");
               }
             }
             if (item.DamageSpirit.HasValue)
             {
-              yaml.AppendLine(PadToColumn($"  damage_spirit: {F(item.DamageSpirit)}", 100) + $"# Default: {F(item.DamageSpirit)} | Spirit damage");
+              yaml.AppendLine(PadToColumn($"  damage_spirit: {item.DamageSpirit.Value}", 100) + $"# Default: {item.DamageSpirit.Value} | Spirit damage");
               if (item.DamageSpiritPerLevel.HasValue)
               {
-                yaml.AppendLine(PadToColumn($"  damage_spirit_per_level: {F(item.DamageSpiritPerLevel)}", 100) + $"# Default: {F(item.DamageSpiritPerLevel)} | Spirit damage per level");
+                yaml.AppendLine(PadToColumn($"  damage_spirit_per_level: {item.DamageSpiritPerLevel.Value}", 100) + $"# Default: {item.DamageSpiritPerLevel.Value} | Spirit damage per level");
               }
             }
             yaml.AppendLine();

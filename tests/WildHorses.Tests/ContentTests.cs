@@ -39,12 +39,12 @@ public class ContentTests
 
         Character live = Scene.Spawn("wh_horse_white_wild", Vector3.forward * 3);
         EditYaml("Creatures.yml", y => y.Set("wh_horse_white_wild", "health", "777").Set("wh_horse_white_wild", "name", "Snowy")
-            .Set("wh_horse_white_wild", "speed", "7").Set("wh_horse_white_wild", "fed_duration", "300")
+            .Set("wh_horse_white_wild", "speed", "7").Set("wh_horse_white_wild", "fed_duration", "300").Set("wh_horse_white_wild", "swim_depth", "1.5")
             .Set("wh_horse_white_wild", "drops", "{Tar: {amount: {min: 2, max: 3}, drop_chance: 0.5}}")
             .SetAll("wh_horse_white_wild", Effects.Select(k => (k, "fx_" + k))), () =>
         {
             FirstSpawn();
-            Assert.Equal((777f, 7f, 300f), (prefab.GetComponent<Humanoid>().m_health, prefab.GetComponent<Character>().m_speed, prefab.GetComponent<Tameable>().m_fedDuration));
+            Assert.Equal((777f, 7f, 300f, 1.5f), (prefab.GetComponent<Humanoid>().m_health, prefab.GetComponent<Character>().m_speed, prefab.GetComponent<Tameable>().m_fedDuration, prefab.GetComponent<Character>().m_swimDepth));
             Assert.Equal((777f, 7f, 300f), (((Humanoid)live).m_health, live.m_speed, live.GetComponent<Tameable>().m_fedDuration));
             Assert.Equal(("Snowy", "Snowy"), (prefab.GetComponent<Character>().m_name, live.m_name));
             tar = Assert.Single(prefab.GetComponent<CharacterDrop>().m_drops);
@@ -99,6 +99,16 @@ public class ContentTests
             Assert.Equal(6, Recipe("wh_horse_saddle").m_resources.Single(r => r.m_resItem.name == "LeatherScraps").m_amount);
         });
         Assert.Equal((10f, "piece_workbench"), (shared.m_weight, Recipe("wh_horse_saddle").m_craftingStation.name));
+
+        // A description with a colon and a hash is read back as written after the file is saved.
+        EditYaml("Items.yml", y => y.Set("wh_horse_saddle", "description", "\"Rides: well #1\"").Set("wh_horse_saddle", "weight", ""), () =>
+        {
+            ObjectDB.instance.Awake(); // the refresh fills the weight and saves the file
+            EditFile("Items.yml", y => y.Set("wh_horse_saddle", "weight", "12"));
+            FirstSpawn();
+            var config = WildHorsesPlugin.ItemYaml.GetConfig("wh_horse_saddle");
+            Assert.Equal(("Rides: well #1", 12f), (config.Description, config.Weight));
+        });
     }
 
     [Fact]
@@ -121,6 +131,12 @@ public class ContentTests
         string yaml = File.ReadAllText(Path.Combine(Dir, "Inventory.yml"));
         Assert.Equal(Colours.Select(c => $"wh_horse_{c}_wild"), Regex.Matches(yaml, @"(?m)^(\w+):").Select(m => m.Groups[1].Value));
         Assert.Equal(3, Scene.SpawnTamed().GetComponentInChildren<Container>().GetInventory().GetWidth());
+        EditYaml("Inventory.yml", y => y.Set("wh_horse_white_wild", "width", "[5"), () =>
+        {
+            string broken = File.ReadAllText(Path.Combine(Dir, "Inventory.yml"));
+            WildHorses.Registration.Inventory.RegisterAll(); // as at the start: a file that does not parse is left for the user to fix
+            Assert.Equal(broken, File.ReadAllText(Path.Combine(Dir, "Inventory.yml")));
+        });
 
         EditYaml("Inventory.yml", y => y.Set("wh_horse_white_wild", "width", "5").Set("wh_horse_white_wild", "height", "2"), () =>
         {

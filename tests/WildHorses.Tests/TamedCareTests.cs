@@ -166,12 +166,18 @@ public class TamedCareTests
         Assert.True(Shown(horse, "saddlearmor"));
         Assert.Equal(40f, horse.GetComponent<Armor>().GetMaxArmor());
         Assert.Equal((4, 3), Size(horse));
-        Assert.Equal(3, Scene.Player.GetInventory().GetAllItems().Count); // the three refused, not the two used
+        Use("wh_horse_saddle_armor", horse);
+        Assert.Equal("$wh_horse_white already has a Armored Horse Saddle", Scene.LastMessage);
+        Assert.Equal(4, Scene.Player.GetInventory().GetAllItems().Count); // the three refused and the second armour, not the two used
+        foreach (var (prefab, x, y) in new[] { ("Wood", 0, 0), ("Wood", 1, 0), ("Tar", 3, 2), ("Tar", 0, 2) })
+            Bag(horse).GetInventory().AddItem(Item(prefab), x, y);
 
         Scene.Press(KeyCode.E, KeyCode.LeftShift);
         Assert.False(horse.GetComponent<Tameable>().HaveSaddle());
         Assert.False(Shown(horse, "saddlearmor"));
         Assert.Equal((3, 1), Size(horse));
+        Assert.Equal(3, Bag(horse).GetInventory().GetAllItems().Count); // what lay outside the base bag fills it, the rest drops
+        Assert.Single(Dropped("Tar"));
         Assert.Single(Dropped("wh_horse_saddle"));
         Assert.Single(Dropped("wh_horse_saddle_armor"));
 
