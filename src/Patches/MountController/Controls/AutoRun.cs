@@ -38,11 +38,11 @@ namespace WildHorses.Patches.MountController.Controls
                 }
 
                 // Kontrola klávesy pro toggle
-                bool autoRunEnabled = WildHorses.Registration.Config.AutoRunKey != null;
+                bool hasAutoRunKey = WildHorses.Registration.Config.AutoRunKey != null;
                 // The toggle key cycles: the first press enables auto-run with the camera locked,
                 // and later presses flip camera unlock while auto-run stays on.
-                bool autoRunKeyDown = autoRunEnabled && Core.MountController.Input.GetKeyDown(WildHorses.Registration.Config.AutoRunKey.Value.MainKey);
-                if (autoRunEnabled && autoRunKeyDown)
+                bool autoRunKeyDown = hasAutoRunKey && Core.MountController.Input.GetKeyDown(WildHorses.Registration.Config.AutoRunKey.Value.MainKey);
+                if (hasAutoRunKey && autoRunKeyDown)
                 {
                     // Pokud už je auto-run zapnutý, přepni camera unlock
                     if (s_autoRunEnabled)
