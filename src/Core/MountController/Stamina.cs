@@ -6,7 +6,7 @@ namespace WildHorses.Core.MountController
 {
     public class Stamina : MonoBehaviour
     {
-        internal static bool m_wasStaminaDrained;
+        internal static bool s_wasStaminaDrained;
         /// <summary>
         /// This field is static, so one attack cooldown is shared by every mount and rider in the
         /// process.
@@ -31,7 +31,7 @@ namespace WildHorses.Core.MountController
             if (m_saddle != null)
             {
                 float stamina = m_saddle.GetStamina();
-                if (stamina < Config.AttackStaminaCost.Value) m_wasStaminaDrained = true;
+                if (stamina < Config.AttackStaminaCost.Value) s_wasStaminaDrained = true;
             }
         }
 
