@@ -164,11 +164,11 @@ namespace WildHorses.Patches.MountController
                     // The key map depends on whether the creature is flying. The first pressed key
                     // in iteration order wins, so only one attack fires per frame.
                     var availableAttacks = mountComponent.m_character.m_flying ? attackConfig.AirAttacks : attackConfig.GroundAttacks;
-                    foreach (var attack_pair in availableAttacks)
+                    foreach (var attackPair in availableAttacks)
                     {
-                        if (Input.GetKeyDown(attack_pair.Key))
+                        if (Input.GetKeyDown(attackPair.Key))
                         {
-                            ExecuteAttack(mountComponent, attack_pair.Value);
+                            ExecuteAttack(mountComponent, attackPair.Value);
                             break;
                         }
                     }
