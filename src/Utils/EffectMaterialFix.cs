@@ -379,7 +379,7 @@ public static class VanillaShaders
         if (s_cacheBuilt) return;
 
         var allShaders = Resources.FindObjectsOfTypeAll<Shader>();
-        var vanillaShaders = new Dictionary<string, Shader>();
+        var unsupportedShaders = new Dictionary<string, Shader>();
         
         foreach (var shader in allShaders)
         {
@@ -395,14 +395,14 @@ public static class VanillaShaders
             {
                 if (!s_shaderCache.ContainsKey(shader.name))
                 {
-                    vanillaShaders[shader.name] = shader;
+                    unsupportedShaders[shader.name] = shader;
                 }
             }
         }
         
         // Fills only the names that never had a supported shader. For example, an unsupported "X"
         // seen before a supported "X" is dropped here.
-        foreach (var kvp in vanillaShaders)
+        foreach (var kvp in unsupportedShaders)
         {
             if (!s_shaderCache.ContainsKey(kvp.Key))
             {
@@ -411,7 +411,7 @@ public static class VanillaShaders
         }
         
         var allMaterials = Resources.FindObjectsOfTypeAll<Material>();
-        var vanillaMaterials = new Dictionary<string, Material>();
+        var unsupportedMaterials = new Dictionary<string, Material>();
         
         foreach (var mat in allMaterials)
         {
@@ -434,12 +434,12 @@ public static class VanillaShaders
             {
                 if (!s_materialCache.ContainsKey(mat.name))
                 {
-                    vanillaMaterials[mat.name] = mat;
+                    unsupportedMaterials[mat.name] = mat;
                 }
             }
         }
         
-        foreach (var kvp in vanillaMaterials)
+        foreach (var kvp in unsupportedMaterials)
         {
             if (!s_materialCache.ContainsKey(kvp.Key))
             {
