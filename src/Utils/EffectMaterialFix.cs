@@ -627,7 +627,7 @@ public static class VanillaShaders
         
         // Uses the cache built on world load. Before that the cache is empty and nothing is
         // replaced.
-        var vanillaMat = FindVanillaMaterialLive(baseMaterialName);
+        var vanillaMat = FindCachedVanillaMaterial(baseMaterialName);
         if (vanillaMat != null)
         {
             s_totalFixed++;
@@ -637,7 +637,7 @@ public static class VanillaShaders
         return null;
     }
     
-    private static Material? FindVanillaMaterialLive(string materialName)
+    private static Material? FindCachedVanillaMaterial(string materialName)
     {
         s_vanillaMaterialCache.TryGetValue(materialName, out var mat);
         return mat;
