@@ -68,8 +68,7 @@ namespace WildHorses.Core.MountController {
       }
       
       // Also try direct ZInput as fallback for config keys
-      bool directResult = ZInput.GetKeyDown(key, true);
-      if (directResult) {
+      if (ZInput.GetKeyDown(key, true)) {
         return true;
       }
       
@@ -84,8 +83,7 @@ namespace WildHorses.Core.MountController {
       
       // Also try direct ZInput as fallback for config keys
       if (!trackedResult) {
-        bool directResult = ZInput.GetKey(key, true);
-        if (directResult) {
+        if (ZInput.GetKey(key, true)) {
           return true;
         }
       }
