@@ -129,7 +129,7 @@ namespace WildHorses.Registration
         /// </summary>
         private static AttackStats ExtractAttackStats(ItemManager.Item item)
         {
-            var itemData = item.Prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            var shared = item.Prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
 
             // The status effect is stored by name, or null when there is none. Stamina and
             // Cooldown start at 0, and Stamina.cs treats a value of 0 or below as "use the global
@@ -138,36 +138,36 @@ namespace WildHorses.Registration
             {
                 Damage = new DamageValues
                 {
-                    True = itemData.m_damages.m_damage,
-                    Slash = itemData.m_damages.m_slash,
-                    Pierce = itemData.m_damages.m_pierce,
-                    Blunt = itemData.m_damages.m_blunt,
-                    Chop = itemData.m_damages.m_chop,
-                    Pickaxe = itemData.m_damages.m_pickaxe,
-                    Fire = itemData.m_damages.m_fire,
-                    Poison = itemData.m_damages.m_poison,
-                    Frost = itemData.m_damages.m_frost,
-                    Lightning = itemData.m_damages.m_lightning,
-                    Spirit = itemData.m_damages.m_spirit
+                    True = shared.m_damages.m_damage,
+                    Slash = shared.m_damages.m_slash,
+                    Pierce = shared.m_damages.m_pierce,
+                    Blunt = shared.m_damages.m_blunt,
+                    Chop = shared.m_damages.m_chop,
+                    Pickaxe = shared.m_damages.m_pickaxe,
+                    Fire = shared.m_damages.m_fire,
+                    Poison = shared.m_damages.m_poison,
+                    Frost = shared.m_damages.m_frost,
+                    Lightning = shared.m_damages.m_lightning,
+                    Spirit = shared.m_damages.m_spirit
                 },
-                Knockback = itemData.m_attackForce,
-                BackstabBonus = itemData.m_backstabBonus,
-                AttackStamina = itemData.m_attack.m_attackStamina,
-                DamageMultiplier = itemData.m_attack.m_damageMultiplier,
-                ForceMultiplier = itemData.m_attack.m_forceMultiplier,
-                StaggerMultiplier = itemData.m_attack.m_staggerMultiplier,
-                AttackStatusEffect = itemData.m_attackStatusEffect != null ? itemData.m_attackStatusEffect.name : null,
-                AttackStatusEffectChance = itemData.m_attackStatusEffectChance,
-                AttackRange = itemData.m_attack.m_attackRange,
-                AttackAngle = itemData.m_attack.m_attackAngle,
-                AttackHeight = itemData.m_attack.m_attackHeight,
-                AttackRayWidth = itemData.m_attack.m_attackRayWidth,
-                AIAttackRange = itemData.m_aiAttackRange,
-                AIAttackRangeMin = itemData.m_aiAttackRangeMin,
-                AIAttackInterval = itemData.m_aiAttackInterval,
-                AIAttackMaxAngle = itemData.m_aiAttackMaxAngle,
-                SpeedFactor = itemData.m_attack.m_speedFactor,
-                ToolTier = itemData.m_toolTier,
+                Knockback = shared.m_attackForce,
+                BackstabBonus = shared.m_backstabBonus,
+                AttackStamina = shared.m_attack.m_attackStamina,
+                DamageMultiplier = shared.m_attack.m_damageMultiplier,
+                ForceMultiplier = shared.m_attack.m_forceMultiplier,
+                StaggerMultiplier = shared.m_attack.m_staggerMultiplier,
+                AttackStatusEffect = shared.m_attackStatusEffect != null ? shared.m_attackStatusEffect.name : null,
+                AttackStatusEffectChance = shared.m_attackStatusEffectChance,
+                AttackRange = shared.m_attack.m_attackRange,
+                AttackAngle = shared.m_attack.m_attackAngle,
+                AttackHeight = shared.m_attack.m_attackHeight,
+                AttackRayWidth = shared.m_attack.m_attackRayWidth,
+                AIAttackRange = shared.m_aiAttackRange,
+                AIAttackRangeMin = shared.m_aiAttackRangeMin,
+                AIAttackInterval = shared.m_aiAttackInterval,
+                AIAttackMaxAngle = shared.m_aiAttackMaxAngle,
+                SpeedFactor = shared.m_attack.m_speedFactor,
+                ToolTier = shared.m_toolTier,
                 Stamina = 0f,
                 Cooldown = 0f,
             };
