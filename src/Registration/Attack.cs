@@ -196,8 +196,7 @@ namespace WildHorses.Registration
                     continue;
                 }
 
-                var item = new ItemManager.Item(prefab, true);
-                items.Add(item);
+                items.Add(new ItemManager.Item(prefab, true));
             }
 
             RefreshAttackConfigs(items.ToArray());

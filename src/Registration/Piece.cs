@@ -165,10 +165,9 @@ namespace WildHorses.Registration
             var stationExtension = piece.Prefab?.GetComponent<StationExtension>();
             if (stationExtension != null && stationExtension.m_craftingStation != null)
             {
-                var prefabName = stationExtension.m_craftingStation.name;
                 // Station prefabs not in the known list give "Custom", and the raw prefab name is
                 // then kept in CustomExtendStation.
-                var craftingTable = GetCraftingTableFromPrefabName(prefabName);
+                var craftingTable = GetCraftingTableFromPrefabName(stationExtension.m_craftingStation.name);
                 config.ExtendsStation = craftingTable;
                 
                 if (craftingTable == "Custom")
