@@ -46,11 +46,11 @@ public static class Effect
 
     // === FOOTSTEP EFFECTS ===
     // SFX Events
-    public static GameObject? PlayerWhistleSFX { get; private set; }
     /// <summary>
     /// Whistle sits in the footstep section but is set by RegisterMiscEffects, not
     /// RegisterFootstepEffects.
     /// </summary>
+    public static GameObject? PlayerWhistleSFX { get; private set; }
     public static GameObject? CreatureFootstepSwimSFX { get; private set; }
 
     // VFX Events
@@ -62,11 +62,11 @@ public static class Effect
     public static GameObject? CreatureFootstepTarVFX { get; private set; }
 
     // Jump/Land variant effects
-    public static GameObject? CreatureFootstepLandVFX { get; private set; }
     /// <summary>
     /// The land prefabs are named "fx_wh_creature_land..." without "footstep", unlike their
     /// property names, so search the bundle by the string rather than the property.
     /// </summary>
+    public static GameObject? CreatureFootstepLandVFX { get; private set; }
     public static GameObject? CreatureFootstepLandWaterVFX { get; private set; }
     public static GameObject? CreatureFootstepLandTarVFX { get; private set; }
 
