@@ -43,11 +43,11 @@ public class InvariantDoubleConverter : IYamlTypeConverter
     public object? ReadYaml(IParser parser, Type type, ObjectDeserializer rootDeserializer)
     {
         Scalar scalar = parser.Consume<Scalar>();
-        if (string.IsNullOrEmpty(scalar.Value)) return type == typeof(double?) ? null : (object)0.0;
+        if (string.IsNullOrEmpty(scalar.Value)) return type == typeof(double?) ? null : 0.0;
         if (double.TryParse(scalar.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double result)) return result;
         string normalized = scalar.Value.Replace(',', '.');
         if (double.TryParse(normalized, NumberStyles.Float, CultureInfo.InvariantCulture, out result)) return result;
-        return type == typeof(double?) ? null : (object)0.0;
+        return type == typeof(double?) ? null : 0.0;
     }
 
     public void WriteYaml(IEmitter emitter, object? value, Type type, ObjectSerializer serializer)
@@ -64,11 +64,11 @@ public class InvariantDecimalConverter : IYamlTypeConverter
     public object? ReadYaml(IParser parser, Type type, ObjectDeserializer rootDeserializer)
     {
         Scalar scalar = parser.Consume<Scalar>();
-        if (string.IsNullOrEmpty(scalar.Value)) return type == typeof(decimal?) ? null : (object)0m;
+        if (string.IsNullOrEmpty(scalar.Value)) return type == typeof(decimal?) ? null : 0m;
         if (decimal.TryParse(scalar.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal result)) return result;
         string normalized = scalar.Value.Replace(',', '.');
         if (decimal.TryParse(normalized, NumberStyles.Float, CultureInfo.InvariantCulture, out result)) return result;
-        return type == typeof(decimal?) ? null : (object)0m;
+        return type == typeof(decimal?) ? null : 0m;
     }
 
     public void WriteYaml(IEmitter emitter, object? value, Type type, ObjectSerializer serializer)
