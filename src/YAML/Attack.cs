@@ -288,49 +288,49 @@ private static void ApplyAll()
         var stats = GetStats(item.Prefab.name);
         if (stats == null) return;
 
-        var itemData = item.Prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+        var shared = item.Prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
 
         if (stats.Damage != null)
         {
-            if (stats.Damage.True != null) itemData.m_damages.m_damage = stats.Damage.True.Value;
-            if (stats.Damage.Slash != null) itemData.m_damages.m_slash = stats.Damage.Slash.Value;
-            if (stats.Damage.Pierce != null) itemData.m_damages.m_pierce = stats.Damage.Pierce.Value;
-            if (stats.Damage.Blunt != null) itemData.m_damages.m_blunt = stats.Damage.Blunt.Value;
-            if (stats.Damage.Chop != null) itemData.m_damages.m_chop = stats.Damage.Chop.Value;
-            if (stats.Damage.Pickaxe != null) itemData.m_damages.m_pickaxe = stats.Damage.Pickaxe.Value;
-            if (stats.Damage.Fire != null) itemData.m_damages.m_fire = stats.Damage.Fire.Value;
-            if (stats.Damage.Poison != null) itemData.m_damages.m_poison = stats.Damage.Poison.Value;
-            if (stats.Damage.Frost != null) itemData.m_damages.m_frost = stats.Damage.Frost.Value;
-            if (stats.Damage.Lightning != null) itemData.m_damages.m_lightning = stats.Damage.Lightning.Value;
-            if (stats.Damage.Spirit != null) itemData.m_damages.m_spirit = stats.Damage.Spirit.Value;
+            if (stats.Damage.True != null) shared.m_damages.m_damage = stats.Damage.True.Value;
+            if (stats.Damage.Slash != null) shared.m_damages.m_slash = stats.Damage.Slash.Value;
+            if (stats.Damage.Pierce != null) shared.m_damages.m_pierce = stats.Damage.Pierce.Value;
+            if (stats.Damage.Blunt != null) shared.m_damages.m_blunt = stats.Damage.Blunt.Value;
+            if (stats.Damage.Chop != null) shared.m_damages.m_chop = stats.Damage.Chop.Value;
+            if (stats.Damage.Pickaxe != null) shared.m_damages.m_pickaxe = stats.Damage.Pickaxe.Value;
+            if (stats.Damage.Fire != null) shared.m_damages.m_fire = stats.Damage.Fire.Value;
+            if (stats.Damage.Poison != null) shared.m_damages.m_poison = stats.Damage.Poison.Value;
+            if (stats.Damage.Frost != null) shared.m_damages.m_frost = stats.Damage.Frost.Value;
+            if (stats.Damage.Lightning != null) shared.m_damages.m_lightning = stats.Damage.Lightning.Value;
+            if (stats.Damage.Spirit != null) shared.m_damages.m_spirit = stats.Damage.Spirit.Value;
         }
 
-        if (stats.Knockback != null) itemData.m_attackForce = stats.Knockback.Value;
-        if (stats.BackstabBonus != null) itemData.m_backstabBonus = stats.BackstabBonus.Value;
+        if (stats.Knockback != null) shared.m_attackForce = stats.Knockback.Value;
+        if (stats.BackstabBonus != null) shared.m_backstabBonus = stats.BackstabBonus.Value;
 
-        if (stats.AttackStamina != null) itemData.m_attack.m_attackStamina = stats.AttackStamina.Value;
-        if (stats.ToolTier != null) itemData.m_toolTier = stats.ToolTier.Value;
+        if (stats.AttackStamina != null) shared.m_attack.m_attackStamina = stats.AttackStamina.Value;
+        if (stats.ToolTier != null) shared.m_toolTier = stats.ToolTier.Value;
 
-        if (stats.DamageMultiplier != null) itemData.m_attack.m_damageMultiplier = stats.DamageMultiplier.Value;
-        if (stats.ForceMultiplier != null) itemData.m_attack.m_forceMultiplier = stats.ForceMultiplier.Value;
-        if (stats.StaggerMultiplier != null) itemData.m_attack.m_staggerMultiplier = stats.StaggerMultiplier.Value;
+        if (stats.DamageMultiplier != null) shared.m_attack.m_damageMultiplier = stats.DamageMultiplier.Value;
+        if (stats.ForceMultiplier != null) shared.m_attack.m_forceMultiplier = stats.ForceMultiplier.Value;
+        if (stats.StaggerMultiplier != null) shared.m_attack.m_staggerMultiplier = stats.StaggerMultiplier.Value;
 
         // Needs ObjectDB.instance. The name is looked up by its stable hash, and any non-null
         // name, even an empty one, replaces the current effect with the lookup result.
-        if (stats.AttackStatusEffect != null) itemData.m_attackStatusEffect = ObjectDB.instance.GetStatusEffect(stats.AttackStatusEffect.GetStableHashCode());
-        if (stats.AttackStatusEffectChance != null) itemData.m_attackStatusEffectChance = stats.AttackStatusEffectChance.Value;
+        if (stats.AttackStatusEffect != null) shared.m_attackStatusEffect = ObjectDB.instance.GetStatusEffect(stats.AttackStatusEffect.GetStableHashCode());
+        if (stats.AttackStatusEffectChance != null) shared.m_attackStatusEffectChance = stats.AttackStatusEffectChance.Value;
 
-        if (stats.AttackRange != null) itemData.m_attack.m_attackRange = stats.AttackRange.Value;
-        if (stats.AttackAngle != null) itemData.m_attack.m_attackAngle = stats.AttackAngle.Value;
-        if (stats.AttackHeight != null) itemData.m_attack.m_attackHeight = stats.AttackHeight.Value;
-        if (stats.AttackRayWidth != null) itemData.m_attack.m_attackRayWidth = stats.AttackRayWidth.Value;
+        if (stats.AttackRange != null) shared.m_attack.m_attackRange = stats.AttackRange.Value;
+        if (stats.AttackAngle != null) shared.m_attack.m_attackAngle = stats.AttackAngle.Value;
+        if (stats.AttackHeight != null) shared.m_attack.m_attackHeight = stats.AttackHeight.Value;
+        if (stats.AttackRayWidth != null) shared.m_attack.m_attackRayWidth = stats.AttackRayWidth.Value;
 
-        if (stats.AIAttackRange != null) itemData.m_aiAttackRange = stats.AIAttackRange.Value;
-        if (stats.AIAttackRangeMin != null) itemData.m_aiAttackRangeMin = stats.AIAttackRangeMin.Value;
-        if (stats.AIAttackInterval != null) itemData.m_aiAttackInterval = stats.AIAttackInterval.Value;
-        if (stats.AIAttackMaxAngle != null) itemData.m_aiAttackMaxAngle = stats.AIAttackMaxAngle.Value;
+        if (stats.AIAttackRange != null) shared.m_aiAttackRange = stats.AIAttackRange.Value;
+        if (stats.AIAttackRangeMin != null) shared.m_aiAttackRangeMin = stats.AIAttackRangeMin.Value;
+        if (stats.AIAttackInterval != null) shared.m_aiAttackInterval = stats.AIAttackInterval.Value;
+        if (stats.AIAttackMaxAngle != null) shared.m_aiAttackMaxAngle = stats.AIAttackMaxAngle.Value;
 
-        if (stats.SpeedFactor != null) itemData.m_attack.m_speedFactor = stats.SpeedFactor.Value;
+        if (stats.SpeedFactor != null) shared.m_attack.m_speedFactor = stats.SpeedFactor.Value;
     }
 
     private static void LoadConfig()
