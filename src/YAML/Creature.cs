@@ -216,7 +216,7 @@ namespace WildHorses.YAML
             // Unity's == also treats a destroyed GameObject as null.
             if (prefab == null || config == null) return;
             
-            Humanoid? character = prefab.GetComponent<Humanoid>();
+            Humanoid? humanoid = prefab.GetComponent<Humanoid>();
             Character? baseCharacter = prefab.GetComponent<Character>();
             BaseAI? baseAI = prefab.GetComponent<BaseAI>();
             MonsterAI? monsterAI = prefab.GetComponent<MonsterAI>();
@@ -230,11 +230,11 @@ namespace WildHorses.YAML
             }
 
             // Update creature health
-            if (config.Health.HasValue && character != null)
+            if (config.Health.HasValue && humanoid != null)
             {
                 // Health is set through the Humanoid component only; a prefab with a Character but
                 // no Humanoid keeps its health.
-                character.m_health = config.Health.Value;
+                humanoid.m_health = config.Health.Value;
             }
 
             // Apply stamina settings
