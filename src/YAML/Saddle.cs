@@ -134,9 +134,9 @@ public static class Saddle
     {
         SaddleYamlConfig defaults = CreateDefaultConfig();
         
-        bool fileWasCreated = !File.Exists(ConfigFilePath);
+        bool fileMissing = !File.Exists(ConfigFilePath);
         
-        if (!fileWasCreated)
+        if (!fileMissing)
         {
             string yamlContent = File.ReadAllText(ConfigFilePath);
             try
