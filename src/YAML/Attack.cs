@@ -267,16 +267,14 @@ private static void ApplyAll()
     public static float? GetAttackStaminaCost(string prefabName)
     {
         if (string.IsNullOrEmpty(prefabName)) return null;
-        var stats = GetStats(prefabName);
         // Null when there is no entry or the field is unset.
-        return stats?.Stamina;
+        return GetStats(prefabName)?.Stamina;
     }
 
     public static float? GetAttackCooldown(string prefabName)
     {
         if (string.IsNullOrEmpty(prefabName)) return null;
-        var stats = GetStats(prefabName);
-        return stats?.Cooldown;
+        return GetStats(prefabName)?.Cooldown;
     }
 
     /// <summary>
@@ -472,8 +470,7 @@ private static void ApplyAll()
 
         var groupedByCategory = new Dictionary<string, List<KeyValuePair<string, AttackStats>>>();
 
-        var sortedAttackConfigs = _attackConfigs.OrderBy(x => x.Key);
-        foreach (var kvp in sortedAttackConfigs)
+        foreach (var kvp in _attackConfigs.OrderBy(x => x.Key))
         {
             string category = Category.GetCategory(kvp.Key);
             if (!groupedByCategory.ContainsKey(category))

@@ -93,8 +93,7 @@ namespace WildHorses.YAML
                     var existingYaml = File.ReadAllText(ConfigFilePath);
                     try
                     {
-                        var existingConfigs = _deserializer.Deserialize<Dictionary<string, InventoryConfig>>(existingYaml);
-                        _inventoryConfigs = existingConfigs ?? new Dictionary<string, InventoryConfig>();
+                        _inventoryConfigs = _deserializer.Deserialize<Dictionary<string, InventoryConfig>>(existingYaml) ?? new Dictionary<string, InventoryConfig>();
                     }
                     catch (Exception ex)
                     {
