@@ -1074,7 +1074,7 @@ namespace WildHorses.YAML
             {
               yaml.AppendLine(PadToColumn("  required_upgrade_items: {}", 100) + $"# Default: {{}} | Items for upgrades if different from base craft");
             }
-            yaml.AppendLine(PadToColumn($"  require_one_ingredient: {item.RequireOneIngredient?.ToString().ToLower() ?? null}", 100) + $"# Default: {item.RequireOneIngredient?.ToString().ToLower() ?? null} | Options: true, false | Only one ingredient type needed");
+            yaml.AppendLine(PadToColumn($"  require_one_ingredient: {item.RequireOneIngredient?.ToString().ToLower()}", 100) + $"# Default: {item.RequireOneIngredient?.ToString().ToLower()} | Options: true, false | Only one ingredient type needed");
             yaml.AppendLine(PadToColumn($"  quality_multiplier: {item.QualityMultiplier}", 100) + $"# Default: {item.QualityMultiplier} | Multiplies craft amount by resource quality");
           }
           else
@@ -1084,7 +1084,7 @@ namespace WildHorses.YAML
             yaml.AppendLine(PadToColumn($"  maximum_station_level: {item.MaximumStationLevel}", 100) + $"# Default: {item.MaximumStationLevel} | Max level for upgrades/repairs");
             yaml.AppendLine(PadToColumn("  required_items: {}", 100) + $"# Default: {{}} | Items required");
             yaml.AppendLine(PadToColumn("  required_upgrade_items: {}", 100) + $"# Default: {{}} | Items for upgrades if different from base craft");
-            yaml.AppendLine(PadToColumn($"  require_one_ingredient: {item.RequireOneIngredient?.ToString().ToLower() ?? null}", 100) + $"# Default: {item.RequireOneIngredient?.ToString().ToLower() ?? null} | Options: true, false | Only one ingredient type needed");
+            yaml.AppendLine(PadToColumn($"  require_one_ingredient: {item.RequireOneIngredient?.ToString().ToLower()}", 100) + $"# Default: {item.RequireOneIngredient?.ToString().ToLower()} | Options: true, false | Only one ingredient type needed");
             yaml.AppendLine(PadToColumn($"  quality_multiplier: {item.QualityMultiplier}", 100) + $"# Default: {item.QualityMultiplier} | Multiplies craft amount by resource quality");
           }
           yaml.AppendLine();
