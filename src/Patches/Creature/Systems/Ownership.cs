@@ -18,8 +18,8 @@ public static class Ownership
     {
         // An empty string means "no ID". AssignOwnership refuses it, and the list command stops on
         // it.
-        if ((UnityEngine.Object)player == (UnityEngine.Object)null) return string.Empty;
-        else if ((UnityEngine.Object)player != (UnityEngine.Object)Player.m_localPlayer)
+        if (player == null) return string.Empty;
+        else if (player != Player.m_localPlayer)
         {
             // Another player's ID is the platform user that the network's player list gives for
             // that character, written as the local user's would be. A player not listed has none.
@@ -51,9 +51,9 @@ public static class Ownership
     // Core method to handle ownership assignment
     public static void AssignOwnership(Character creature, Player player)
     {
-        if ((UnityEngine.Object)creature == (UnityEngine.Object)null || (UnityEngine.Object)player == (UnityEngine.Object)null) return;
+        if (creature == null || player == null) return;
         ZDO zdo = creature.m_nview?.GetZDO();
-        if ((object)zdo == null) return;
+        if (zdo == null) return;
 
         string playerSteamId = GetPlayerSteamId(player);
         // An empty ID is never stored. An empty owner key means "unowned" everywhere else, and
@@ -70,15 +70,15 @@ public static class Ownership
     // Find the creature the player is looking at or closest tameable creature
     private static Character FindTargetCreature(Player player)
     {
-        if ((UnityEngine.Object)player == (UnityEngine.Object)null) return null;
+        if (player == null) return null;
         else
         {
             // method 1: existing hover-based detection
             GameObject hoverObj = player.GetHoverObject();
-            if ((UnityEngine.Object)hoverObj != (UnityEngine.Object)null)
+            if (hoverObj != null)
             {
                 Character hoverChar = hoverObj.GetComponentInParent<Character>();
-                if ((UnityEngine.Object)hoverChar != (UnityEngine.Object)null && ((Component)hoverChar).TryGetComponent<Tameable>(out var hoverTameable) && ShouldManageCreature(hoverChar))
+                if (hoverChar != null && hoverChar.TryGetComponent<Tameable>(out var hoverTameable) && ShouldManageCreature(hoverChar))
                 {
                     return hoverChar;
                 }
@@ -92,7 +92,7 @@ public static class Ownership
             if (Physics.Raycast(ray, out RaycastHit hit, 10f, layerMask))
             {
                 Character hitChar = hit.collider.GetComponentInParent<Character>();
-                if ((UnityEngine.Object)hitChar != (UnityEngine.Object)null && ((Component)hitChar).TryGetComponent<Tameable>(out var hitTameable) && ShouldManageCreature(hitChar))
+                if (hitChar != null && hitChar.TryGetComponent<Tameable>(out var hitTameable) && ShouldManageCreature(hitChar))
                 {
                     return hitChar;
                 }
@@ -104,7 +104,7 @@ public static class Ownership
                 // A 1 m-radius sphere over 8 m catches creatures the thin ray just missed. It
                 // reuses the same ray and overwrites hit.
                 Character scChar = hit.collider.GetComponentInParent<Character>();
-                if ((UnityEngine.Object)scChar != (UnityEngine.Object)null && ((Component)scChar).TryGetComponent<Tameable>(out var scTameable) && ShouldManageCreature(scChar))
+                if (scChar != null && scChar.TryGetComponent<Tameable>(out var scTameable) && ShouldManageCreature(scChar))
                 {
                     return scChar;
                 }
@@ -118,12 +118,12 @@ public static class Ownership
 
             foreach (Character creature in Character.GetAllCharacters())
             {
-                if ((UnityEngine.Object)creature == (UnityEngine.Object)null || !((Component)creature).TryGetComponent<Tameable>(out var tameableComp))
+                if (creature == null || !creature.TryGetComponent<Tameable>(out var tameableComp))
                     continue;
 
                 // The player's own character is excluded, since it may also carry the components
                 // checked above.
-                if ((UnityEngine.Object)creature == (UnityEngine.Object)player)
+                if (creature == player)
                     continue;
 
                 // check if creature is managed - skip if not
@@ -159,11 +159,11 @@ public static class Ownership
         // With the Ownership option off, everyone counts as owner, even for untamed creatures or
         // null arguments.
         if (!WildHorses.Registration.Config.Ownership.Value) return true;
-        else if ((UnityEngine.Object)creature == (UnityEngine.Object)null || (UnityEngine.Object)player == (UnityEngine.Object)null) return false;
+        else if (creature == null || player == null) return false;
         else
         {
             ZDO zdo = creature.m_nview?.GetZDO();
-            if ((object)zdo == null || !zdo.GetBool("tamed", false)) return false;
+            if (zdo == null || !zdo.GetBool("tamed", false)) return false;
             else
             {
                 string ownerId = zdo.GetString("tamed_owner_steamid", "");
@@ -182,11 +182,11 @@ public static class Ownership
     // Helper to get the name of the owner
     public static string GetOwnerName(Character creature)
     {
-        if ((UnityEngine.Object)creature == (UnityEngine.Object)null) return "Unknown";
+        if (creature == null) return "Unknown";
         else
         {
             ZDO zdo = creature.m_nview?.GetZDO();
-            if ((object)zdo == null || !zdo.GetBool("tamed", false)) return "Not Tamed";
+            if (zdo == null || !zdo.GetBool("tamed", false)) return "Not Tamed";
             else
             {
                 string ownerSteamId = zdo.GetString("tamed_owner_steamid", "");
@@ -209,18 +209,18 @@ public static class Ownership
     // Public method to transfer ownership
     public static bool TransferOwnership(Character creature, Player newOwner)
     {
-        if ((UnityEngine.Object)creature == (UnityEngine.Object)null || (UnityEngine.Object)newOwner == (UnityEngine.Object)null) return false;
+        if (creature == null || newOwner == null) return false;
         else if (!ShouldManageCreature(creature)) return false;
         else
         {
             ZDO zdo = creature.m_nview?.GetZDO();
-            if ((object)zdo == null || !zdo.GetBool("tamed", false)) return false;
+            if (zdo == null || !zdo.GetBool("tamed", false)) return false;
             else
             {
                 // && binds tighter than ||, so this reads as "this peer is the server, or it has a
                 // view and owns the creature's ZDO". Every other peer has to go through the RPC
                 // below.
-                if (ZNet.instance.IsServer() || (UnityEngine.Object)creature.m_nview != (UnityEngine.Object)null && creature.m_nview.IsOwner())
+                if (ZNet.instance.IsServer() || creature.m_nview != null && creature.m_nview.IsOwner())
                 {
                     // handle directly if we own it
                     AssignOwnership(creature, newOwner);
@@ -233,7 +233,7 @@ public static class Ownership
                 {
                     // send rpc if we don't own it
                     string newOwnerId = GetPlayerSteamId(newOwner);
-                    if ((UnityEngine.Object)creature.m_nview != (UnityEngine.Object)null)
+                    if (creature.m_nview != null)
                     {
                         // Only the owner ID string travels, not the player. It goes to every peer,
                         // so that the server, which alone applies it, gets it whoever owns the ZDO.
@@ -252,15 +252,15 @@ public static class Ownership
     // Public method to remove ownership
     public static bool RemoveOwnership(Character creature)
     {
-        if ((UnityEngine.Object)creature == (UnityEngine.Object)null) return false;
+        if (creature == null) return false;
         else if (!ShouldManageCreature(creature)) return false;
         else
         {
             ZDO zdo = creature.m_nview?.GetZDO();
-            if ((object)zdo == null || !zdo.GetBool("tamed", false)) return false;
+            if (zdo == null || !zdo.GetBool("tamed", false)) return false;
             else
             {
-                if (ZNet.instance.IsServer() || (UnityEngine.Object)creature.m_nview != (UnityEngine.Object)null && creature.m_nview.IsOwner())
+                if (ZNet.instance.IsServer() || creature.m_nview != null && creature.m_nview.IsOwner())
                 {
                     // handle directly if we own it
                     zdo.Set("tamed_owner_steamid", "");
@@ -268,12 +268,12 @@ public static class Ownership
                     zdo.Set("wh_following", false);
                     zdo.Set("wh_follow_playerid", "");
                     // reset AI if needed
-                    if (((Component)creature).TryGetComponent<MonsterAI>(out var monsterAI))
+                    if (creature.TryGetComponent<MonsterAI>(out var monsterAI))
                     {
                         monsterAI.SetFollowTarget(null);
                     }
                     // reset command state if needed
-                    if (((Component)creature).TryGetComponent<Tameable>(out var tameable))
+                    if (creature.TryGetComponent<Tameable>(out var tameable))
                     {
                         // The command key is reset to 0 only when a Tameable is present.
                         zdo.Set("command", 0);
@@ -284,7 +284,7 @@ public static class Ownership
                 else
                 {
                     // send rpc if we don't own it, to every peer as above
-                    if ((UnityEngine.Object)creature.m_nview != (UnityEngine.Object)null)
+                    if (creature.m_nview != null)
                     {
                         creature.m_nview.InvokeRPC(ZNetView.Everybody, GetRpcName("RemoveOwnership"));
                     }
@@ -298,7 +298,7 @@ public static class Ownership
     {
         ZNetPeer peer = ZNet.instance.GetPeer(peerId);
         // An unknown peer ID gives false, so RPCs from peers the server cannot find are ignored.
-        return (object)peer != null && ZNet.instance.IsAdmin(peer.m_socket.GetHostName());
+        return peer != null && ZNet.instance.IsAdmin(peer.m_socket.GetHostName());
     }
 
     // Add a service tag that is unlikely to conflict; we can change later if requested and necessary
@@ -318,10 +318,10 @@ public static class Ownership
 
     public static bool ShouldManageCreature(Character creature)
     {
-        if ((UnityEngine.Object)creature == (UnityEngine.Object)null) return false;
+        if (creature == null) return false;
         else
         {
-            string prefabName = global::Utils.GetPrefabName(((Component)creature).gameObject);
+            string prefabName = global::Utils.GetPrefabName(creature.gameObject);
             // Matching ignores case. "Name(Clone)" is also tried as "Name", so spawned copies
             // match their prefab entry.
             return ManagedCreatures.Contains(prefabName) || ManagedCreatures.Contains(prefabName.Replace("(Clone)", "").Trim());
@@ -339,7 +339,7 @@ public static class Ownership
             if (message && __instance.m_nview?.IsValid() == true)
             {
                 ZDO zdo = __instance.m_nview.GetZDO();
-                if ((object)zdo != null && zdo.GetBool("tamed", false))
+                if (zdo != null && zdo.GetBool("tamed", false))
                 {
                     // check if this is a command interaction by the owner without ownership
                     if (string.IsNullOrEmpty(zdo.GetString("tamed_owner_steamid", "")))
@@ -352,7 +352,7 @@ public static class Ownership
                         {
                             // The player whose character ZDO has a UserID equal to the RPC sender
                             // is taken as the one who gave the command.
-                            if ((UnityEngine.Object)p.m_nview != (UnityEngine.Object)null && (object)p.m_nview.GetZDO() != null &&
+                            if (p.m_nview != null && p.m_nview.GetZDO() != null &&
                                 p.m_nview.GetZDO().m_uid.UserID.Equals(sender))
                             {
                                 interactingPlayer = p;
@@ -360,11 +360,11 @@ public static class Ownership
                             }
                         }
 
-                        if ((UnityEngine.Object)interactingPlayer != (UnityEngine.Object)null)
+                        if (interactingPlayer != null)
                         {
                             // GetComponent may return null here. AssignOwnership then returns
                             // without writing anything.
-                            AssignOwnership(((Component)__instance).GetComponent<Character>(), interactingPlayer);
+                            AssignOwnership(__instance.GetComponent<Character>(), interactingPlayer);
                         }
                     }
                 }
@@ -378,20 +378,20 @@ public static class Ownership
         private static void Postfix(Character __instance, bool tamed)
         {
             // Only taming assigns an owner. Untaming leaves any existing owner keys in place.
-            if (!tamed || (UnityEngine.Object)__instance == (UnityEngine.Object)null) return;
+            if (!tamed || __instance == null) return;
 
             // get the tameable component if it exists
-            Tameable tameable = ((Component)__instance).GetComponent<Tameable>();
-            if ((UnityEngine.Object)tameable == (UnityEngine.Object)null || (UnityEngine.Object)tameable.m_nview == (UnityEngine.Object)null) return;
+            Tameable tameable = __instance.GetComponent<Tameable>();
+            if (tameable == null || tameable.m_nview == null) return;
 
             ZDO zdo = tameable.m_nview.GetZDO();
-            if ((object)zdo == null) return;
+            if (zdo == null) return;
 
             // The tamer is the player nearest the creature when it is tamed, on whichever peer
             // tames it. With no player on this peer, nothing is assigned here and the first
             // command assigns the owner instead.
             Player tamer = Player.GetClosestPlayer(__instance.transform.position, float.MaxValue);
-            if ((UnityEngine.Object)tamer != (UnityEngine.Object)null)
+            if (tamer != null)
             {
                 AssignOwnership(__instance, tamer);
             }
@@ -403,16 +403,16 @@ public static class Ownership
     {
         private static void Postfix(Tameable __instance)
         {
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null || (UnityEngine.Object)__instance.m_nview == (UnityEngine.Object)null) return;
+            if (__instance == null || __instance.m_nview == null) return;
 
             ZDO zdo = __instance.m_nview.GetZDO();
-            if ((object)zdo == null) return;
+            if (zdo == null) return;
 
             // if tamed and the local player is its owner, take over the network ownership of the object
             if (zdo.GetBool("tamed", false))
             {
                 string ownerSteamId = zdo.GetString("tamed_owner_steamid", "");
-                if (!string.IsNullOrEmpty(ownerSteamId) && (UnityEngine.Object)Player.m_localPlayer != (UnityEngine.Object)null && GetPlayerSteamId(Player.m_localPlayer) == ownerSteamId)
+                if (!string.IsNullOrEmpty(ownerSteamId) && Player.m_localPlayer != null && GetPlayerSteamId(Player.m_localPlayer) == ownerSteamId)
                 {
                     // Only the recorded owner's peer takes ZDO ownership; the others leave it as
                     // it is.
@@ -428,18 +428,18 @@ public static class Ownership
     {
         private static bool Prefix(Character __instance, ref string __result)
         {
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null || !((Component)__instance).TryGetComponent<Tameable>(out var tameable)) return true;
+            if (__instance == null || !__instance.TryGetComponent<Tameable>(out var tameable)) return true;
             else
             {
                 ZDO zdo = __instance.m_nview?.GetZDO();
-                if ((object)zdo == null || !zdo.GetBool("tamed", false)) return true;
+                if (zdo == null || !zdo.GetBool("tamed", false)) return true;
                 else
                 {
                     string ownerSteamId = zdo.GetString("tamed_owner_steamid", "");
                     Player localPlayer = Player.m_localPlayer;
                     // The plain name is kept for the owner, and for everyone when no owner is
                     // recorded.
-                    if (string.IsNullOrEmpty(ownerSteamId) || ((UnityEngine.Object)localPlayer != (UnityEngine.Object)null && GetPlayerSteamId(localPlayer) == ownerSteamId)) return true;
+                    if (string.IsNullOrEmpty(ownerSteamId) || (localPlayer != null && GetPlayerSteamId(localPlayer) == ownerSteamId)) return true;
                     else
                     {
                         // Skipping the original makes non-owners see the prefab's plain m_name
@@ -463,19 +463,19 @@ public static class Ownership
             else
             {
                 Character parent = __instance.GetComponentInParent<Character>();
-                if ((UnityEngine.Object)parent == (UnityEngine.Object)null) return true;
+                if (parent == null) return true;
                 else
                 {
                     ZDO zdo = parent.m_nview?.GetZDO();
-                    if ((object)zdo == null || !zdo.GetBool("tamed", false)) return true;
+                    if (zdo == null || !zdo.GetBool("tamed", false)) return true;
                     else
                     {
                         string ownerSteamId = zdo.GetString("tamed_owner_steamid", "");
                         Player player = character as Player;
-                        if (string.IsNullOrEmpty(ownerSteamId) || ((UnityEngine.Object)player != (UnityEngine.Object)null && GetPlayerSteamId(player) == ownerSteamId)) return true;
+                        if (string.IsNullOrEmpty(ownerSteamId) || (player != null && GetPlayerSteamId(player) == ownerSteamId)) return true;
                         else
                         {
-                            if ((UnityEngine.Object)player == (UnityEngine.Object)Player.m_localPlayer)
+                            if (player == Player.m_localPlayer)
                             {
                                 MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, "This creature belongs to someone else!");
                             }
@@ -501,19 +501,19 @@ public static class Ownership
             else
             {
                 ZDO zdo = __instance.m_nview?.GetZDO();
-                if ((object)zdo == null || !zdo.GetBool("tamed", false)) return true;
+                if (zdo == null || !zdo.GetBool("tamed", false)) return true;
                 else
                 {
                     string ownerSteamId = zdo.GetString("tamed_owner_steamid", "");
                     Player player = user as Player;
-                    string playerSteamId = (UnityEngine.Object)player != (UnityEngine.Object)null ? GetPlayerSteamId(player) : string.Empty;
+                    string playerSteamId = player != null ? GetPlayerSteamId(player) : string.Empty;
 
                     // A user that is not a Player is blocked on an owned creature, since it has no
                     // ID to match.
-                    if (string.IsNullOrEmpty(ownerSteamId) || ((UnityEngine.Object)player != (UnityEngine.Object)null && playerSteamId == ownerSteamId)) return true;
+                    if (string.IsNullOrEmpty(ownerSteamId) || (player != null && playerSteamId == ownerSteamId)) return true;
                     else
                     {
-                        if ((UnityEngine.Object)player == (UnityEngine.Object)Player.m_localPlayer)
+                        if (player == Player.m_localPlayer)
                         {
                             if (WildHorses.Registration.Config.Ownership.Value)
                             {
@@ -537,7 +537,7 @@ public static class Ownership
         {
             // transfer ownership of a creature to another player
             new Terminal.ConsoleCommand("wh.transferownership", "[playerName] - Transfer ownership of the looked at creature to the specified player",
-                (Terminal.ConsoleEvent)((Terminal.ConsoleEventArgs args) =>
+                args =>
                 {
                     // args[0] is the command itself, so a name is needed as the second entry.
                     // Usage is checked before admin rights.
@@ -552,7 +552,7 @@ public static class Ownership
                     if (!VerifyAdmin(args.Context)) return;
 
                     Player sourcePlayer = Player.m_localPlayer;
-                    if ((UnityEngine.Object)sourcePlayer == (UnityEngine.Object)null) return;
+                    if (sourcePlayer == null) return;
 
                     // find target player
                     string playerName = args.Length > 1 ? args[1] : string.Empty;
@@ -568,7 +568,7 @@ public static class Ownership
                         }
                     }
 
-                    if ((UnityEngine.Object)targetPlayer == (UnityEngine.Object)null)
+                    if (targetPlayer == null)
                     {
                         args.Context.AddString($"Player '{playerName}' not found.");
                         return;
@@ -577,7 +577,7 @@ public static class Ownership
                     // find the creature - checkig multiple methods
                     Character targetCreature = FindTargetCreature(sourcePlayer);
 
-                    if ((UnityEngine.Object)targetCreature != (UnityEngine.Object)null)
+                    if (targetCreature != null)
                     {
                         if (TransferOwnership(targetCreature, targetPlayer))
                         {
@@ -596,21 +596,21 @@ public static class Ownership
                     {
                         args.Context.AddString($"No tameable creature found. Make sure you're looking at a tamed creature.");
                     }
-                }));
+                });
 
             // remove ownership
             new Terminal.ConsoleCommand("wh.removeownership", "Remove the owner of the looked at creature",
-                (Terminal.ConsoleEvent)((Terminal.ConsoleEventArgs args) =>
+                args =>
                 {
                     if (!VerifyAdmin(args.Context)) return;
 
                     Player player = Player.m_localPlayer;
-                    if ((UnityEngine.Object)player == (UnityEngine.Object)null) return;
+                    if (player == null) return;
 
                     // find the creature - check multiple methods
                     Character targetCreature = FindTargetCreature(player);
 
-                    if ((UnityEngine.Object)targetCreature != (UnityEngine.Object)null)
+                    if (targetCreature != null)
                     {
                         if (RemoveOwnership(targetCreature))
                         {
@@ -629,19 +629,19 @@ public static class Ownership
                     {
                         args.Context.AddString($"No tameable creature found. Make sure you're looking at a tamed creature.");
                     }
-                }));
+                });
 
             // check ownership
             new Terminal.ConsoleCommand("wh.checkownership", "Check the owner of the looked at creature",
-                (Terminal.ConsoleEvent)((Terminal.ConsoleEventArgs args) =>
+                args =>
                 {
                     Player player = Player.m_localPlayer;
-                    if ((UnityEngine.Object)player == (UnityEngine.Object)null) return;
+                    if (player == null) return;
 
                     // find the creature - check multiple methods
                     Character targetCreature = FindTargetCreature(player);
 
-                    if ((UnityEngine.Object)targetCreature != (UnityEngine.Object)null)
+                    if (targetCreature != null)
                     {
                         if (!ShouldManageCreature(targetCreature))
                         {
@@ -657,14 +657,14 @@ public static class Ownership
                     {
                         args.Context.AddString($"No tameable creature found. Make sure you're looking at a tamed creature.");
                     }
-                }));
+                });
 
             // list all creatures owned by a player
             new Terminal.ConsoleCommand("wh.listownedcreatures", "[playerName] - List all creatures owned by the specified player (or yourself if no name provided)",
-                (Terminal.ConsoleEvent)((Terminal.ConsoleEventArgs args) =>
+                args =>
                 {
                     Player localPlayer = Player.m_localPlayer;
-                    if ((UnityEngine.Object)localPlayer == (UnityEngine.Object)null) return;
+                    if (localPlayer == null) return;
 
                     // determine which player to check
                     Player targetPlayer = localPlayer;
@@ -707,13 +707,13 @@ public static class Ownership
                     // missing from the list.
                     foreach (Character character in allCharacters)
                     {
-                        if ((UnityEngine.Object)character != (UnityEngine.Object)null && ((Component)character).TryGetComponent<Tameable>(out var tameable))
+                        if (character != null && character.TryGetComponent<Tameable>(out var tameable))
                         {
                             if (!ShouldManageCreature(character))
                                 continue;
 
                             ZDO zdo = character.m_nview?.GetZDO();
-                            if ((object)zdo != null && zdo.GetBool("tamed", false))
+                            if (zdo != null && zdo.GetBool("tamed", false))
                             {
                                 string ownerSteamId = zdo.GetString("tamed_owner_steamid", "");
                                 // Unowned creatures have an empty owner key, and playerSteamId is
@@ -738,7 +738,7 @@ public static class Ownership
                     {
                         args.Context.AddString($"No WildHorses creatures owned by {targetPlayer.GetPlayerName()} found.");
                     }
-                }));
+                });
         }
 
         private static bool VerifyAdmin(Terminal context)
@@ -765,7 +765,7 @@ public static class Ownership
 
         private static void Postfix(ZNetScene __instance)
         {
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null) return;
+            if (__instance == null) return;
 
             // we need to find all tameable creatures in the scene
             foreach (GameObject prefab in __instance.m_prefabs)
@@ -781,7 +781,7 @@ public static class Ownership
 
         public static void RegisterRPCsOnPrefab(ZNetView znv)
         {
-            if ((UnityEngine.Object)znv == (UnityEngine.Object)null) return;
+            if (znv == null) return;
 
             // check if we've already registered for this ZDOID
             if (znv.GetZDO() != null && registeredZNetViews.Contains(znv.GetZDO().m_uid))
@@ -804,8 +804,8 @@ public static class Ownership
 
                     // The handler acts on the view it was registered on, which the lambda
                     // captures.
-                    Character character = ((Component)znv).GetComponent<Character>();
-                    if ((UnityEngine.Object)character == (UnityEngine.Object)null) return;
+                    Character character = znv.GetComponent<Character>();
+                    if (character == null) return;
 
                     // find the target player
                     Player targetPlayer = null;
@@ -820,10 +820,10 @@ public static class Ownership
                         }
                     }
 
-                    if ((UnityEngine.Object)targetPlayer != (UnityEngine.Object)null)
+                    if (targetPlayer != null)
                     {
                         ZDO zdo = znv.GetZDO();
-                        if ((object)zdo != null)
+                        if (zdo != null)
                         {
                             zdo.Set("tamed_owner_steamid", newOwnerSteamId);
                             zdo.Set("tamed_owner_name", targetPlayer.GetPlayerName());
@@ -845,11 +845,11 @@ public static class Ownership
                         return;
                     }
 
-                    Character character = ((Component)znv).GetComponent<Character>();
-                    if ((UnityEngine.Object)character == (UnityEngine.Object)null) return;
+                    Character character = znv.GetComponent<Character>();
+                    if (character == null) return;
 
                     ZDO zdo = znv.GetZDO();
-                    if ((object)zdo != null)
+                    if (zdo != null)
                     {
                         zdo.Set("tamed_owner_steamid", "");
                         zdo.Set("command", 0);
@@ -859,7 +859,7 @@ public static class Ownership
                         zdo.IncreaseDataRevision();
 
                         // reset any follow AI
-                        if (((Component)character).TryGetComponent<MonsterAI>(out var monsterAI))
+                        if (character.TryGetComponent<MonsterAI>(out var monsterAI))
                         {
                             monsterAI.SetFollowTarget(null);
                         }
@@ -867,7 +867,7 @@ public static class Ownership
                 });
 
                 // mark this ZDOID as registered
-                if ((object)znv.GetZDO() != null)
+                if (znv.GetZDO() != null)
                 {
                     registeredZNetViews.Add(znv.GetZDO().m_uid);
                 }
@@ -891,11 +891,11 @@ public static class Ownership
     {
         private static void Postfix(Character __instance)
         {
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null) return;
+            if (__instance == null) return;
 
             // check if its has Tameable and ZNetView components
-            if (((Component)__instance).TryGetComponent<Tameable>(out var tameable) &&
-                ((Component)__instance).TryGetComponent<ZNetView>(out var znv))
+            if (__instance.TryGetComponent<Tameable>(out var tameable) &&
+                __instance.TryGetComponent<ZNetView>(out var znv))
             {
                 // Registers on each live instance with both components. The registered-ID check
                 // and the catch keep repeat calls harmless.
