@@ -28,7 +28,7 @@ public class Armor : MonoBehaviour
     }
 
     void Update() {
-        if (!(bool)nview || !nview.IsValid()) return;
+        if (!nview || !nview.IsValid()) return;
 
         if (!nview.IsOwner()) {
             // Non-owner: mirror value from ZDO
@@ -54,7 +54,7 @@ public class Armor : MonoBehaviour
     }
 
     public void Initialize(float armorAmount, float armorRegenRate, float armorRegenDelay) {
-        if (!(bool)nview || !nview.IsValid()) return;
+        if (!nview || !nview.IsValid()) return;
 
         maxArmor     = armorAmount;
         regenRate    = armorRegenRate;
@@ -78,7 +78,7 @@ public class Armor : MonoBehaviour
     /// Returns 0 if armor was available (fully absorbed), or the original damage otherwise.
     /// </summary>
     public float AbsorbDamage(float incomingDamage) {
-        if (!(bool)nview || !nview.IsValid()) return incomingDamage;
+        if (!nview || !nview.IsValid()) return incomingDamage;
         // Any positive armor, even 0.1, swallows the whole hit, so a 500-damage blow is fully
         // blocked and the buffer empties.
         if (currentArmor <= 0f) return incomingDamage;
@@ -102,12 +102,12 @@ public class Armor : MonoBehaviour
     }
 
     public float GetCurrentArmor() {
-        if (!(bool)nview || !nview.IsValid()) return 0f;
+        if (!nview || !nview.IsValid()) return 0f;
         return nview.IsOwner() ? currentArmor : nview.GetZDO().GetFloat(ZDO_ARMOR, 0f);
     }
 
     public float GetMaxArmor() {
-        if (!(bool)nview || !nview.IsValid()) return 0f;
+        if (!nview || !nview.IsValid()) return 0f;
         return nview.IsOwner() ? maxArmor : nview.GetZDO().GetFloat(ZDO_MAX_ARMOR, 0f);
     }
 
@@ -117,7 +117,7 @@ public class Armor : MonoBehaviour
     /// </summary>
     public void SetMaxArmor(float newMaxArmor) {
         // Only the owner may change max armor, so each ZDO has a single writer.
-        if (!(bool)nview || !nview.IsValid() || !nview.IsOwner()) return;
+        if (!nview || !nview.IsValid() || !nview.IsOwner()) return;
 
         maxArmor = newMaxArmor;
         nview.GetZDO().Set(ZDO_MAX_ARMOR, maxArmor);
@@ -133,7 +133,7 @@ public class Armor : MonoBehaviour
     /// Restores armor by the given amount up to the current max.
     /// </summary>
     public void RestoreArmor(float amount) {
-        if (!(bool)nview || !nview.IsValid() || !nview.IsOwner()) return;
+        if (!nview || !nview.IsValid() || !nview.IsOwner()) return;
 
         currentArmor = Mathf.Min(currentArmor + amount, maxArmor);
         nview.GetZDO().Set(ZDO_ARMOR, currentArmor);
