@@ -39,11 +39,11 @@ namespace WildHorses.Patches.Creature.Systems
             // The return value is used as the damage still getting through: 0 blocks the hit,
             // anything below the total scales it, and a value equal to the total leaves the hit
             // unchanged.
-            float absorbedDamage = armorComponent.AbsorbDamage(totalDamage);
+            float remainingDamage = armorComponent.AbsorbDamage(totalDamage);
 
             // All damage types are zeroed, and returning false skips the original RPC_Damage for
             // this hit entirely.
-            if (absorbedDamage == 0)
+            if (remainingDamage == 0)
             {
                 hit.m_damage.m_blunt = 0;
                 hit.m_damage.m_slash = 0;
@@ -59,12 +59,12 @@ namespace WildHorses.Patches.Creature.Systems
                 armorComponent.OnEnteredCombat();
                 return false;
             }
-            else if (absorbedDamage < totalDamage)
+            else if (remainingDamage < totalDamage)
             {
                 // Every type is scaled by the same factor, so the mix of types is kept. For
                 // example, a total of 40 with 10 getting through gives 0.25, so 20 slash becomes
                 // 5.
-                float mult = absorbedDamage / totalDamage;
+                float mult = remainingDamage / totalDamage;
                 hit.m_damage.m_blunt *= mult;
                 hit.m_damage.m_slash *= mult;
                 hit.m_damage.m_pierce *= mult;
