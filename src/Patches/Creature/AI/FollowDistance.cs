@@ -17,12 +17,12 @@ namespace WildHorses.Patches.Creature.AI
             if (!__instance.m_character.IsTamed()) return true;
 
             float distance = Config.FollowDistance.Value;
-            float num = Vector3.Distance(go.transform.position, __instance.transform.position);
+            float targetDistance = Vector3.Distance(go.transform.position, __instance.transform.position);
             // Runs once past twice the follow distance. For example, with a distance of 3 it runs
             // beyond 6 m.
-            bool run = num > distance * 2f;
+            bool run = targetDistance > distance * 2f;
             
-            if (num <= distance)
+            if (targetDistance <= distance)
             {
                 __instance.StopMoving();
                 // Returning false skips the original follow logic in both branches.
