@@ -15,7 +15,7 @@ namespace WildHorses.Patches.Creature.Systems {
         }
 
         [HarmonyPatch(typeof(Tameable), nameof(Tameable.Awake))]
-        private static class Tameable_Awake_Patchx {
+        private static class Tameable_Awake_Patch {
             private static void Postfix(Tameable __instance) {
                 string prefabName = global::Utils.GetPrefabName(__instance.gameObject);
                 var invConfig = WildHorses.YAML.Inventory.GetConfig(prefabName);
@@ -67,7 +67,7 @@ namespace WildHorses.Patches.Creature.Systems {
         }
 
         [HarmonyPatch(typeof(Tameable), nameof(Tameable.Interact))]
-        private static class Tameable_Interact_Patchx {
+        private static class Tameable_Interact_Patch {
             /// <summary>
             /// Returning false skips the original Tameable.Interact. Untamed creatures, use without
             /// the key, and use with the Inventory setting off keep the normal behaviour.
