@@ -22,16 +22,16 @@ namespace WildHorses.Patches.Creature.Systems {
                 if (invConfig == null) return;
 
                 // Create inventory
-                var inactiveOverlay = new GameObject("inactiveInven");
+                var inventoryObject = new GameObject("inactiveInven");
                 // The child starts inactive so the Container's Awake runs only once it is
                 // activated at the end, after its size, name and root override are set.
-                inactiveOverlay.transform.SetParent(__instance.transform);
-                inactiveOverlay.transform.localPosition = Vector3.zero;
-                inactiveOverlay.transform.localRotation = Quaternion.identity;
-                inactiveOverlay.transform.localScale = Vector3.one;
-                inactiveOverlay.SetActive(false);
+                inventoryObject.transform.SetParent(__instance.transform);
+                inventoryObject.transform.localPosition = Vector3.zero;
+                inventoryObject.transform.localRotation = Quaternion.identity;
+                inventoryObject.transform.localScale = Vector3.one;
+                inventoryObject.SetActive(false);
 
-                var container = inactiveOverlay.AddComponent<Container>();
+                var container = inventoryObject.AddComponent<Container>();
 
                 // Check if this horse has a separate size (breeding)
                 if (Inventory.NextSpawnInventorySize != null) {
@@ -62,7 +62,7 @@ namespace WildHorses.Patches.Creature.Systems {
                 // The child object has no ZNetView of its own, so the container uses the horse's.
                 container.m_rootObjectOverride = __instance.m_nview;
 
-                inactiveOverlay.SetActive(true);
+                inventoryObject.SetActive(true);
             }
         }
 
