@@ -20,9 +20,9 @@ namespace WildHorses.Patches.Creature.UI
 
             __result = __result.Replace("Tame, ", "Tamed · ");
 
-            var zn = __instance.GetComponent<ZNetView>();
-            if (zn == null || !zn.IsValid()) return;
-            var uid = zn.GetZDO().m_uid;
+            var nview = __instance.GetComponent<ZNetView>();
+            if (nview == null || !nview.IsValid()) return;
+            var uid = nview.GetZDO().m_uid;
 
             if (!CreatureToShrine.ContainsKey(uid)) return;
 
