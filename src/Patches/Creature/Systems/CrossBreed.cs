@@ -47,8 +47,7 @@ namespace WildHorses.Patches.Creature.Systems
 
                 if (BaseAI.BaseAIInstances == null) return;
 
-                List<BaseAI> instances = BaseAI.BaseAIInstances;
-                foreach (BaseAI baseAI in instances)
+                foreach (BaseAI baseAI in BaseAI.BaseAIInstances)
                 {
                     if (baseAI == null)
                         continue;

@@ -86,8 +86,7 @@ public static class MountingRestrictions {
             // A sound prefab missing from ZNetScene is skipped silently.
             var soundPrefab = ZNetScene.instance?.GetPrefab(reaction.SoundEffect);
             if (soundPrefab != null) {
-                Vector3 soundPos = creature.GetCenterPoint();
-                UnityEngine.Object.Instantiate(soundPrefab, soundPos, Quaternion.identity);
+                UnityEngine.Object.Instantiate(soundPrefab, creature.GetCenterPoint(), Quaternion.identity);
             }
         }
 
@@ -95,8 +94,7 @@ public static class MountingRestrictions {
         if (!string.IsNullOrEmpty(reaction.VisualEffect)) {
             var vfxPrefab = ZNetScene.instance?.GetPrefab(reaction.VisualEffect);
             if (vfxPrefab != null) {
-                Vector3 vfxPos = creature.GetCenterPoint();
-                UnityEngine.Object.Instantiate(vfxPrefab, vfxPos, Quaternion.identity);
+                UnityEngine.Object.Instantiate(vfxPrefab, creature.GetCenterPoint(), Quaternion.identity);
             }
         }
     }

@@ -209,8 +209,7 @@ namespace WildHorses.Patches.Creature.UI
             GuiBar armorBar = newBarObject.GetComponent<GuiBar>();
             if (armorBar != null)
             {
-                Color armorColor = new Color(0.3f, 0.6f, 1f); // Blue
-                armorBar.SetColor(armorColor);
+                armorBar.SetColor(new Color(0.3f, 0.6f, 1f)); // Blue
             }
 
             return armorBar;
