@@ -523,12 +523,12 @@ namespace WildHorses.Patches.Creature
                     };
 
                     // Numbers shown are slot numbers, not positions in the cycling order.
-                    foreach (var (num, config) in configEntries)
+                    foreach (var (slot, config) in configEntries)
                     {
                         if (config != null && !string.IsNullOrWhiteSpace(config.Value))
-                            args.Context.AddString($"  {num}: {config.Value}");
+                            args.Context.AddString($"  {slot}: {config.Value}");
                         else
-                            args.Context.AddString($"  {num}: (empty)");
+                            args.Context.AddString($"  {slot}: (empty)");
                     }
                     args.Context.AddString($"\nCurrent: Offset ({s_cameraOffset.x:F2}, {s_cameraOffset.y:F2}, {s_cameraOffset.z:F2}) Rot ({s_cameraRotation.x:F1}, {s_cameraRotation.y:F1})");
                 });
